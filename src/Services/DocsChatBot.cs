@@ -1,0 +1,67 @@
+using System.Net.WebSockets;
+using System.Text;
+using Newtonsoft.Json;
+using System;
+using System.Threading.Tasks;
+
+namespace BrideZa.Services;
+
+public class DocsChatBot
+{
+
+    private static string teamID = ""; // Replace this with your team ID found at: https://docsbot.ai/teams
+    private static string botId = ""; // Replace this with your bot ID found at: https://docsbot.ai/bots
+    /// <summary>
+    /// Built once from the static fields when the type initializes, so the IDs must be set in
+    /// source; changing the fields later has no effect on the URI.
+    /// </summary>
+    private static readonly Uri apiUri = new Uri($"wss://api.docsbot.ai/teams/{teamID}/bots/{botId}/chat");
+   
+    public async Task ConnectAsync()
+    {
+        using (var ws = new ClientWebSocket())
+        {
+            try
+            {
+                // With CancellationToken.None an unresponsive server blocks this call with no
+                // timeout of its own.
+                await ws.ConnectAsync(apiUri, System.Threading.CancellationToken.None);
+                Console.WriteLine("Connected!");
+
+                var request = new
+                {
+                    question = "What is WordPress?",
+                    noCitations = false,
+                    chatHistory = new string[] { }
+                };
+
+                var serializedPayload = JsonConvert.SerializeObject(request);
+                // The payload is sent as one UTF-8 text frame; endOfMessage true below marks it
+                // complete.
+                var requestBuffer = new ArraySegment<byte>(Encoding.UTF8.GetBytes(serializedPayload));
+
+                await ws.SendAsync(requestBuffer, WebSocketMessageType.Text, true, System.Threading.CancellationToken.None);
+                // Answers longer than 1024 bytes arrive across several receives, and the loop
+                // prints each chunk on its own line.
+                var buffer = new byte[1024];
+
+                WebSocketReceiveResult result;
+
+                do
+                {
+                    // Receive answer content
+                    result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), System.Threading.CancellationToken.None);
+                    // A multi-byte UTF-8 character split across two chunks decodes as replacement
+                    // characters at the boundary.
+                    Console.WriteLine(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                } while (!result.EndOfMessage);
+            }
+            catch (Exception e)
+            {
+                // All failures, connection or protocol, end here with only the message printed;
+                // nothing is returned to the caller.
+                Console.WriteLine("Exception: " + e.Message);
+            }
+        }
+    }
+}

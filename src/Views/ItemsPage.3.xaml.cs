@@ -1,0 +1,5 @@
+namespace BrideZa.Views;
+
+public partial class ItemsPage : ContentPage
+{
+}

@@ -1,0 +1,8 @@
+namespace BrideZa.Views;
+
+public partial class LogEntryPage : ContentPage, IQueryAttributable
+{
+    private sealed partial class EntryContext
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using BrideZa.Data;
+using BrideZa.Services.Core;
+using Plugin.SimpleAudioPlayer;
+using UnitsNet;
+using static Android.Provider.CalendarContract;
+
+namespace BrideZa.Views;
+
+/// <summary>
+/// Page for the log entry
+/// </summary>
+public partial class LogEntryPage : ContentPage, IQueryAttributable
+{
+}

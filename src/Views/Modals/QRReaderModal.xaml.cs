@@ -1,0 +1,8 @@
+namespace BrideZa.Views.Modals;
+
+public partial class QRReaderModal : ContentPage
+{
+	public QRReaderModal()
+	{
+	}
+}
