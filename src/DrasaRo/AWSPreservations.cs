@@ -5,7 +5,6 @@ using SQLite;
 using BruTile.MbTiles;
 using BruTile;
 using BruTile.Predefined;
-using SQLiteNetExtensions.Extensions;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;

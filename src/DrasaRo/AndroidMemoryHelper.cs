@@ -2,16 +2,8 @@ using System;
 using System.Threading;
 using Android.App;
 using Android.Content;
-using Android.Graphics;
-using Android.OS;
-using Android.Views;
-using Android.Views.InputMethods;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using AndroidX.Core.View;
-using Google.Android.Material.BottomNavigation;
-using AndroidX.Core.Content;
-using Android.Widget;
 using Microsoft.Maui.Handlers;
 using _Microsoft.Android.Resource.Designer;
 

@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using BrideZa.Models;
 using System.Text.Json.Serialization;
-using GeoJSON.Net.Geometry;
 using System.Net.Http.Headers;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;

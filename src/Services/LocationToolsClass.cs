@@ -5,9 +5,7 @@ using BrideZa.Services.WebSocketsMethods;
 using Mapsui.Styles;
 using Color = Mapsui.Styles.Color;
 using System.Net.WebSockets;
-using GeoJSON.Net;
 using System;
-using Mapsui.Utilities;
 using Colors = Microsoft.Maui.Graphics.Colors;
 
 namespace BrideZa.Services

@@ -1,8 +1,6 @@
 using Amazon.CognitoIdentityProvider;
 using Amazon.S3;
 using BrideZa.Models;
-using CommunityToolkit.Maui.Storage;
-using CoordinateSharp.Formatters;
 using Microsoft.Maui.Devices.Sensors;
 using Microsoft.Maui.Graphics;
 using Plugin.InAppBilling;

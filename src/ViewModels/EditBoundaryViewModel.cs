@@ -58,12 +58,12 @@ namespace BrideZa.ViewModels
             if (newBoundarVM)
             {
                 boundary.Points = points.ToList();
-                _ = await SqlDataStore.AddBoundary(boundary);
+                await SqlDataStore.AddBoundary(boundary);
             }
             else
             {
                 boundary.Points = points.ToList();
-                _ = await SqlDataStore.UpdateBoundary(boundary);
+                await SqlDataStore.UpdateBoundary(boundary);
             }
         }
 

@@ -406,7 +406,7 @@ public class ItemsViewModel : BaseViewModel
             await _datastore.UpdateMap(item);
             
             // Navigate to detail page
-            await Shell.Current.GoToAsync($"{nameof(ItemDetailPage)}?{nameof(ItemDetailViewModel.ItemId)}={item.LocalId}");
+            await Shell.Current.GoToAsync($"{nameof(Views.ItemDetailPage)}?{nameof(ItemDetailViewModel.ItemId)}={item.LocalId}");
         }
         catch (Exception ex)
         {

@@ -11,7 +11,6 @@ using System.Text.Json;
 
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using CsvHelper;
-using CommunityToolkit.Maui.Storage;
 using System.Globalization;
 using System.ComponentModel;
 using Newtonsoft.Json;

@@ -12,7 +12,6 @@ using System.Net.Http;
 using Mapsui.UI.Maui;
 using Mapsui.UI.Objects;
 using Mapsui.Projections;
-using Mapsui.Utilities;
 using Mapsui.Extensions;
 using Mapsui.Layers;
 using System.Linq;
@@ -206,6 +205,18 @@ namespace BrideZa.ViewModels
             }
         }
 
+        /// <summary>
+        /// Distance to the nearest boundary and its name, shown on the map; MapPage writes them.
+        /// </summary>
+        public BoundaryDistanceInfo slider { get; } = new BoundaryDistanceInfo();
+        public BoundaryDistanceInfo inlandSlider { get; } = new BoundaryDistanceInfo();
+
+        public List<ObservableAISTarget> AISList = new List<ObservableAISTarget>();
+        public bool HasChanged;
+        public bool ClassUpdateRequiresRestart;
+        public bool IsInBackground;
+        public int closestZ;
+
         List<string> baseMapOptions = new List<string>() { "Satellite","NOAA", "Streets"};
         public List<string> BaseMapOptions
         {
@@ -297,6 +308,28 @@ namespace BrideZa.ViewModels
             }
         }
 
+        /// <summary>
+        /// Starts the map's download from the maps bucket into MyDocuments/BrideZa, as the Offline
+        /// Maps tab does; progress arrives through the AWS service's DownloadStatusHandler. False
+        /// when offline, with an alert only if showAlerts is set.
+        /// </summary>
+        public async Task<bool> DownloadMap(MBTileMaps map, bool showAlerts)
+        {
+            var awsService = App.GlobalAWSService;
+            if (awsService == null || !awsService.InternetCheck())
+            {
+                if (showAlerts)
+                {
+                    await Application.Current.MainPage.DisplayAlert("Connection Error", "Unable to connect to the internet. Please check your connection or try to restart the app.", "Ok");
+                }
+                return false;
+            }
+            string mapFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BrideZa");
+            System.IO.Directory.CreateDirectory(mapFolder);
+            _ = awsService.DownloadGenericS3File("available_maps/" + map.FileName, System.IO.Path.Combine(mapFolder, map.FileName), "bridezaavailablemaps", null, map);
+            return true;
+        }
+
         public async Task<IEnumerable<TrackLines>> LoadTrackLines()
         {
             var data = await datastore.GetTrackLines();
@@ -368,6 +401,50 @@ namespace BrideZa.ViewModels
                 }
             }
             return null;
+        }
+    }
+
+    /// <summary>
+    /// A boundary distance and the name of the closest line, as text for the map's display.
+    /// </summary>
+    public class BoundaryDistanceInfo : BaseViewModel
+    {
+        string distToLines = "--.-";
+        public string DistToLines
+        {
+            get { return distToLines; }
+            set { SetProperty(ref distToLines, value); }
+        }
+
+        string closestLine = "";
+        public string ClosestLine
+        {
+            get { return closestLine; }
+            set { SetProperty(ref closestLine, value); }
+        }
+    }
+
+    /// <summary>
+    /// An AIS target seen on the map: its MMSI, the command that adopts it as the user's vessel and
+    /// the callout state.
+    /// </summary>
+    public class ObservableAISTarget : BaseViewModel
+    {
+        public string MMSI { get; }
+        public ICommand RemoveTarget { get; }
+        public System.Timers.Timer CalloutTimer { get; } = new System.Timers.Timer();
+
+        bool calloutIsDisplayed;
+        public bool CalloutIsDisplayed
+        {
+            get { return calloutIsDisplayed; }
+            set { SetProperty(ref calloutIsDisplayed, value); }
+        }
+
+        public ObservableAISTarget(LocationResponseMessage response, ICommand removeTarget)
+        {
+            MMSI = response.MMSI;
+            RemoveTarget = removeTarget;
         }
     }
 }

@@ -1,7 +1,6 @@
 using BrideZa.Services.Navigation.Routing;
 using BrideZa.Services.Navigation.Waypoints;
 using BrideZa.Services.System;
-using CoordinateSharp;
 
 namespace BrideZa.Views;
 

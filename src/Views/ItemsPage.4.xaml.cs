@@ -8,24 +8,18 @@ using BrideZa.NMEAparser;
 using BrideZa.NMEAparser.Data;
 using BrideZa.ViewModels;
 using CommunityToolkit.Maui.Views;
-using CoordinateSharp;
 using CsvHelper;
 using CsvHelper.Configuration;
-using GeoJSON.Net.Feature;
-using GeoJSON.Net.Geometry;
 using Iot.Device.Bindings;
 using Mapsui;
 using Mapsui.Extensions;
 using Mapsui.Layers;
 using Mapsui.Projections;
 using Mapsui.Styles;
-using Mapsui.Tiling.Extensions;
 using Mapsui.UI;
 using Mapsui.UI.Maui;
 using Mapsui.UI.Maui.Extensions;
-using Mapsui.Utilities;
 using Microsoft.Maui.Controls.Internals;
-using static Mapsui.UI.Maui.UserFeedback;
 using Location = Microsoft.Maui.Devices.Sensors.Location;
 
 

@@ -12,7 +12,6 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Networking;
-using Mapsui.Logging;
 using UnitsNet;
 using UnitsNet.Units;
 

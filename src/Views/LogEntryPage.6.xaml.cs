@@ -2,7 +2,6 @@ using BrideZa.Data;
 using BrideZa.Services.Core;
 using Plugin.SimpleAudioPlayer;
 using UnitsNet;
-using static Android.Provider.CalendarContract;
 
 namespace BrideZa.Views;
 

@@ -8,6 +8,7 @@ using BrideZa.Models;
 using BrideZa.ViewModels;
 using BrideZa.Views.Modals;
 using CoordinateSharp;
+using Distance = CoordinateSharp.Distance;
 using Mapsui;
 using Mapsui.Layers;
 using Mapsui.Nts.Providers;

@@ -7,7 +7,6 @@ using Microsoft.Maui.Devices;
 using Plugin.InAppBilling;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
-using CoordinateSharp;
 using Mapsui.Extensions;
 using Amazon.CognitoIdentity;
 using Amazon;
@@ -20,7 +19,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Shiny.Locations;
 using Microsoft.Extensions.Logging;
 using System.Linq.Expressions;
-using CoordinateSharp.Formatters;
 using Microsoft.Maui.Storage;
 
 #if ANDROID

@@ -5,7 +5,6 @@ using Microsoft.Maui;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 using Microsoft.Maui.Controls;
-using Syncfusion.Maui.Charts;
 namespace BrideZa.Views;
 
 public partial class WeatherDetail : ContentPage

@@ -1,8 +1,6 @@
 using Android.App;
 using Android.Content;
-using Android.OS;
 using AndroidX.Core.App;
-using AndroidX.Core.Content;
 using Android.Content.PM;
 using Microsoft.Extensions.Logging;
 using Shiny.Locations;

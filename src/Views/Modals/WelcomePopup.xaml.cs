@@ -1,5 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using CommunityToolkit.Maui.Extensions;
 using BrideZa.Services;
 
 namespace BrideZa.Views.Modals;

@@ -301,6 +301,8 @@ namespace BrideZa.ViewModels.ModalViewModels.ChatViewModels
 
         public void ApplyQueryAttributes(IDictionary<string, object> query)
         {
+            // Shell calls this overload; the group is loaded by the string one.
+            ApplyQueryAttributes(query.ToDictionary(q => q.Key, q => q.Value as string));
         }
 
         #endregion
