@@ -39,6 +39,7 @@ namespace BrideZa
         public static bool PushedNewItemPage = false;
         public static bool LoadRecomendationsPopUp = false;
         public static string HiddenMessage = "No hidden messages found here.";
+        public static string CurrentUsrName => AppSettings?.Username;
         public static WatchAlarmService WatchAlarmTimer = new WatchAlarmService();
         #endregion
 

@@ -56,6 +56,7 @@ public static class MauiProgram
         builder.Services.AddSingleton<IDownloadManagerService, DownloadManagerService>();
         builder.Services.AddSingleton<LocationToolsClass>();
         builder.Services.AddSingleton<LocalNetworkServices>();
+        DependencyService.Register<IDownloader, Downloader>();
         // Register the view models
         builder.Services.AddSingleton<MapViewModel>(sp => new MapViewModel(sp.GetRequiredService<ISQLiteDatastore>()));
         builder.Services.AddSingleton<ItemsViewModel>(sp => new ItemsViewModel(sp.GetRequiredService<ISQLiteDatastore>(), sp.GetRequiredService<IAWSInterface>()));

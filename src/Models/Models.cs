@@ -542,6 +542,19 @@ namespace BrideZa.Models
         //Used to store TideHeight from NMEA messages
         public float TideHeight { get; set; } = 0;
 
+        /// <summary>
+        /// Folder the map's file is kept in
+        /// </summary>
+        [MaxLength(1024)]
+        public string LocalPath { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BrideZa");
+
+        /// <summary>
+        /// Set while a redownload of the overlay runs, with its start time and whether it failed
+        /// </summary>
+        public bool IsDownloading { get; set; }
+        public DateTime DateofDownload { get; set; }
+        public bool ErrorDownloading { get; set; }
+
 
         /// <summary>
         /// outputs a fielded string used for debugging
@@ -587,6 +600,10 @@ namespace BrideZa.Models
                 District = District,
                 MetadataVersion = MetadataVersion,
                 Tags = Tags,
+                LocalPath = LocalPath,
+                IsDownloading = IsDownloading,
+                DateofDownload = DateofDownload,
+                ErrorDownloading = ErrorDownloading,
 
             };
         }

@@ -164,7 +164,7 @@ namespace BrideZa.Services
 
             HttpClient httpClient = new HttpClient();
 
-            var message = new HttpRequestMessage(HttpMethod.Put, "https://api.chartservice.example/groups/managemembers?action=InviteMember");
+            var message = new HttpRequestMessage(HttpMethod.Put, App.ConstantsVar.AccountAPIURL + "/groups/managemembers?action=InviteMember");
             message.Headers.Add("token", token);
             message.Headers.Add("x-api-key", "YOUR_API_KEY");
             // The JSON is built by string concatenation, so groupGUID and user go into the body
@@ -192,7 +192,7 @@ namespace BrideZa.Services
 
             HttpClient httpClient = new HttpClient();
 
-            var message = new HttpRequestMessage(HttpMethod.Post, "https://api.chartservice.example/groups/create_group");
+            var message = new HttpRequestMessage(HttpMethod.Post, App.ConstantsVar.AccountAPIURL + "/groups/create_group");
             message.Headers.Add("token", token);
             message.Headers.Add("x-api-key", "YOUR_API_KEY");
             message.Content = new StringContent(body, null, "application/json");
@@ -213,7 +213,7 @@ namespace BrideZa.Services
 
             HttpClient httpClient = new HttpClient();
 
-            var message = new HttpRequestMessage(HttpMethod.Get, "https://api.chartservice.example/groups/get_group?group=" + groupGUID);
+            var message = new HttpRequestMessage(HttpMethod.Get, App.ConstantsVar.AccountAPIURL + "/groups/get_group?group=" + groupGUID);
             message.Headers.Add("token", token);
             message.Headers.Add("x-api-key", "YOUR_API_KEY");
             var response = await httpClient.SendAsync(message);
@@ -252,7 +252,7 @@ namespace BrideZa.Services
 
                 HttpClient httpClient = new HttpClient();
 
-                var message = new HttpRequestMessage(HttpMethod.Put, "https://api.chartservice.example/groups/managemembers?action=SaveMyUser");
+                var message = new HttpRequestMessage(HttpMethod.Put, App.ConstantsVar.AccountAPIURL + "/groups/managemembers?action=SaveMyUser");
                 message.Headers.Add("token", token);
                 message.Headers.Add("x-api-key", "YOUR_API_KEY");
                 // Although the body is JSON, it is sent as text/plain, as are the other
@@ -277,7 +277,7 @@ namespace BrideZa.Services
 
                 HttpClient httpClient = new HttpClient();
 
-                var message = new HttpRequestMessage(HttpMethod.Get, "https://api.chartservice.example/groups/managemembers?action=GetMyUser");
+                var message = new HttpRequestMessage(HttpMethod.Get, App.ConstantsVar.AccountAPIURL + "/groups/managemembers?action=GetMyUser");
                 message.Headers.Add("token", token);
                 message.Headers.Add("x-api-key", "YOUR_API_KEY");
                 var response = await httpClient.SendAsync(message);
@@ -307,7 +307,7 @@ namespace BrideZa.Services
 
                 HttpClient httpClient = new HttpClient();
 
-                var message = new HttpRequestMessage(HttpMethod.Put, $"https://api.chartservice.example/groups/managemembers?action={action}");
+                var message = new HttpRequestMessage(HttpMethod.Put, $"{App.ConstantsVar.AccountAPIURL}/groups/managemembers?action={action}");
                 message.Headers.Add("token", token);
                 message.Headers.Add("x-api-key", "YOUR_API_KEY");
                 message.Content = new StringContent("{\n    \"group\":\"" + groupGUID + "\"\n}", null, "text/plain");
@@ -336,7 +336,7 @@ namespace BrideZa.Services
                     return;
                 HttpClient httpClient = new HttpClient();
 
-                var message = new HttpRequestMessage(HttpMethod.Put, $"https://api.chartservice.example/groups/managemembers?action={action}");
+                var message = new HttpRequestMessage(HttpMethod.Put, $"{App.ConstantsVar.AccountAPIURL}/groups/managemembers?action={action}");
                 message.Headers.Add("token", token);
                 message.Headers.Add("x-api-key", "YOUR_API_KEY");
                 // The interpolated bool becomes "True" or "False" inside quotes, so fleetEnabled
@@ -365,7 +365,7 @@ namespace BrideZa.Services
                 var action = "RejectGroup";
                 HttpClient httpClient = new HttpClient();
 
-                var message = new HttpRequestMessage(HttpMethod.Put, $"https://api.chartservice.example/groups/managemembers?action={action}");
+                var message = new HttpRequestMessage(HttpMethod.Put, $"{App.ConstantsVar.AccountAPIURL}/groups/managemembers?action={action}");
                 message.Headers.Add("token", token);
                 message.Headers.Add("x-api-key", "YOUR_API_KEY");
                 message.Content = new StringContent("{\n    \"group\":\"" + groupGUID + "\"\n}", null, "text/plain");
@@ -393,7 +393,7 @@ namespace BrideZa.Services
                 var action = "LeaveGroup";
                 HttpClient httpClient = new HttpClient();
 
-                var message = new HttpRequestMessage(HttpMethod.Put, $"https://api.chartservice.example/groups/managemembers?action={action}");
+                var message = new HttpRequestMessage(HttpMethod.Put, $"{App.ConstantsVar.AccountAPIURL}/groups/managemembers?action={action}");
                 message.Headers.Add("token", token);
                 message.Headers.Add("x-api-key", "YOUR_API_KEY");
                 message.Content = new StringContent("{\n    \"group\":\"" + groupGUID + "\"\n}", null, "text/plain");
@@ -422,7 +422,7 @@ namespace BrideZa.Services
                 string groupListJson = JsonSerializer.Serialize(new Dictionary<string, List<string>>() { { "groups", groupList } });
                 var action = "ConfigureGroupSharing";
                 HttpClient httpClient = new HttpClient();
-                var message = new HttpRequestMessage(HttpMethod.Put, $"https://api.chartservice.example/groups/managemembers?action={action}");
+                var message = new HttpRequestMessage(HttpMethod.Put, $"{App.ConstantsVar.AccountAPIURL}/groups/managemembers?action={action}");
                 message.Headers.Add("token", token);
                 message.Headers.Add("x-api-key", "YOUR_API_KEY");
                 message.Content = new StringContent(groupListJson, null, "text/plain");
@@ -460,7 +460,7 @@ namespace BrideZa.Services
                 var action = "LeaveGroup";
                 HttpClient httpClient = new HttpClient();
 
-                var message = new HttpRequestMessage(HttpMethod.Put, $"https://api.chartservice.example/groups/managemembers?action={action}");
+                var message = new HttpRequestMessage(HttpMethod.Put, $"{App.ConstantsVar.AccountAPIURL}/groups/managemembers?action={action}");
                 message.Headers.Add("token", token);
                 message.Headers.Add("x-api-key", "YOUR_API_KEY");
                 message.Content = new StringContent(idJson, null, "text/plain");
@@ -484,7 +484,7 @@ namespace BrideZa.Services
             HttpClient httpClient = new HttpClient();
 
             // freightID and Username are inserted into the query without URL encoding.
-            var message = new HttpRequestMessage(HttpMethod.Get, $"https://api.chartservice.example/freight/scannedItem?id={freightID}&lat={lat}&lng={lon}&user={App.AppSettings.Username}");
+            var message = new HttpRequestMessage(HttpMethod.Get, $"{App.ConstantsVar.AccountAPIURL}/freight/scannedItem?id={freightID}&lat={lat}&lng={lon}&user={App.AppSettings.Username}");
             message.Headers.Add("token", token);
             message.Headers.Add("x-api-key", "YOUR_API_KEY");
             var response = await httpClient.SendAsync(message);
@@ -500,7 +500,7 @@ namespace BrideZa.Services
 
             HttpClient httpClient = new HttpClient();
 
-            var message = new HttpRequestMessage(HttpMethod.Get, $"https://api.chartservice.example/freight/scannedItem?id={freightID}");
+            var message = new HttpRequestMessage(HttpMethod.Get, $"{App.ConstantsVar.AccountAPIURL}/freight/scannedItem?id={freightID}");
             message.Headers.Add("token", token);
             message.Headers.Add("x-api-key", "YOUR_API_KEY");
             var response = await httpClient.SendAsync(message);
@@ -518,7 +518,7 @@ namespace BrideZa.Services
 
                 HttpClient httpClient = new HttpClient();
 
-                var message = new HttpRequestMessage(HttpMethod.Get, "https://api.chartservice.example/fleetservice?action=getTenders");
+                var message = new HttpRequestMessage(HttpMethod.Get, App.ConstantsVar.AccountAPIURL + "/fleetservice?action=getTenders");
                 message.Headers.Add("token", token);
                 message.Headers.Add("x-api-key", "YOUR_API_KEY");
                 var response = await httpClient.SendAsync(message);
@@ -548,7 +548,7 @@ namespace BrideZa.Services
 
                 HttpClient httpClient = new HttpClient();
 
-                var message = new HttpRequestMessage(HttpMethod.Put, "https://api.chartservice.example/groups/managemembers?action=DeleteMyUser");
+                var message = new HttpRequestMessage(HttpMethod.Put, App.ConstantsVar.AccountAPIURL + "/groups/managemembers?action=DeleteMyUser");
                 message.Headers.Add("token", token);
                 message.Headers.Add("x-api-key", "YOUR_API_KEY");
                 message.Content = new StringContent("{\n    \"user\":\"" + user.GUID + "\"\n}", null, "text/plain");

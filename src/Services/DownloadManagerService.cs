@@ -232,7 +232,7 @@ public class DownloadManagerService : IDownloadManagerService, IDisposable
             string s3Path;
 
             {
-                bucketName = "bridezaavailablemaps";
+                bucketName = App.ConstantsVar.MapsBucket;
                 s3Path = $"available_maps/{map.FileName}";
             }
 

@@ -1,7 +1,6 @@
 using Microsoft.Maui.Devices.Sensors;
 using CoordinateSharp;
 using BrideZa.Models;
-using BrideZa.Services.WebSocketsMethods;
 using Mapsui.Styles;
 using Color = Mapsui.Styles.Color;
 using System.Net.WebSockets;

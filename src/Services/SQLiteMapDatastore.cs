@@ -355,7 +355,7 @@ public class SQLiteMapDatastore : ISQLiteDatastore
                             string pathToNewFile = Path.Combine(localstoragepath, local_map.FileName);
                             await MainThread.InvokeOnMainThreadAsync(() =>
                             {
-                                awsService.DownloadGenericS3File("available_maps/" + local_map.FileName, pathToNewFile, "YOUR_S3_MAPS_BUCKET", null, local_map);
+                                awsService.DownloadGenericS3File("available_maps/" + local_map.FileName, pathToNewFile, App.ConstantsVar.MapsBucket, null, local_map);
                             });
 
                         }

@@ -91,7 +91,7 @@ public class TideAPI : ITideServices
         var intervals = "hilo";
         // Time zone lst_ldt returns station local time, so cached DayOfYear checks compare in
         // station time; hilo gives highs and lows only.
-        var url = $"https://api.tidesandcurrents.noaa.gov/api/prod/datagetter?product=predictions&application=BrideZa&begin_date={start_date}&end_date={end_date}&datum=MLLW&station={station.id}&time_zone=lst_ldt&units=english&interval={intervals}&format=json";
+        var url = $"{App.ConstantsVar.NOAATidesURL}/api/prod/datagetter?product=predictions&application=BrideZa&begin_date={start_date}&end_date={end_date}&datum=MLLW&station={station.id}&time_zone=lst_ldt&units=english&interval={intervals}&format=json";
         var jsonData = string.Empty;
 
         using (var webClient = new HttpClient())
@@ -162,7 +162,7 @@ public class TideAPI : ITideServices
 
                 if (stations.Count > 0)
                 {
-                    var url = $"https://api.tidesandcurrents.noaa.gov/api/prod/datagetter?product=predictions&application=BrideZa&begin_date={start_date}&end_date={end_date}&datum=MLLW&station={stations[0].id}&time_zone=lst_ldt&units=english&interval=hilo&format=json";
+                    var url = $"{App.ConstantsVar.NOAATidesURL}/api/prod/datagetter?product=predictions&application=BrideZa&begin_date={start_date}&end_date={end_date}&datum=MLLW&station={stations[0].id}&time_zone=lst_ldt&units=english&interval=hilo&format=json";
                     var jsonData = string.Empty;
 
                     using (var webClient = new HttpClient())
@@ -217,7 +217,7 @@ public class TideAPI : ITideServices
             return;
         }
 
-        var url = $"https://api.tidesandcurrents.noaa.gov/mdapi/prod/webapi/stations.json?type=tidepredictions&units=english";
+        var url = $"{App.ConstantsVar.NOAATidesURL}/mdapi/prod/webapi/stations.json?type=tidepredictions&units=english";
 
         var jsonData = string.Empty;
 

@@ -39,7 +39,7 @@ public class WeatherAPI : WeatherInterface
         string apiKey = App.ConstantsVar.WeatherAPI;
         // Latitude and longitude are put in the path with the current culture's number format, and
         // start and end are the same date, so one day of hourly data comes back.
-        string url = $"https://weather.visualcrossing.com/VisualCrossingWebServices/rest/services/timeline/{lat}%2C%20{lng}/{datestr}/{datestr}?unitGroup=us&include=hours&key={apiKey}&contentType=json";
+        string url = $"{App.ConstantsVar.VisualCrossingURL}/VisualCrossingWebServices/rest/services/timeline/{lat}%2C%20{lng}/{datestr}/{datestr}?unitGroup=us&include=hours&key={apiKey}&contentType=json";
 
         var weatherList = new WeatherEntry();
         string jsonData = string.Empty;
@@ -89,7 +89,7 @@ public class WeatherAPI : WeatherInterface
 
         string datestr = DateTime.Now.ToString("yyyy-MM-dd");
         string apiKey = App.ConstantsVar.WeatherAPI;
-        string url = $"https://weather.visualcrossing.com/VisualCrossingWebServices/rest/services/timeline/{lat}%2C%20{lng}/{datestr}/{datestr}?unitGroup=us&include=hours&key={apiKey}&contentType=json";
+        string url = $"{App.ConstantsVar.VisualCrossingURL}/VisualCrossingWebServices/rest/services/timeline/{lat}%2C%20{lng}/{datestr}/{datestr}?unitGroup=us&include=hours&key={apiKey}&contentType=json";
 
         var weatherList = new WeatherEntry();
         string jsonData = string.Empty;
@@ -137,7 +137,7 @@ public class WeatherAPI : WeatherInterface
         // The range covers today plus numberOfDays, e.g. 7 gives 8 dates.
         string enddatestr = DateTime.Now.AddDays(numberOfDays).ToString("yyyy-MM-dd");
         string apiKey = App.ConstantsVar.WeatherAPI;
-        string url = $"https://weather.visualcrossing.com/VisualCrossingWebServices/rest/services/timeline/{lat}%2C%20{lng}/{startdatestr}/{enddatestr}?unitGroup=us&include=hours&key={apiKey}&contentType=json";
+        string url = $"{App.ConstantsVar.VisualCrossingURL}/VisualCrossingWebServices/rest/services/timeline/{lat}%2C%20{lng}/{startdatestr}/{enddatestr}?unitGroup=us&include=hours&key={apiKey}&contentType=json";
 
         var weatherList = new WeatherEntry();
         string jsonData = string.Empty;
@@ -181,7 +181,7 @@ public class WeatherAPI : WeatherInterface
             return null;
         }
 
-        string apiCall = "https://weather-proxy.example/";
+        string apiCall = App.ConstantsVar.MarineForecastURL;
 
         var weatherList = new NOAAWeather();
         string jsonData = string.Empty;
@@ -231,7 +231,7 @@ public class WeatherAPI : WeatherInterface
     /// </summary>
     public async void UpdateLogWeather()
     {
-        List<LogEntry> logentries = await SqlDataStore.GetLogEntries(null);
+        List<LogEntry> logentries = (await SqlDataStore.GetLogEntries(null)).ToList();
 
         foreach (var log in logentries)
         {

@@ -1,6 +1,7 @@
 using Amazon.CognitoIdentityProvider;
 using Amazon.S3;
 using BrideZa.Models;
+using CoordinateSharp.Formatters;
 using Microsoft.Maui.Devices.Sensors;
 using Microsoft.Maui.Graphics;
 using Plugin.InAppBilling;

@@ -39,7 +39,7 @@ namespace BrideZa.ViewModels
                 LoadMapCommand = new Command(DownloadCustomMap);
                 Name = "";
                 Description = "";
-                URL = "http://192.168.0.145/";
+                URL = App.ConstantsVar.CustomMapURL;
             }
             catch (Exception ex)
             {

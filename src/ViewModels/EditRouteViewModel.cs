@@ -8,7 +8,6 @@ using System.ComponentModel;
 using System.Linq;
 using GeoJSON.Net.Feature;
 using GeoJSON.Net.Geometry;
-using BrideZa.Beasties;
 using Newtonsoft.Json;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui;

@@ -217,6 +217,14 @@ namespace BrideZa.ViewModels
         public bool IsInBackground;
         public int closestZ;
 
+        /// <summary>
+        /// MBTiles chart overlays and chart sets for MapPage's layer loading, and the factory that
+        /// makes their layers; nothing fills the lists yet.
+        /// </summary>
+        public List<MbTilesOverlay> mbTileMaps = new List<MbTilesOverlay>();
+        public List<ChartSet> chartlist = new List<ChartSet>();
+        public MbTilesLayerFactory mapView = new MbTilesLayerFactory();
+
         List<string> baseMapOptions = new List<string>() { "Satellite","NOAA", "Streets"};
         public List<string> BaseMapOptions
         {
@@ -326,7 +334,7 @@ namespace BrideZa.ViewModels
             }
             string mapFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BrideZa");
             System.IO.Directory.CreateDirectory(mapFolder);
-            _ = awsService.DownloadGenericS3File("available_maps/" + map.FileName, System.IO.Path.Combine(mapFolder, map.FileName), "bridezaavailablemaps", null, map);
+            _ = awsService.DownloadGenericS3File("available_maps/" + map.FileName, System.IO.Path.Combine(mapFolder, map.FileName), App.ConstantsVar.MapsBucket, null, map);
             return true;
         }
 
@@ -445,6 +453,112 @@ namespace BrideZa.ViewModels
         {
             MMSI = response.MMSI;
             RemoveTarget = removeTarget;
+        }
+    }
+
+    /// <summary>
+    /// A chart overlay read from an .mbtiles file, with its draw priority and the layer made from
+    /// it.
+    /// </summary>
+    public class MbTilesOverlay
+    {
+        public int Priority { get; set; }
+        public string Provider { get; set; } = "mbtiles";
+        public string FriendlyName { get; set; }
+        public string StylesStorageKey { get; set; }
+        public bool IsMapInfoLayer { get; set; }
+        public bool Error { get; set; }
+        public Mapsui.Tiling.Layers.TileLayer TileLayer { get; set; }
+        public MbTilesConnection Connection { get; set; }
+    }
+
+    /// <summary>
+    /// The SQLite connection string of an .mbtiles file.
+    /// </summary>
+    public class MbTilesConnection
+    {
+        public SQLite.SQLiteConnectionString ConnectionString { get; }
+
+        public MbTilesConnection(string path)
+        {
+            ConnectionString = new SQLite.SQLiteConnectionString(path, true);
+        }
+
+        /// <summary>
+        /// The file's metadata table, as rows of "name" and "value".
+        /// </summary>
+        public async Task<System.Data.DataTable> GetMetadataAsync()
+        {
+            var connection = new SQLite.SQLiteAsyncConnection(ConnectionString);
+            var rows = await connection.QueryAsync<MetadataRow>("SELECT name, value FROM metadata");
+            await connection.CloseAsync();
+            var table = new System.Data.DataTable();
+            table.Columns.Add("name");
+            table.Columns.Add("value");
+            foreach (var row in rows)
+            {
+                table.Rows.Add(row.name, row.value);
+            }
+            return table;
+        }
+
+        class MetadataRow
+        {
+            public string name { get; set; }
+            public string value { get; set; }
+        }
+    }
+
+    /// <summary>
+    /// Makes tile layers from .mbtiles files. Vector tiles are not drawn here: no layer is made,
+    /// which MapPage counts as an error.
+    /// </summary>
+    public class MbTilesLayerFactory
+    {
+        public Mapsui.Tiling.Layers.TileLayer CreateMbTilesTileLayer(MbTilesConnection connection)
+        {
+            return new Mapsui.Tiling.Layers.TileLayer(new BruTile.MbTiles.MbTilesTileSource(connection.ConnectionString));
+        }
+
+        public Mapsui.Tiling.Layers.TileLayer CreateVectorTileMbTilesLayer(string styleFile)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// A chart with one map per zoom level; SetMap records a file designation for a level.
+    /// </summary>
+    public class ChartSet
+    {
+        public string Name { get; set; }
+        public Dictionary<int, ChartLevel> Maps { get; } = new Dictionary<int, ChartLevel>();
+        public Dictionary<int, int?> Designations { get; } = new Dictionary<int, int?>();
+
+        public string GetFile(int level)
+        {
+            return Maps.TryGetValue(level, out var map) ? map.FilePath : null;
+        }
+
+        public void SetMap(int level, int? designation, bool refresh)
+        {
+            Designations[level] = designation;
+        }
+    }
+
+    /// <summary>
+    /// One zoom level of a chart: its file and layer.
+    /// </summary>
+    public class ChartLevel
+    {
+        public string FilePath { get; set; }
+        public Mapsui.Tiling.Layers.TileLayer TileLayer { get; set; }
+
+        /// <summary>
+        /// Handler for the map's scale changes; the layer has no overscale behaviour here.
+        /// </summary>
+        public void Map_BruTilesOverscaleLayer(object sender, EventArgs e)
+        {
         }
     }
 }

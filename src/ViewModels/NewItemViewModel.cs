@@ -467,7 +467,7 @@ namespace BrideZa.ViewModels
                     // The S3 download is started on the main thread. Its progress arrives through
                     // DownloadStatusHandler, not through this await.
                     await MainThread.InvokeOnMainThreadAsync(() => {
-                        _awsInterface.DownloadGenericS3File("available_maps/" + clickedMap.FileName, pathToNewFile, "bridezaavailablemaps", null, clickedMap);
+                        _awsInterface.DownloadGenericS3File("available_maps/" + clickedMap.FileName, pathToNewFile, App.ConstantsVar.MapsBucket, null, clickedMap);
                     });
                 }
             }

@@ -1,4 +1,3 @@
-using BrideZa.Components;
 using BrideZa.Models;
 using BrideZa.Services;
 using BrideZa.ViewModels;
@@ -16,7 +15,6 @@ using System.IO;
 using System.Linq;
 using System.Net.WebSockets;
 using System.Threading.Tasks;
-using static BrideZa.SQLiteDatastore;
 
 namespace BrideZa.Views
 {
@@ -199,7 +197,7 @@ namespace BrideZa.Views
                                 MainThread.BeginInvokeOnMainThread(async () =>
                                 {
                                     try {
-                                        if (result.shouldShare)
+                                        if (result.isShared)
                                         {
                                             await StartSharingWaypointAsync(result.waypoint);
                                         }
@@ -330,7 +328,7 @@ namespace BrideZa.Views
                                 {
                                     try
                                     {
-                                        if (result.shouldShare)
+                                        if (result.isShared)
                                         {
                                             await ShareRouteAsync(result.route);
                                         }

@@ -67,8 +67,8 @@ namespace BrideZa.Views {
 				Spacing = 3
 			};
 			tenderList.SetBinding (BindableLayout.ItemsSourceProperty, "FilteredTenders");
-			// CreateTenderView builds one view per item of FilteredTenders.
-			BindableLayout.SetItemTemplate (tenderList, new DataTemplate (CreateTenderView));
+			// CreateItemTemplate builds one view per item of FilteredTenders.
+			BindableLayout.SetItemTemplate (tenderList, CreateItemTemplate ());
 			content.Children.Add (tenderList);
 
 			var noTendersLabel = new Label {

@@ -9,6 +9,8 @@ public partial class AccountTooling : ContentPage
 {
 	private sealed partial class hm
 	{
+		internal AccountTooling root;
+
 		/// <summary>
 		/// Builds a fresh card for each item. The bindings carry no source, so they resolve against
 		/// the item set as the card's BindingContext.

@@ -2,15 +2,10 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using BrideZa.Helpers.Providers.Interface;
-using BrideZa.DataModel.NavigationParameters;
 using BrideZa.Services;
 using BrideZa.ViewModels;
-using BustleTramDataModel;
-using BrideZa.Helpers.Services.Interface;
 using CommunityToolkit.Maui.Views;
 using CsvHelper;
-using LocationTrackingLibrary;
 using Microsoft.Maui.Animations;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
@@ -20,6 +15,7 @@ using Microsoft.Maui.Layouts;
 using Syncfusion.Maui.Core;
 using System.Linq.Expressions;
 using AnimationExtensions = Microsoft.Maui.Controls.AnimationExtensions;
+using Switch = Microsoft.Maui.Controls.Switch;
 
 namespace BrideZa.Views;
 
@@ -27,6 +23,8 @@ public partial class AccountTooling : ContentPage
 {
 	private sealed partial class hn
 	{
+		internal AccountTooling root;
+
 		/// <summary>
 		/// Builds one group card for a DataTemplate; each call returns a new Frame tree, so no
 		/// control is shared between items. Item bindings resolve against the group object set as
@@ -51,7 +49,7 @@ public partial class AccountTooling : ContentPage
 			// Expanded state comes from the page's view model, not the item, so every card opens
 			// or closes together. OneWay means a user tap on one card does not write back to
 			// IsExpandersExpanded; the next change of that property overrides it.
-			expander.SetBinding(Expander.IsExpandedProperty, new Binding("BindingContext.IsExpandersExpanded", BindingMode.OneWay, source: root.FindByName("AccountToolingPage")));
+			expander.SetBinding(Expander.IsExpandedProperty, new Binding("BindingContext.IsExpandersExpanded", BindingMode.OneWay, source: root));
 
 			var header = new StackLayout
 			{

@@ -35,7 +35,47 @@ public partial class AccountTooling : ContentPage
 
         this.BindingContext = this.vm = new BrideZa.ViewModels.AccountToolingViewModal(_datastore, _awsInterface, _accountWebServicesService, gpsDelegate);
 
+        // The lists of the layout get their cards from the builders of the other pieces.
+        GroupCollectionView.ItemTemplate = new DataTemplate(new hn { root = this }.LoadDataTemplate);
+        BindableLayout.SetItemTemplate(AnnouncementListView, new DataTemplate(new hm { root = this }.LoadDataTemplate));
+        BindableLayout.SetItemTemplate(ProcessorListView, new DataTemplate(CreateProcessorView));
+        BindableLayout.SetItemTemplate(PendingGroupListView, new DataTemplate(CreatePendingGroupView));
+
         ScrollContainer.IsEnabled = true;
+    }
+
+    /// <summary>
+    /// One invitation card: the group's name, description and member count, and a Join Group
+    /// button that passes the group to JoinGroup_Button_Clicked.
+    /// </summary>
+    object CreatePendingGroupView()
+    {
+        var header = new StackLayout { Orientation = StackOrientation.Horizontal, Padding = new Thickness(2) };
+        var nameLabel = new Label { LineBreakMode = LineBreakMode.NoWrap, FontSize = 18, VerticalOptions = LayoutOptions.Center, FontAttributes = FontAttributes.Bold };
+        nameLabel.SetBinding(Label.TextProperty, "GroupName");
+        header.Children.Add(nameLabel);
+        var publicLabel = new Label { Text = "Public", VerticalTextAlignment = TextAlignment.Center, Margin = new Thickness(5, 0, 0, 0) };
+        publicLabel.SetBinding(IsVisibleProperty, "Public");
+        header.Children.Add(publicLabel);
+
+        var content = new StackLayout { Margin = new Thickness(10), Spacing = 15 };
+        var descriptionLabel = new Label { LineBreakMode = LineBreakMode.WordWrap, FontSize = 12, TextColor = Colors.WhiteSmoke, MaxLines = 2 };
+        descriptionLabel.SetBinding(Label.TextProperty, "Description");
+        content.Children.Add(descriptionLabel);
+        var memberCountLabel = new Label { VerticalOptions = LayoutOptions.Center };
+        memberCountLabel.SetBinding(Label.TextProperty, new Binding("MemberCount", stringFormat: "Number of Members: {0}"));
+        content.Children.Add(memberCountLabel);
+        var joinButton = new Button { Text = "Join Group", HorizontalOptions = LayoutOptions.CenterAndExpand, WidthRequest = 200 };
+        joinButton.SetBinding(Button.CommandParameterProperty, ".");
+        joinButton.Clicked += JoinGroup_Button_Clicked;
+        content.Children.Add(joinButton);
+
+        return new Frame
+        {
+            BackgroundColor = Colors.DarkSlateGray,
+            CornerRadius = 5,
+            Content = new CommunityToolkit.Maui.Views.Expander { IsExpanded = true, Header = header, Content = content }
+        };
     }
 
 
@@ -151,7 +191,7 @@ public partial class AccountTooling : ContentPage
         }
     }
 
-    private async void LoadSelectedNotification()
+    private async Task LoadSelectedNotificationAsync()
     {
         try
         {
@@ -165,9 +205,9 @@ public partial class AccountTooling : ContentPage
                 else if(App.SelectedNotification.NotificationType == "ChatMessage" )
                 {
                     
-                    // For a chat notification, NotificationFile is used as the group's file name
-                    // to look up the group to open.
-                    var group = await _datastore.GetGroup(filename: App.SelectedNotification.NotificationFile);
+                    // For a chat notification, NotificationFile holds the GUID of the group to
+                    // open.
+                    var group = await _datastore.GetGroup(GUID: App.SelectedNotification.NotificationFile);
                     
                     if(group != null)
                     {
@@ -544,7 +584,7 @@ public partial class AccountTooling : ContentPage
                 try
                 {
                     // The notification that opened the app is handled last, after groups are in
-                    // the datastore, so a chat notification can find its group by file name.
+                    // the datastore, so a chat notification can find its group by GUID.
                     await LoadSelectedNotificationAsync();
                 }
                 catch (Exception)
@@ -918,4 +958,529 @@ public partial class AccountTooling : ContentPage
         vm.GroupShareUpdated();
         vm.LoadGroups();
     }
+
+  #region Layout
+  AccountTooling AccountToolingPage;
+  ScrollView ScrollContainer;
+  Button SignInButton;
+  Picker TenderStatusPicker;
+  StackLayout ProcessorListView;
+  Picker FisheryPicker;
+  Picker TotalAnnouncementCount;
+  Entry AnnouncementSearchBar;
+  StackLayout AnnouncementListView;
+  StackLayout GroupsContainer;
+  CollectionView GroupCollectionView;
+  StackLayout PendingGroupListView;
+
+  /// <summary>
+  /// Builds the page layout.
+  /// </summary>
+  void InitializeComponent()
+  {
+    AccountToolingPage = this;
+
+    var inverseBooleanConverter = new InverseBooleanConverter();
+    Resources = new ResourceDictionary
+    {
+      { "InverseBooleanConverter", inverseBooleanConverter }
+    };
+    SetBinding(TitleProperty, new Binding("Title"));
+
+    var aboutItem = new ToolbarItem
+    {
+      IconImageSource = ImageSource.FromFile("info2.png"),
+      Text = "About"
+    };
+    aboutItem.Clicked += AboutButton;
+    ToolbarItems.Add(aboutItem);
+
+    object? pageBackground = null;
+    if (Application.Current is not null)
+      Application.Current.Resources.TryGetValue("PageBackgroundColor", out pageBackground);
+    var pageBackgroundColor = pageBackground as Color;
+
+    bool isPhone = DeviceInfo.Idiom == DeviceIdiom.Phone;
+
+    #region Account
+    var accountTitle = new Label
+    {
+      Text = "Account",
+      FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
+      HorizontalOptions = LayoutOptions.CenterAndExpand,
+      FontAttributes = FontAttributes.Bold
+    };
+
+    var userNameHeader = new StackLayout
+    {
+      Orientation = StackOrientation.Horizontal,
+      HorizontalOptions = LayoutOptions.CenterAndExpand,
+      Spacing = 5
+    };
+    userNameHeader.Children.Add(new Label
+    {
+      Text = "User Name",
+      VerticalOptions = LayoutOptions.CenterAndExpand,
+      FontAttributes = FontAttributes.Bold
+    });
+
+    var userNameLabel = new Label
+    {
+      HorizontalOptions = LayoutOptions.CenterAndExpand
+    };
+    userNameLabel.SetBinding(Label.TextProperty, new Binding("UserName"));
+
+    var vesselHeader = new StackLayout
+    {
+      Orientation = StackOrientation.Horizontal,
+      HorizontalOptions = LayoutOptions.CenterAndExpand,
+      Spacing = 5
+    };
+    vesselHeader.Children.Add(new Label
+    {
+      Text = "Vessel/Device",
+      VerticalOptions = LayoutOptions.CenterAndExpand,
+      FontAttributes = FontAttributes.Bold
+    });
+
+    var editVesselButton = new Button
+    {
+      Text = "edit",
+      BackgroundColor = Colors.Transparent,
+      TextColor = Colors.DarkSlateGray,
+      VerticalOptions = LayoutOptions.CenterAndExpand
+    };
+    editVesselButton.Clicked += EditVessel_Button_Clicked;
+    vesselHeader.Children.Add(editVesselButton);
+
+    var vesselNameLabel = new Label
+    {
+      HorizontalOptions = LayoutOptions.CenterAndExpand
+    };
+    vesselNameLabel.SetBinding(Label.TextProperty, new Binding("VesselName"));
+
+    var accountDetails = new StackLayout
+    {
+      Orientation = isPhone ? StackOrientation.Vertical : StackOrientation.Horizontal,
+      Spacing = 10
+    };
+    accountDetails.SetBinding(IsVisibleProperty, new Binding("SignedIn"));
+    accountDetails.Children.Add(userNameHeader);
+    accountDetails.Children.Add(userNameLabel);
+    accountDetails.Children.Add(vesselHeader);
+    accountDetails.Children.Add(vesselNameLabel);
+
+    var logOutButton = new Button
+    {
+      Text = "Log Out",
+      WidthRequest = isPhone ? 150 : 220,
+      Margin = new Thickness(0, 10, 0, 10)
+    };
+    logOutButton.Clicked += LogOut_Button_Clicked;
+    logOutButton.SetBinding(IsVisibleProperty, new Binding("SignedIn"));
+
+    SignInButton = new Button
+    {
+      Text = "Sign In",
+      WidthRequest = isPhone ? 150 : 220,
+      Margin = new Thickness(0, 10, 0, 10)
+    };
+    SignInButton.Clicked += SignIn_Button_Clicked;
+    SignInButton.SetBinding(IsVisibleProperty, new Binding("SignedIn", converter: inverseBooleanConverter));
+
+    var signUpButton = new Button
+    {
+      Text = "Sign Up",
+      WidthRequest = isPhone ? 150 : 220,
+      Margin = new Thickness(0, 10, 0, 10)
+    };
+    signUpButton.Clicked += SignUp_Button_Clicked;
+    signUpButton.SetBinding(IsVisibleProperty, new Binding("SignedIn", converter: inverseBooleanConverter));
+
+    var accountButtons = new StackLayout
+    {
+      Orientation = StackOrientation.Horizontal,
+      HorizontalOptions = LayoutOptions.CenterAndExpand,
+      Spacing = 15
+    };
+    accountButtons.Children.Add(logOutButton);
+    accountButtons.Children.Add(SignInButton);
+    accountButtons.Children.Add(signUpButton);
+
+    var accountStack = new StackLayout { Spacing = 15 };
+    accountStack.Children.Add(accountTitle);
+    accountStack.Children.Add(accountDetails);
+    accountStack.Children.Add(accountButtons);
+
+    var accountFrame = new Frame
+    {
+      BackgroundColor = pageBackgroundColor,
+      Padding = new Thickness(2),
+      CornerRadius = 5,
+      Content = accountStack
+    };
+    #endregion
+
+    #region Processors
+    var processorsHeader = new StackLayout
+    {
+      Orientation = StackOrientation.Horizontal,
+      Margin = new Thickness(2)
+    };
+    processorsHeader.Children.Add(new Label
+    {
+      Text = "Available Processors",
+      FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
+      VerticalTextAlignment = TextAlignment.Center,
+      HorizontalOptions = LayoutOptions.StartAndExpand,
+      FontAttributes = FontAttributes.Bold
+    });
+
+    var tenderStatusFilter = new StackLayout
+    {
+      Orientation = StackOrientation.Horizontal,
+      HorizontalOptions = LayoutOptions.CenterAndExpand,
+      Spacing = 10
+    };
+    tenderStatusFilter.Children.Add(new Label
+    {
+      Text = "Filter by Status:",
+      VerticalOptions = LayoutOptions.Center,
+      FontAttributes = FontAttributes.Bold
+    });
+
+    TenderStatusPicker = new Picker
+    {
+      WidthRequest = 150,
+      VerticalOptions = LayoutOptions.Center
+    };
+    TenderStatusPicker.SetBinding(Picker.ItemsSourceProperty, new Binding("TenderStatusOptions"));
+    TenderStatusPicker.SetBinding(Picker.SelectedItemProperty, new Binding("SelectedTenderStatus", BindingMode.TwoWay));
+    tenderStatusFilter.Children.Add(TenderStatusPicker);
+
+    var processorsLoadingLabel = new Label
+    {
+      Text = "Processors Loading...",
+      HorizontalOptions = LayoutOptions.Center,
+      FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label))
+    };
+    processorsLoadingLabel.SetBinding(IsVisibleProperty, new Binding("ProcessorsLoaded", converter: inverseBooleanConverter));
+
+    ProcessorListView = new StackLayout
+    {
+      BackgroundColor = Colors.Black,
+      Spacing = 1
+    };
+    ProcessorListView.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("ProcessorList"));
+
+    var processorListFrame = new Frame
+    {
+      BorderColor = Colors.Gray,
+      CornerRadius = 5,
+      Padding = new Thickness(1),
+      Content = ProcessorListView
+    };
+    processorListFrame.SetBinding(IsVisibleProperty, new Binding("ProcessorsLoaded"));
+
+    var processorsStack = new StackLayout { Spacing = 15 };
+    processorsStack.Children.Add(processorsHeader);
+    processorsStack.Children.Add(tenderStatusFilter);
+    processorsStack.Children.Add(processorsLoadingLabel);
+    processorsStack.Children.Add(processorListFrame);
+
+    var processorsFrame = new Frame
+    {
+      BackgroundColor = pageBackgroundColor,
+      Padding = new Thickness(2),
+      CornerRadius = 5,
+      Content = processorsStack
+    };
+
+    var processorsSection = new StackLayout { Spacing = 5 };
+    processorsSection.SetBinding(IsVisibleProperty, new Binding("ProcessorsVisible"));
+    processorsSection.Children.Add(processorsFrame);
+    #endregion
+
+    #region Announcements
+    var announcementsTitle = new Label
+    {
+      Text = "Recent Announcements",
+      FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
+      VerticalTextAlignment = TextAlignment.Center,
+      HorizontalOptions = LayoutOptions.CenterAndExpand,
+      FontAttributes = FontAttributes.Bold
+    };
+
+    FisheryPicker = new Picker
+    {
+      WidthRequest = 250,
+      SelectedIndex = 0
+    };
+    FisheryPicker.SelectedIndexChanged += FisheryPicker_SelectedIndexChanged;
+    FisheryPicker.Items.Add("All");
+    FisheryPicker.Items.Add("Jalberel Bay");
+    FisheryPicker.Items.Add("PWS");
+    FisheryPicker.Items.Add("Search");
+
+    TotalAnnouncementCount = new Picker
+    {
+      MinimumWidthRequest = 100,
+      SelectedIndex = 0
+    };
+    TotalAnnouncementCount.SelectedIndexChanged += TotalAnnouncementCount_SelectedIndexChanged;
+    TotalAnnouncementCount.Items.Add("5");
+    TotalAnnouncementCount.Items.Add("10");
+    TotalAnnouncementCount.Items.Add("20");
+    TotalAnnouncementCount.Items.Add("All");
+
+    var announcementFilters = new StackLayout
+    {
+      Orientation = StackOrientation.Horizontal,
+      HorizontalOptions = LayoutOptions.CenterAndExpand,
+      Spacing = 15
+    };
+    announcementFilters.Children.Add(FisheryPicker);
+    announcementFilters.Children.Add(TotalAnnouncementCount);
+
+    AnnouncementSearchBar = new Entry
+    {
+      IsVisible = false,
+      Placeholder = "Nushagak/Copper River",
+      ClearButtonVisibility = ClearButtonVisibility.WhileEditing,
+      IsTextPredictionEnabled = true,
+      Margin = new Thickness(0, 5, 0, 10)
+    };
+    AnnouncementSearchBar.TextChanged += AnnouncementSearch_TextChanged;
+
+    AnnouncementListView = new StackLayout
+    {
+      BackgroundColor = Colors.Black,
+      Spacing = 5
+    };
+    AnnouncementListView.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("AnnouncementList"));
+
+    var announcementListFrame = new Frame
+    {
+      BorderColor = Colors.Gray,
+      CornerRadius = 5,
+      Padding = new Thickness(2),
+      Content = AnnouncementListView
+    };
+
+    var announcementsStack = new StackLayout
+    {
+      Spacing = 15,
+      BackgroundColor = Colors.Black
+    };
+    announcementsStack.Children.Add(announcementsTitle);
+    announcementsStack.Children.Add(announcementFilters);
+    announcementsStack.Children.Add(AnnouncementSearchBar);
+    announcementsStack.Children.Add(announcementListFrame);
+
+    var announcementsFrame = new Frame
+    {
+      BackgroundColor = pageBackgroundColor,
+      Padding = new Thickness(2),
+      CornerRadius = 5,
+      Content = announcementsStack
+    };
+    #endregion
+
+    #region Documents
+    var documentsButton = new Button
+    {
+      Text = "Documents",
+      WidthRequest = isPhone ? 180 : 220,
+      VerticalOptions = LayoutOptions.CenterAndExpand
+    };
+    documentsButton.Clicked += ViewDocumentStorePDF_Clicked;
+
+    var documentsButtons = new StackLayout
+    {
+      Orientation = StackOrientation.Horizontal,
+      HorizontalOptions = LayoutOptions.CenterAndExpand,
+      Spacing = 20,
+      Margin = new Thickness(5),
+      Padding = new Thickness(5),
+      Background = Brush.Black
+    };
+    documentsButtons.Children.Add(documentsButton);
+
+    var documentsStack = new StackLayout { Background = Brush.Black };
+    documentsStack.Children.Add(documentsButtons);
+
+    var documentsFrame = new Frame
+    {
+      BackgroundColor = pageBackgroundColor,
+      Padding = new Thickness(1),
+      CornerRadius = 5,
+      Content = documentsStack
+    };
+    #endregion
+
+    #region Groups
+    var groupsLoadingLabel = new Label
+    {
+      Text = "Groups Loading...",
+      HorizontalOptions = LayoutOptions.Center,
+      FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label))
+    };
+    groupsLoadingLabel.SetBinding(IsVisibleProperty, new Binding("GroupsLoaded", converter: inverseBooleanConverter));
+
+    var newGroupButton = new Button
+    {
+      Text = "New Group",
+      Padding = new Thickness(2, 2),
+      Margin = isPhone ? new Thickness(2) : new Thickness(5),
+      HorizontalOptions = LayoutOptions.End
+    };
+    newGroupButton.Clicked += NewGroup_Clicked;
+
+    var groupsHeader = new StackLayout
+    {
+      Orientation = StackOrientation.Horizontal,
+      Margin = new Thickness(2)
+    };
+    groupsHeader.Children.Add(new Label
+    {
+      Text = "Groups",
+      FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
+      VerticalTextAlignment = TextAlignment.Center,
+      HorizontalOptions = LayoutOptions.StartAndExpand,
+      FontAttributes = FontAttributes.Bold
+    });
+    groupsHeader.Children.Add(newGroupButton);
+
+    var locationSharingSwitch = new Switch
+    {
+      HorizontalOptions = LayoutOptions.End
+    };
+    locationSharingSwitch.Toggled += BackgroundLocationShareToggled;
+    locationSharingSwitch.SetBinding(Switch.IsToggledProperty, new Binding("IsBackgroundLocationSharing"));
+    locationSharingSwitch.SetBinding(IsVisibleProperty, new Binding("GroupsLoaded"));
+
+    var groupsActivityIndicator = new ActivityIndicator
+    {
+      WidthRequest = 30,
+      HeightRequest = 30,
+      HorizontalOptions = LayoutOptions.End,
+      VerticalOptions = LayoutOptions.Center
+    };
+    groupsActivityIndicator.SetBinding(ActivityIndicator.IsRunningProperty, new Binding("GroupsLoaded", converter: inverseBooleanConverter));
+    groupsActivityIndicator.SetBinding(IsVisibleProperty, new Binding("GroupsLoaded", converter: inverseBooleanConverter));
+
+    var locationSharingRow = new HorizontalStackLayout
+    {
+      IsVisible = false
+    };
+    locationSharingRow.Children.Add(new Label
+    {
+      Text = "Background Location Sharing",
+      VerticalOptions = LayoutOptions.Center
+    });
+    locationSharingRow.Children.Add(locationSharingSwitch);
+    locationSharingRow.Children.Add(groupsActivityIndicator);
+
+    GroupCollectionView = new CollectionView
+    {
+      BackgroundColor = Colors.Black,
+      SelectionMode = SelectionMode.None
+    };
+    GroupCollectionView.SetBinding(ItemsView.ItemsSourceProperty, new Binding("GroupList"));
+
+    var groupListFrame = new Frame
+    {
+      BorderColor = Colors.Gray,
+      CornerRadius = 5,
+      Padding = new Thickness(1),
+      Content = GroupCollectionView
+    };
+
+    var groupsStack = new StackLayout { Spacing = 5 };
+    groupsStack.Children.Add(groupsHeader);
+    groupsStack.Children.Add(locationSharingRow);
+    groupsStack.Children.Add(groupListFrame);
+
+    var groupsFrame = new Frame
+    {
+      BackgroundColor = pageBackgroundColor,
+      Padding = new Thickness(1),
+      CornerRadius = 5,
+      Content = groupsStack
+    };
+
+    var signedInGroups = new StackLayout { Spacing = 5 };
+    signedInGroups.SetBinding(IsVisibleProperty, new Binding("SignedIn"));
+    signedInGroups.Children.Add(groupsFrame);
+
+    PendingGroupListView = new StackLayout
+    {
+      BackgroundColor = Colors.Black,
+      Spacing = 5
+    };
+    PendingGroupListView.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("PendingGroupList"));
+
+    var pendingGroupListFrame = new Frame
+    {
+      BorderColor = Colors.Gray,
+      CornerRadius = 5,
+      Padding = new Thickness(2),
+      Content = PendingGroupListView
+    };
+
+    var pendingGroupsStack = new StackLayout { Spacing = 15 };
+    pendingGroupsStack.Children.Add(new Label
+    {
+      Text = "Pending Groups",
+      FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
+      VerticalTextAlignment = TextAlignment.Center,
+      HorizontalOptions = LayoutOptions.CenterAndExpand,
+      FontAttributes = FontAttributes.Bold
+    });
+    pendingGroupsStack.Children.Add(pendingGroupListFrame);
+
+    var pendingGroupsFrame = new Frame
+    {
+      BackgroundColor = pageBackgroundColor,
+      Padding = new Thickness(2),
+      CornerRadius = 5,
+      Content = pendingGroupsStack
+    };
+
+    var pendingGroups = new StackLayout { Spacing = 10 };
+    pendingGroups.SetBinding(IsVisibleProperty, new Binding("PendingGroupsVisibile"));
+    pendingGroups.Children.Add(pendingGroupsFrame);
+
+    GroupsContainer = new StackLayout { Spacing = 5 };
+    GroupsContainer.SetBinding(IsVisibleProperty, new Binding("GroupsLoaded"));
+    GroupsContainer.Children.Add(signedInGroups);
+    GroupsContainer.Children.Add(pendingGroups);
+    #endregion
+
+    var mainStack = new StackLayout
+    {
+      VerticalOptions = LayoutOptions.FillAndExpand,
+      Spacing = 15,
+      Padding = new Thickness(2),
+      MinimumHeightRequest = 1000
+    };
+    mainStack.Children.Add(accountFrame);
+    mainStack.Children.Add(processorsSection);
+    mainStack.Children.Add(announcementsFrame);
+    mainStack.Children.Add(documentsFrame);
+    mainStack.Children.Add(groupsLoadingLabel);
+    mainStack.Children.Add(GroupsContainer);
+
+    ScrollContainer = new ScrollView
+    {
+      VerticalOptions = LayoutOptions.FillAndExpand,
+      HorizontalOptions = LayoutOptions.FillAndExpand,
+      VerticalScrollBarVisibility = ScrollBarVisibility.Always,
+      MinimumHeightRequest = 5000,
+      Content = mainStack
+    };
+
+    Content = ScrollContainer;
+  }
+  #endregion
 }

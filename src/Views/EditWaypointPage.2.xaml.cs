@@ -1,11 +1,7 @@
-using BrideZa.Services.Navigation.Routing;
-using BrideZa.Services.Navigation.Waypoints;
-using BrideZa.Services.System;
-
 namespace BrideZa.Views;
 
 // ViewModel ----------------------------------------------------------------------------------- //
-public class WaypointEntryViewModel : CustomService.ObservableObject
+public class WaypointEntryViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 {
     private Image _iconImage;
     public Image IconImage { get => _iconImage; set => SetProperty(ref _iconImage, value); }
@@ -21,7 +17,6 @@ public class WaypointEntryViewModel : CustomService.ObservableObject
 // --------------------------------------------------------------------------------------------- //
 
 
-[QueryProperty(nameof(WaypointParam), "waypoint")]
 public partial class EditWaypointPage : ContentPage
 {
     // Item template for the waypoint icon choices

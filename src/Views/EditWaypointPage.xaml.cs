@@ -7,14 +7,77 @@ using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Graphics.Platform;
 using Microsoft.Maui.Layouts;
 
-using BrideZa.DataModels;
-using BrideZa.Pages;
+using BrideZa.Models;
 using BrideZa.ViewModels;
 
 namespace BrideZa.Views;
 
 public partial class EditWaypointPage : ContentPage
 {
+    private readonly EditWaypointViewModel vm;
+    private bool deleted;
+
+    private CollectionView IconCollection;
+    private CollectionView SharedGroupsList;
+    private CollectionView GroupShareList;
+    private StackLayout TidePopupStackLayout;
+    private ContentView GroupShareMenuView;
+    private ScrollView ScrollControl;
+
+    /// <summary>
+    /// Shell hands the "waypoint" query (URL-encoded JSON) to the view model.
+    /// </summary>
+    public EditWaypointPage()
+    {
+        InitializeComponent();
+        BindingContext = vm = new EditWaypointViewModel();
+    }
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        // Edits are stored when the page closes; a deleted waypoint is not saved back.
+        if (!deleted)
+            vm.SaveWaypoint();
+    }
+
+    private async void DeleteWaypoint_Clicked(object sender, EventArgs e)
+    {
+        var message = await vm.CheckDeleteWaypoint()
+            ? "This waypoint is part of a route and will be removed from it. Delete it?"
+            : "Delete this waypoint?";
+        if (await DisplayAlert("Delete Waypoint", message, "Delete", "Cancel"))
+        {
+            await vm.CleanUpAndDelete();
+            deleted = true;
+            await Shell.Current.GoToAsync("..");
+        }
+    }
+
+    private void ShareWaypointButton_Clicked(object sender, EventArgs e)
+    {
+        GroupShareMenuView.IsVisible = true;
+    }
+
+    private void CloseGroupShare_Tapped(object sender, EventArgs e)
+    {
+        GroupShareMenuView.IsVisible = false;
+    }
+
+    private void Icon_Tapped(object sender, EventArgs e)
+    {
+        var tappedIcon = ((TappedEventArgs)e).Parameter as LogIcons;
+
+        vm.WaypointEdit.IconSource = tappedIcon.Name;
+        // Reloading the options moves the "Current" mark to the chosen icon.
+        vm.LoadIconOptions();
+    }
+
+    private void StopSharingButton_Clicked(object sender, EventArgs e)
+    {
+        vm.StopSharingGroup((Group)((Button)sender).CommandParameter);
+    }
+
     /// <summary>
     /// Builds the page in code; later sections bind to the page's BindingContext, and the share
     /// overlay sits on top of the main stack.
@@ -34,7 +97,7 @@ public partial class EditWaypointPage : ContentPage
 
         var pageBackground = Application.Current.Resources["PageBackgroundColor"];
 
-        SetBinding(TitleProperty, "WaypointEdit.Name");
+        this.SetBinding(TitleProperty, "WaypointEdit.Name");
         SetValue(VisualElement.BackgroundColorProperty, pageBackground);
 
         var deleteItem = new ToolbarItem { Text = "Delete" };
@@ -163,7 +226,7 @@ public partial class EditWaypointPage : ContentPage
             ItemSizingStrategy = ItemSizingStrategy.MeasureFirstItem,
             HeightRequest = 250,
             ItemsLayout = new GridItemsLayout(3, ItemsLayoutOrientation.Horizontal),
-            ItemTemplate = new DataTemplate(new IconItemTemplate { root = this }.LoadDataTemplate),
+            ItemTemplate = CreateIconTemplate(),
         };
         IconCollection.SetBinding(ItemsView.ItemsSourceProperty, "Icons");
 
@@ -204,7 +267,7 @@ public partial class EditWaypointPage : ContentPage
         {
             EmptyView = "Not shared with any groups.",
             ItemSizingStrategy = ItemSizingStrategy.MeasureFirstItem,
-            ItemTemplate = new DataTemplate(new SharedGroupItemTemplate { root = this }.LoadDataTemplate),
+            ItemTemplate = CreateSharedGroupTemplate(),
         };
         SharedGroupsList.SetBinding(ItemsView.ItemsSourceProperty, "SharedGroups");
         SharedGroupsList.SetBinding(VisualElement.IsVisibleProperty, "IsSharedWithGroups");
@@ -249,10 +312,8 @@ public partial class EditWaypointPage : ContentPage
         closeTap.Tapped += CloseGroupShare_Tapped;
         closeLabel.GestureRecognizers.Add(closeTap);
 
-        GroupShareList = new CollectionView
-        {
-            ItemTemplate = new DataTemplate(new GroupShareItemTemplate { root = this }.LoadDataTemplate),
-        };
+        // No item template exists for the group share list, so it keeps the default one.
+        GroupShareList = new CollectionView();
 
         TidePopupStackLayout = new StackLayout
         {

@@ -1,8 +1,6 @@
 using BrideZa.ViewModels;
 using BrideZa.Models;
-using BrideZa.Classes;
 using BrideZa.Services;
-using BrideZa.Resources.Fonts;
 using System.Windows.Input;
 using Mapsui;
 using Mapsui.Nts;
@@ -14,7 +12,6 @@ using NetTopologySuite;
 using NetTopologySuite.Index.Strtree;
 using Encoding = System.Text.Encoding;
 using System.Text;
-using UnitsNet.Extensions.NumberToTimeSpan;
 using Mapsui.Providers;
 using System.Linq.Expressions;
 using NetTopologySuite.IO;

@@ -1,16 +1,10 @@
 namespace BrideZa.Views;
 
-using BrideZa.Data;
-using BrideZa.FileImporting;
-using BrideZa.Helpers;
 using BrideZa.Models;
-using BrideZa.NMEAparser;
-using BrideZa.NMEAparser.Data;
 using BrideZa.ViewModels;
 using CommunityToolkit.Maui.Views;
 using CsvHelper;
 using CsvHelper.Configuration;
-using Iot.Device.Bindings;
 using Mapsui;
 using Mapsui.Extensions;
 using Mapsui.Layers;
@@ -23,7 +17,6 @@ using Microsoft.Maui.Controls.Internals;
 using Location = Microsoft.Maui.Devices.Sensors.Location;
 
 
-[QueryProperty(nameof(Item), nameof(Item))]
 public partial class ItemsPage : ContentPage
 {
     private DataTemplate CreateMapItemTemplate()
@@ -33,7 +26,7 @@ public partial class ItemsPage : ContentPage
             var frame = new Frame();
             // Each card gets its own name scope, so every card can register "ExpanderContent"
             // without clashing with the other cards built from this template.
-            var nameScope = new NameScope();
+            INameScope nameScope = new NameScope();
             NameScope.SetNameScope(frame, nameScope);
 
             var expanderContent = new ContentView { StyleId = "ExpanderContent" };

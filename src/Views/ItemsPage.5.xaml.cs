@@ -8,11 +8,6 @@ namespace BrideZa.Views
 {
     public partial class ItemsPage : ContentPage
     {
-        public ItemsPage()
-        {
-            InitializeComponent();
-        }
-
         private static DataTemplate CreateItemHeaderTemplate()
         {
             // The factory runs once per displayed item, so each header gets its own grid and

@@ -38,16 +38,21 @@ public partial class ItemsPage : ContentPage
     {
         _awsService = awsService;
         _downloadManager = downloadManager;
+        // The XAML names these two templates as static resources; they are built by the page's
+        // pieces, so they go in before the XAML is read.
+        Resources.Add("MapDataTemplate", CreateMapItemTemplate());
+        Resources.Add("RecommendationDataTemplate", LoadDataTemplate());
         InitializeComponent();
+        MapCollection.GroupHeaderTemplate = CreateItemHeaderTemplate();
         _datastore = datastore;
         BindingContext = vm = new ItemsViewModel(_datastore, _awsService);
         
         vm.PropertyChanged += OnViewModelPropertyChanged;
         
         // Subscribe to download events
-        MessagingCenter.Subscribe<App, DownloadProgressEventArgs>(this, "DownloadProgress", OnDownloadProgressChanged);
-        MessagingCenter.Subscribe<App, DownloadCompletedEventArgs>(this, "DownloadCompleted", OnDownloadCompleted);
-        MessagingCenter.Subscribe<App, DownloadErrorEventArgs>(this, "DownloadError", OnDownloadError);
+        _downloadManager.DownloadProgressChanged += (s, e) => OnDownloadProgressChanged(null, e);
+        _downloadManager.DownloadCompleted += (s, e) => OnDownloadCompleted(null, e);
+        _downloadManager.DownloadError += (s, e) => OnDownloadError(null, e);
     }
 
     protected override async void OnAppearing()
@@ -471,12 +476,12 @@ public partial class ItemsPage : ContentPage
             // Date filters
             if (fromDatePicker != null)
             {
-                vm.FromDate = fromDatePicker.Date;
+                vm.FromDate = fromDatePicker.Date.Value;
             }
             
             if (toDatePicker != null)
             {
-                vm.ToDate = toDatePicker.Date;
+                vm.ToDate = toDatePicker.Date.Value;
             }
 
             // Marked applied and the menu hidden before the filtering is awaited, so the menu

@@ -68,28 +68,28 @@ namespace BrideZa.Views
             // full filtered list goes through App.AnalyticLogEntries instead.
             var jsonLogEntry = JsonSerializer.Serialize(vm.HighestSet);
             App.AnalyticLogEntries = vm.logs;
-            await Shell.Current.GoToAsync($"./LogEntryPage?logEntry={jsonLogEntry}&isNew={false}");
+            await Shell.Current.GoToAsync($"./LogEntryPage?logEntry={Uri.EscapeDataString(jsonLogEntry)}&isNew={false}");
         }
 
         private async void LargestDelivery_Tapped(object sender, EventArgs e)
         {
             var jsonLogEntry = JsonSerializer.Serialize(vm.HighestDelivery);
             App.AnalyticLogEntries = vm.logs;
-            await Shell.Current.GoToAsync($"./LogEntryPage?logEntry={jsonLogEntry}&isNew={false}");
+            await Shell.Current.GoToAsync($"./LogEntryPage?logEntry={Uri.EscapeDataString(jsonLogEntry)}&isNew={false}");
         }
 
         private async void TotalLogDelivery_Tapped(object sender, EventArgs e)
         {
             var jsonLogEntry = JsonSerializer.Serialize(vm.HighestDeliveryDay);
             App.AnalyticLogEntries = vm.logs;
-            await Shell.Current.GoToAsync($"./LogEntryPage?logEntry={jsonLogEntry}&isNew={false}");
+            await Shell.Current.GoToAsync($"./LogEntryPage?logEntry={Uri.EscapeDataString(jsonLogEntry)}&isNew={false}");
         }
 
         private async void TotalLogSets_Tapped(object sender, EventArgs e)
         {
             var jsonLogEntry = JsonSerializer.Serialize(vm.HighestSetDay);
             App.AnalyticLogEntries = vm.logs;
-            await Shell.Current.GoToAsync($"./LogEntryPage?logEntry={jsonLogEntry}&isNew={false}");
+            await Shell.Current.GoToAsync($"./LogEntryPage?logEntry={Uri.EscapeDataString(jsonLogEntry)}&isNew={false}");
         }
 
         /// <summary>
@@ -136,11 +136,11 @@ namespace BrideZa.Views
                 DateRangePicker.SelectedIndex = 4;
                 if (sender == StartDatePicker)
                 {
-                    startDate = e.NewDate;
+                    startDate = e.NewDate.Value;
                 }
                 else if(sender == EndDatePicker)
                 {
-                    endDate = e.NewDate;
+                    endDate = e.NewDate.Value;
                 }
             }
         }

@@ -1,5 +1,3 @@
-using BrideZa.Data;
-using BrideZa.Services.Core;
 using Plugin.SimpleAudioPlayer;
 using UnitsNet;
 

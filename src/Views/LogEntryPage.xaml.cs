@@ -44,8 +44,9 @@ public partial class LogEntryPage : ContentPage, IQueryAttributable
             {
                 // The entry arrives URL-encoded JSON in a string query value; it is decoded before
                 // Newtonsoft deserializes it. Both keys must be present or the page keeps its
-                // current data.
-                String json = HttpUtility.UrlDecode((string)query["logEntry"]);
+                // current data. Callers send the JSON unescaped, so a '+' (a time zone offset) is
+                // kept rather than read as a space.
+                String json = Uri.UnescapeDataString((string)query["logEntry"]);
                 // bool.Parse accepts only "True" or "False" in any case; any other text throws and
                 // is swallowed by the catch below.
                 var isNew = bool.Parse((string)query["isNew"]);
@@ -144,7 +145,7 @@ public partial class LogEntryPage : ContentPage, IQueryAttributable
     {
         // Replaces the time of day on the stored date with the picker value, e.g. date 2024-05-03
         // 08:00 and picker 14:30 give 2024-05-03 14:30.
-        vm.LogEntryVar.DateTicks = vm.LogEntryVar.DateTicks.Date.Add(DatetimePicker.Time);
+        vm.LogEntryVar.DateTicks = vm.LogEntryVar.DateTicks.Date.Add(DatetimePicker.Time.Value);
         SaveandExit();
     }
 

@@ -32,9 +32,9 @@ public partial class LogList : ContentPage
         var serializedLog = System.Text.Json.JsonSerializer.Serialize(new LogEntry{Name="New Log"});
 
 
-        // The new entry goes to the page as JSON in the query string, with isNew marking it
+        // The new entry goes to the page as escaped JSON in the query string, with isNew marking it
         // unsaved.
-        await Shell.Current.GoToAsync($"./LogEntryPage?logEntry={serializedLog}&isNew={true}");
+        await Shell.Current.GoToAsync($"./LogEntryPage?logEntry={Uri.EscapeDataString(serializedLog)}&isNew={true}");
     }
 
     private void SearchField_TextChanged(object sender, TextChangedEventArgs e)

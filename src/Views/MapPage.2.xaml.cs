@@ -796,11 +796,11 @@ public partial class MapPage : ContentPage
             {
                 // WMTS layers load on a worker thread and are added later, once the capabilities
                 // document is parsed.
-                Task.Run(() => LoadWmts("https://gis.charttools.noaa.gov/arcgis/rest/services/MarineChart_Services/NOAACharts/MapServer/WMTS"));
+                Task.Run(() => LoadWmts(App.ConstantsVar.NOAAChartsURL + "/arcgis/rest/services/MarineChart_Services/NOAACharts/MapServer/WMTS"));
             }
             else if (_vm.settings.BaseMapStyle == "Satellite")
             {
-                Task.Run(() => LoadWmts("https://api.mapbox.com/styles/v1/example-user/YOUR_MAPBOX_STYLE_ID/wmts?access_token=YOUR_MAPBOX_ACCESS_TOKEN"));
+                Task.Run(() => LoadWmts(App.ConstantsVar.MapboxURL + "/styles/v1/example-user/YOUR_MAPBOX_STYLE_ID/wmts?access_token=YOUR_MAPBOX_ACCESS_TOKEN"));
             }
             else
             {

@@ -40,7 +40,7 @@ public partial class MapPage : ContentPage
     public static ITileSource CreateTileSource()
     {
         var tileSource = new TileSource(new BruTile.Web.HttpTileProvider(new WmscRequest(
-                new Uri("https://api.mapbox.com/styles/v1/mapuser/YOUR_STYLE_ID/wmts?access_token=YOUR_MAPBOX_ACCESS_TOKEN"),
+                new Uri(App.ConstantsVar.MapboxURL + "/styles/v1/mapuser/YOUR_STYLE_ID/wmts?access_token=YOUR_MAPBOX_ACCESS_TOKEN"),
                 new WkstNederlandSchema { Format = "image/png", Srs = "EPSG:3857" },
                 new[] { "koudegeslotenwkobuurt" }.ToList(),
                 new string[] { }.ToList()
@@ -869,7 +869,7 @@ public partial class MapPage : ContentPage
             if (_vm.settings.CurrentOverlay != string.Empty && _vm.settings.DownloadingOverlays == false)
             {
                 bool overlayPath = true;
-                var mbTileMaps = await _vm.datastore.GetMBTiles();
+                var mbTileMaps = await _vm.datastore.GetMapsAsync();
                 foreach (var map in mbTileMaps)
                 {
                     // Every stored overlay must still have its tiles on disk. One missing path is
@@ -895,7 +895,7 @@ public partial class MapPage : ContentPage
                         ShowHideLoadingAnimation(true);
                         foreach (var map in mbTileMaps)
                         {
-                            BrideZa.Models.MBTileMaps dbMap = await _vm.datastore.FindMapAsync(map.Name);
+                            BrideZa.Models.MBTileMaps dbMap = (await _vm.datastore.GetMapsAsync(map.Name)).FirstOrDefault(m => m.Name == map.Name);
                             if (dbMap != null)
                             {
                                 Directory.CreateDirectory(dbMap.LocalPath);
@@ -927,7 +927,7 @@ public partial class MapPage : ContentPage
                     {
                         foreach (var map in mbTileMaps)
                         {
-                            var dbMap = await _vm.datastore.FindMapAsync(map.Name);
+                            var dbMap = (await _vm.datastore.GetMapsAsync(map.Name)).FirstOrDefault(m => m.Name == map.Name);
                             if (dbMap != null)
                             {
                                 var loadedmap = mapView.Map.Layers.FirstOrDefault(x => x.Name == dbMap.Name);
@@ -954,8 +954,26 @@ public partial class MapPage : ContentPage
         }
         catch (Exception ex)
         {
-            LogEventsCtl.LogError(App.CurrentUsrName, ex.ToString());
+            LogEventsCtl.LogError(App.AppSettings.Username, ex.ToString());
         }
+    }
+
+    /// <summary>
+    /// An overlay's tiles are on disk when its folder exists.
+    /// </summary>
+    private bool CheckFilePathForTiles(string path)
+    {
+        return !string.IsNullOrEmpty(path) && Directory.Exists(path);
+    }
+
+    private void ShowHideLoadingAnimation(bool show)
+    {
+        IsBusy = show;
+    }
+
+    private void DisplayLoadingAlert(string message)
+    {
+        App.ShowToast(message);
     }
 
     /// <summary>

@@ -6,9 +6,7 @@ using BrideZa.ViewModels.ModalViewModels;
 using CoordinateSharp;
 using CsvHelper;
 using CsvHelper.Configuration;
-using GpxAPI;
 using Iot.Device.Media;
-using KmlAPI;
 using Mapsui.Extensions;
 using Mapsui.Layers;
 using Mapsui.Styles;
@@ -26,7 +24,6 @@ using Color = Microsoft.Maui.Graphics.Color;
 using Point = Microsoft.Maui.Graphics.Point;
 using Position = Mapsui.UI.Maui.Position;
 using System.Reflection;
-using BrideZa.Services.Handlers;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using Microsoft.Maui.ApplicationModel;
@@ -36,10 +33,8 @@ using Mapsui.Nts.Extensions;
 using NetTopologySuite.Geometries;
 using System.Net.Http;
 using System.Web;
-using UnitsNet.Serialization.JsonNet;
 using System.Threading;
 using Microsoft.Maui.Controls.Shapes;
-using BrideZa.Auth;
 #if ANDROID
 using Android.Media;
 #endif

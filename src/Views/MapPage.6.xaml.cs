@@ -142,6 +142,11 @@ namespace BrideZa.Views
 			}
 		}
 
+		private void LocationMsgReceived(object sender, LocationMsgReceivedEventHandler e)
+		{
+			CreateLocationMessageLayer(e);
+		}
+
 		public async void CreateLocationMessageLayer(LocationMsgReceivedEventHandler e)
 		{
 			try{

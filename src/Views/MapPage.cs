@@ -50,6 +50,15 @@ public partial class MapPage : ContentPage
     }
 
     /// <summary>
+    /// The once-a-minute check of shared boats' pins (CheckGroupBoatsAge).
+    /// </summary>
+    private Task CheckForAnnotationObjects()
+    {
+        RemoveStaleForeignBoats();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
     /// Pins whose Tag string contains "UserShared" carry an "Updated:&lt;ticks&gt;" segment between
     /// '-' separators, read as UTC ticks. Older than RemoveGroupBoatsAfterMinutes removes the pin;
     /// older than 10 minutes turns it red; older than 5 turns it yellow.
@@ -402,120 +411,138 @@ public partial class MapPage : ContentPage
 
 
 
+    // No highlight or cross-mark layer is kept for a chart, so there is nothing to show or hide.
+    private void ShowHideHighLightLayer(Mapsui.Tiling.Layers.TileLayer layer)
+    {
+    }
+
+    private void ShowHideCrossMarkLayer(Mapsui.Tiling.Layers.TileLayer layer)
+    {
+    }
+
     private void ClosestBoundaryComputationCanceledExternalEvent()
     {
         DisplayAlert("Error", "Failed to get distance to boundary line. Please restart the App to re-enable line monitor.", "Ok");
     }
 
     /// <summary>
-    /// Finds the nearest boundary polyline off the UI thread and reports its distance. 100000000000
-    /// km is a sentinel meaning "no boundary measured", and it is compared by exact equality
-    /// further down.
+    /// Finds the nearest boundary polyline to the position: its distance, name, display text and
+    /// the boundary itself. 100000000000 km is a sentinel meaning "no boundary measured", and it
+    /// is compared by exact equality further down.
+    /// </summary>
+    Tuple<Distance, string, string, Boundaries> ComputeClosestBoundary(Microsoft.Maui.Devices.Sensors.Location position)
+    {
+        var closestDistance = new Distance(100000000000);
+        Boundaries closestBoundary = null;
+
+        Microsoft.Maui.Graphics.PointF current;
+
+
+        try
+        {
+            // X holds latitude and Y holds longitude. The parse below joins them in that
+            // order.
+            current = new(
+                (float)position.Latitude,
+                (float)position.Longitude);
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+
+        foreach (var boundary in _bounds)
+        {
+            try
+            {
+                // Only boundaries with LoadOnMap are measured.
+                if (boundary.LoadOnMap)
+                {
+                    List<GeoFence.Point> points = new();
+                    EagerLoad setting = new EagerLoad(false);
+
+                    foreach (var point in boundary.Points)
+                    {
+
+                        // Within each stored coordinate, ';' is replaced by a space before
+                        // parsing. Points that fail to parse are dropped, not treated as
+                        // errors.
+                        if (Coordinate.TryParse(point.Lat.Replace(";", " ") + point.Lng.Replace(";", " "), setting, out Coordinate parsedResult))
+                        {
+                            points.Add(new GeoFence.Point(parsedResult.Latitude.ToDouble(), parsedResult.Longitude.ToDouble()));
+                        }
+                    }
+
+                    var fence = new GeoFence(points);
+
+                    // The current position is re-parsed through CoordinateSharp from its float
+                    // text. If that fails, the boundary is skipped silently.
+                    if (Coordinate.TryParse(current.X.ToString() + " " + current.Y.ToString(), setting, out Coordinate parsedCurrent))
+                    {
+                        var d = fence.DistanceFromNearestPolyLine(parsedCurrent);
+
+                        // The strict comparison keeps the first boundary seen when two are
+                        // equally close.
+                        if (closestDistance.NauticalMiles > d.NauticalMiles)
+                        {
+                            closestDistance = d;
+                            closestBoundary = boundary;
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // A boundary that throws is switched off, saved, and reported on the main
+                // thread. It is then skipped on later runs.
+                Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(async () =>
+                {
+                    boundary.LoadOnMap = false;
+                    await _vm.datastore.UpdateBoundary(boundary);
+
+                    await DisplayAlert("Boundary Error", "Could not load " + boundary.Name, "Ok");
+                });
+
+            }
+        }
+
+        string displayDistance = "";
+        string boundaryName = "";
+
+        if (closestDistance.Kilometers != 100000000000)
+        {
+            // BoundaryDistanceMilestoFt is in nautical miles. Below it the distance shows in
+            // whole feet, and above it in nautical miles to two decimals. With a threshold of
+            // 0.1, 0.05 nm shows as "304\nft".
+            if (closestDistance.NauticalMiles < _vm.settings.BoundaryDistanceMilestoFt)
+            {
+                displayDistance = Math.Round(closestDistance.Feet, 0).ToString() + "\nft";
+            }
+            else
+            {
+                displayDistance = Math.Round(closestDistance.NauticalMiles, 2).ToString() + "\nnm";
+            }
+
+            boundaryName = closestBoundary?.Name ?? "";
+        }
+
+        return Tuple.Create(closestDistance, boundaryName, displayDistance, closestBoundary);
+    }
+
+    /// <summary>
+    /// Finds the nearest boundary polyline off the UI thread and reports its distance.
     /// </summary>
     async Task ComputeClosestBoundaryDistance(Microsoft.Maui.Devices.Sensors.Location position)
     {
         var computationResult = await Task.Run(() =>
         {
-            var closestDistance = new Distance(100000000000);
-            Boundaries closestBoundary = null;
-
-            Microsoft.Maui.Graphics.PointF current;
-
-
-            try
+            var closest = ComputeClosestBoundary(position);
+            return closest == null ? null : new
             {
-                // X holds latitude and Y holds longitude. The parse below joins them in that
-                // order.
-                current = new(
-                    (float)position.Latitude,
-                    (float)position.Longitude);
-            }
-            catch (Exception)
-            {
-                return null;
-            }
-
-            foreach (var boundary in _bounds)
-            {
-                try
-                {
-                    // Only boundaries with LoadOnMap are measured.
-                    if (boundary.LoadOnMap)
-                    {
-                        List<GeoFence.Point> points = new();
-                        EagerLoad setting = new EagerLoad(false);
-
-                        foreach (var point in boundary.Points)
-                        {
-
-                            // Within each stored coordinate, ';' is replaced by a space before
-                            // parsing. Points that fail to parse are dropped, not treated as
-                            // errors.
-                            if (Coordinate.TryParse(point.Lat.Replace(";", " ") + point.Lng.Replace(";", " "), setting, out Coordinate parsedResult))
-                            {
-                                points.Add(new GeoFence.Point(parsedResult.Latitude.ToDouble(), parsedResult.Longitude.ToDouble()));
-                            }
-                        }
-
-                        var fence = new GeoFence(points);
-
-                        // The current position is re-parsed through CoordinateSharp from its float
-                        // text. If that fails, the boundary is skipped silently.
-                        if (Coordinate.TryParse(current.X.ToString() + " " + current.Y.ToString(), setting, out Coordinate parsedCurrent))
-                        {
-                            var d = fence.DistanceFromNearestPolyLine(parsedCurrent);
-
-                            // The strict comparison keeps the first boundary seen when two are
-                            // equally close.
-                            if (closestDistance.NauticalMiles > d.NauticalMiles)
-                            {
-                                closestDistance = d;
-                                closestBoundary = boundary;
-                            }
-                        }
-                    }
-                }
-                catch (Exception)
-                {
-                    // A boundary that throws is switched off, saved, and reported on the main
-                    // thread. It is then skipped on later runs.
-                    Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(async () =>
-                    {
-                        boundary.LoadOnMap = false;
-                        await _vm.datastore.UpdateBoundary(boundary);
-
-                        await DisplayAlert("Boundary Error", "Could not load " + boundary.Name, "Ok");
-                    });
-
-                }
-            }
-
-            string displayDistance = "";
-            string boundaryName = "";
-
-            if (closestDistance.Kilometers != 100000000000)
-            {
-                // BoundaryDistanceMilestoFt is in nautical miles. Below it the distance shows in
-                // whole feet, and above it in nautical miles to two decimals. With a threshold of
-                // 0.1, 0.05 nm shows as "304\nft".
-                if (closestDistance.NauticalMiles < _vm.settings.BoundaryDistanceMilestoFt)
-                {
-                    displayDistance = Math.Round(closestDistance.Feet, 0).ToString() + "\nft";
-                }
-                else
-                {
-                    displayDistance = Math.Round(closestDistance.NauticalMiles, 2).ToString() + "\nnm";
-                }
-
-                boundaryName = closestBoundary?.Name ?? "";
-            }
-
-            return new
-            {
-                Distance = closestDistance,
-                DisplayDistance = displayDistance,
-                BoundaryName = boundaryName,
-                ClosestBoundary = closestBoundary
+                Distance = closest.Item1,
+                DisplayDistance = closest.Item3,
+                BoundaryName = closest.Item2,
+                ClosestBoundary = closest.Item4
             };
         });
 
@@ -649,9 +676,9 @@ public partial class MapPage : ContentPage
                                                             _vm.settings.DisplayTargetType = true;
                                                             _vm.settings.DisplayStatus = true;
                                                             _vm.settings.DisplayHeading = true;
-                                                            // Restarts the async setup with the flag set, so the
-                                                            // new class and MMSI designation take effect.
-                                                            _ = AsyncStart(true);
+                                                            // Restarts the async setup, so the new class and MMSI
+                                                            // designation take effect.
+                                                            _ = AsyncStart();
                                                         }
                                                     })));
                                                 }
@@ -1107,23 +1134,4 @@ public partial class MapPage : ContentPage
 
 
 
-    /// <summary>
-    /// Removes the first group-share pin for groupGuid, but only when some group in GroupList has a
-    /// different GUID.
-    /// </summary>
-    async Task RemoveLocationSharePin(string groupGuid)
-    {
-        await Task.Run(async () =>
-        {
-            try
-            {
-                var newGroupTag = "GroupMember" + groupGuid;
-                var pinToRemove = mapView.Pins.FirstOrDefault((p) => { return p.Tag != null && ((string)p.Tag).Contains(newGroupTag); });
-                if (pinToRemove != null && _vm.settings.GroupList.Any(m => m.GroupGUID != groupGuid))
-                    mapView.Pins.Remove(pinToRemove);
-            }
-            catch (Exception) { }
-        });
-
-    }
 }

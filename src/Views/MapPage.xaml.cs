@@ -7,8 +7,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using BruTile.MbTiles;
-using BrideZa.Helpers;
-using BrideZa.LocationLibrary;
 using BrideZa.Models;
 using BrideZa.Services;
 using BrideZa.ViewModels;
@@ -40,6 +38,7 @@ using NetTopologySuite.Geometries;
 using NetTopologySuite.Index.Quadtree;
 using NetTopologySuite.IO;
 using SQLite;
+using Location = Microsoft.Maui.Devices.Sensors.Location;
 
 namespace BrideZa.Views;
 
@@ -94,10 +93,13 @@ public partial class MapPage : ContentPage
 
         _dateTime = DateTime.Now;
         _pinUpdatedTime = DateTime.Now;
+        // The view model is made before the layout, because the layout's switches raise their
+        // PropertyChanged handlers (which use it) while InitializeComponent builds them.
+        _vm = new MapViewModel(sqlDatastore);
         InitializeComponent();
         _onExitCancellation = new CancellationTokenSource();
         
-        BindingContext = _vm = new MapViewModel(sqlDatastore);
+        BindingContext = _vm;
         PopupStackLayout.BindingContext = _vm;
         TideOverlayView.BindingContext = _vm;
         _positionList = new List<Location>();

@@ -11,7 +11,6 @@ using Mapsui.Extensions;
 using Amazon.CognitoIdentity;
 using Amazon;
 using Amazon.Extensions.CognitoAuthentication;
-using BrideZa.Classes;
 using Amazon.Runtime;
 using Microsoft.Maui.Devices.Sensors;
 using CommunityToolkit.Maui.Views;

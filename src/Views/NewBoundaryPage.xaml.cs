@@ -11,8 +11,6 @@ using BruTile.Wmts;
 using Mapsui.UI.Maui;
 
 using BrideZa.Services;
-using BrideZa.ShortLocationSuggestion;
-using BrideZa.ShortLocationSuggestion.Models;
 
 
 using NetTopologySuite.Geometries;

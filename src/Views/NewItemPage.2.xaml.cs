@@ -11,6 +11,26 @@ namespace BrideZa.Views;
 
 public partial class NewItemPage : ContentPage
 {
+	// The named views InitializeComponent below assigns, as a XAML page would declare them.
+	private NewItemPage NewMapPage;
+	private SearchBar searchBar;
+	private ScrollView DownloadingScrollView;
+	private Frame StatusSection;
+	private ActivityIndicator LoadingIndicator;
+	private StackLayout NoResultsContainer;
+	private Label NoResultsLabel;
+	private Button NoItemsRefreshButton;
+	private SfListView MapListView;
+	private ContentView popupMenuView;
+	private StackLayout PopupStackLayout;
+	private Picker districtPicker;
+	private Grid timePeriodGrid;
+	private DatePicker fromDatePicker;
+	private DatePicker toDatePicker;
+	private Label tideRangeValueLabel;
+	private SfRangeSlider tideRangeSlider;
+	private Label availableRangeLabel;
+
 	/// <summary>
 	/// Builds the whole page in code: a search bar and a scrolling list grouped by "Grouping" sit
 	/// in a full-size grid, and the filter popup is a second full-size overlay added after it so it
@@ -480,5 +500,214 @@ public partial class NewItemPage : ContentPage
 		popupMenuView.Content = popupFrame;
 		rootLayout.Children.Add(popupMenuView);
 		Content = rootLayout;
+	}
+
+	/// <summary>
+	/// One row of the downloads list (a ListView row, so a Cell): the map's name, its percent
+	/// and speed. A tap hands the row to the view model's TapCommand, which offers to stop it.
+	/// </summary>
+	private object CreateStatusEventView()
+	{
+		var nameLabel = new Label
+		{
+			TextColor = Colors.WhiteSmoke,
+			FontSize = 14,
+			LineBreakMode = LineBreakMode.TailTruncation
+		};
+		nameLabel.SetBinding(Label.TextProperty, "Name");
+
+		var percentLabel = new Label { TextColor = Colors.LightGray, FontSize = 12 };
+		percentLabel.SetBinding(Label.TextProperty, new Binding("Percent", stringFormat: "{0:F0}%"));
+
+		var speedLabel = new Label { TextColor = Colors.LightGray, FontSize = 12 };
+		speedLabel.SetBinding(Label.TextProperty, new Binding("TransferSpeed", stringFormat: "{0:F1} MB/s"));
+
+		var grid = new Grid
+		{
+			ColumnDefinitions =
+			{
+				new ColumnDefinition(GridLength.Star),
+				new ColumnDefinition(GridLength.Auto),
+				new ColumnDefinition(GridLength.Auto)
+			},
+			ColumnSpacing = 8,
+			Padding = new Thickness(5, 2)
+		};
+		grid.Add(nameLabel, 0);
+		grid.Add(percentLabel, 1);
+		grid.Add(speedLabel, 2);
+
+		var tap = new TapGestureRecognizer();
+		tap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.TapCommand", source: NewMapPage));
+		tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, ".");
+		grid.GestureRecognizers.Add(tap);
+
+		return new ViewCell { View = grid };
+	}
+
+	/// <summary>
+	/// The list's group header is the view of pe's cell.
+	/// </summary>
+	private object CreateMapGroupHeaderView() => ((ViewCell)new pe().LoadDataTemplate()).View;
+
+	/// <summary>
+	/// One available map: name and Download button, description, district, date and size,
+	/// the Recommended/Downloaded/New badges, and a preview image hidden in the
+	/// "previewSection" layout that TogglePreview_Clicked finds from the card's Frame.
+	/// </summary>
+	private object CreateMapItemView()
+	{
+		var nameLabel = new Label
+		{
+			TextColor = Colors.WhiteSmoke,
+			FontAttributes = FontAttributes.Bold,
+			FontSize = 18,
+			VerticalTextAlignment = TextAlignment.Center,
+			VerticalOptions = LayoutOptions.Center,
+			LineBreakMode = LineBreakMode.TailTruncation
+		};
+		nameLabel.SetBinding(Label.TextProperty, "Name");
+
+		var downloadButton = new Button
+		{
+			Text = "Download",
+			BackgroundColor = Color.FromArgb("#3498db"),
+			TextColor = Colors.White,
+			FontAttributes = FontAttributes.Bold,
+			CornerRadius = 8,
+			HeightRequest = 40,
+			Margin = new Thickness(0, 8, 0, 0),
+			HorizontalOptions = LayoutOptions.End
+		};
+		downloadButton.SetBinding(Button.CommandProperty, new Binding("BindingContext.DownloadMapClicked", source: NewMapPage));
+		downloadButton.SetBinding(Button.CommandParameterProperty, ".");
+
+		var header = new Grid
+		{
+			ColumnDefinitions =
+			{
+				new ColumnDefinition(GridLength.Star),
+				new ColumnDefinition(GridLength.Auto),
+				new ColumnDefinition(GridLength.Auto)
+			},
+			Margin = new Thickness(5, 0)
+		};
+		header.Add(nameLabel, 0);
+		header.Add(downloadButton, 2);
+
+		var descriptionLabel = new Label
+		{
+			LineBreakMode = LineBreakMode.WordWrap,
+			TextColor = Colors.LightGray,
+			FontSize = 14,
+			Margin = new Thickness(5, 0)
+		};
+		descriptionLabel.SetBinding(Label.TextProperty, "Description");
+
+		var details = new Grid
+		{
+			ColumnDefinitions =
+			{
+				new ColumnDefinition(GridLength.Auto),
+				new ColumnDefinition(GridLength.Star),
+				new ColumnDefinition(GridLength.Auto)
+			},
+			Margin = new Thickness(5, 0)
+		};
+		details.Add(CreateCaptionedValue("District:", new Binding("District")), 0);
+		var date = CreateCaptionedValue("Date:", new Binding("ImageCreationDateTime", stringFormat: "{0:dd/MM/yyyy}"));
+		date.HorizontalOptions = LayoutOptions.Center;
+		details.Add(date, 1);
+		var sizeLabel = new Label
+		{
+			FontSize = 12,
+			TextColor = Colors.LightGray,
+			VerticalOptions = LayoutOptions.Center,
+			HorizontalOptions = LayoutOptions.End
+		};
+		sizeLabel.SetBinding(Label.TextProperty, new Binding("Size", stringFormat: "{0:N2} MB"));
+		details.Add(sizeLabel, 2);
+
+		var badges = new StackLayout { Orientation = StackOrientation.Horizontal, Margin = new Thickness(5, 0) };
+		badges.Children.Add(CreateBadge("Recommended", Color.FromArgb("#FFD700"), new Binding("RecommendedDownload")));
+		badges.Children.Add(CreateBadge("Downloaded", Color.FromArgb("#4CAF50"), new Binding("Downloaded")));
+		badges.Children.Add(CreateBadge("New", Color.FromArgb("#FF5555"),
+			new Binding("DownloadedTime", converter: Resources["DateToBool"] as IValueConverter)));
+
+		var previewImage = new Image
+		{
+			Aspect = Aspect.AspectFit,
+			HorizontalOptions = LayoutOptions.Center,
+			WidthRequest = DeviceInfo.Idiom == DeviceIdiom.Tablet ? 400 : 200,
+			HeightRequest = DeviceInfo.Idiom == DeviceIdiom.Tablet ? 300 : 200,
+			Margin = new Thickness(0, 8)
+		};
+		previewImage.SetBinding(Image.SourceProperty, new Binding("LargeImagePreviewS3Key",
+			converter: Resources["ImageConverter"] as IValueConverter, converterParameter: "LargePreview_"));
+		var imageTap = new TapGestureRecognizer();
+		imageTap.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("LargeImagePreviewS3Key", stringFormat: "LargePreview_{0}"));
+		imageTap.Tapped += Image_Tapped;
+		previewImage.GestureRecognizers.Add(imageTap);
+
+		var previewSection = new StackLayout { StyleId = "previewSection", IsVisible = false, Margin = new Thickness(5, 0) };
+		previewSection.Children.Add(previewImage);
+
+		var previewButton = new Button
+		{
+			Text = "Show Preview",
+			FontSize = 12,
+			HorizontalOptions = LayoutOptions.Center,
+			BackgroundColor = Colors.Transparent,
+			TextColor = Colors.LightGray
+		};
+		previewButton.Clicked += TogglePreview_Clicked;
+
+		var card = new StackLayout { Spacing = 8 };
+		card.Children.Add(header);
+		card.Children.Add(descriptionLabel);
+		card.Children.Add(details);
+		card.Children.Add(badges);
+		card.Children.Add(previewSection);
+		card.Children.Add(previewButton);
+
+		return new Frame
+		{
+			BackgroundColor = Colors.DarkSlateGray,
+			CornerRadius = 8,
+			Margin = new Thickness(2, 4),
+			Padding = 3,
+			Content = card
+		};
+	}
+
+	private static StackLayout CreateCaptionedValue(string caption, Binding value)
+	{
+		var valueLabel = new Label
+		{
+			FontSize = 12,
+			TextColor = Colors.White,
+			VerticalOptions = LayoutOptions.Center,
+			Margin = new Thickness(5, 0, 0, 0)
+		};
+		valueLabel.SetBinding(Label.TextProperty, value);
+		var layout = new StackLayout { Orientation = StackOrientation.Horizontal };
+		layout.Children.Add(new Label { Text = caption, FontSize = 12, TextColor = Colors.LightGray, VerticalOptions = LayoutOptions.Center });
+		layout.Children.Add(valueLabel);
+		return layout;
+	}
+
+	private static Label CreateBadge(string text, Color color, Binding isVisible)
+	{
+		var badge = new Label
+		{
+			Text = text,
+			FontSize = 12,
+			TextColor = color,
+			BackgroundColor = Color.FromArgb("#333333"),
+			Padding = new Thickness(6, 2),
+			Margin = new Thickness(2, 0, 0, 2)
+		};
+		badge.SetBinding(VisualElement.IsVisibleProperty, isVisible);
+		return badge;
 	}
 }

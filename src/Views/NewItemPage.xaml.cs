@@ -369,7 +369,7 @@ namespace BrideZa.Views
                 // The tapped item's parameter is a file name relative to local application data.
                 // The full path is escaped because it travels as a query value in a Shell route.
                 string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), mapFile);
-                await Shell.Current.GoToAsync($"./{nameof(BrideZa.Views.ImageViewer)}?image={Uri.EscapeDataString(path)}&deleteAllowed=false&title=Map%20Preview");
+                await Shell.Current.GoToAsync($"./{nameof(BrideZa.Views.Modals.ImageViewer)}?image={Uri.EscapeDataString(path)}&deleteAllowed=false&title=Map%20Preview");
             }
             catch (Exception)
             {
@@ -663,12 +663,12 @@ namespace BrideZa.Views
 
                 if (fromDatePicker != null)
                 {
-                    _viewModel.FromDate = fromDatePicker.Date;
+                    _viewModel.FromDate = fromDatePicker.Date.Value;
                 }
 
                 if (toDatePicker != null)
                 {
-                    _viewModel.ToDate = toDatePicker.Date;
+                    _viewModel.ToDate = toDatePicker.Date.Value;
                 }
 
                 // The flag is set before ApplyFilters runs and before the reload. The panel closes

@@ -1,7 +1,5 @@
-using BrideZa.Managers;
 using System.Text.Json;
 using CommunityToolkit.Maui.Views;
-using BrideZa.Popups;
 using BrideZa.ViewModels;
 using BrideZa.Models;
 using Microsoft.Maui.Controls;
@@ -19,11 +17,6 @@ public partial class SettingsPage : ContentPage
     /// </summary>
     private Switch CodeGridSwitch;
 
-	public SettingsPage()
-	{
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the whole page in code. Calling it twice on one instance would throw, because
     /// Resources.Add rejects a key that already exists. Binding paths such as "Items.X" resolve
@@ -36,7 +29,7 @@ public partial class SettingsPage : ContentPage
         GridPicker = new Picker { StyleId = "GridPicker" };
         CodeGridSwitch = new Switch { StyleId = "CodeGridSwitch" };
 
-        SetBinding(TitleProperty, "Title");
+        this.SetBinding(TitleProperty, "Title");
         if (Application.Current != null && Application.Current.Resources.TryGetValue("PageBackgroundColor", out var pageBackground))
             BackgroundColor = (Color)pageBackground;
         HideSoftInputOnTapped = true;

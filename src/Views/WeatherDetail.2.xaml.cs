@@ -109,4 +109,14 @@ public partial class WeatherDetail
             Children = { scrollView }
         };
     }
+
+    private object LoadDayTemplate()
+    {
+        return new WeatherDayCard();
+    }
+
+    private object LoadZoneWeatherTemplate()
+    {
+        return CreateWeatherItemTemplate().CreateContent();
+    }
 }

@@ -1,4 +1,3 @@
-using BrideZa.Model;
 using BrideZa.ViewModels;
 using System.Xml.Serialization;
 using Microsoft.Maui;
@@ -9,11 +8,6 @@ namespace BrideZa.Views;
 
 public partial class WeatherDetail : ContentPage
 {
-	public WeatherDetail()
-	{
-		InitializeComponent();
-	}
-
 	private static DataTemplate CreateForecastItemTemplate()
 	{
 		// The factory runs once per displayed item, so no label is shared between forecast

@@ -1,9 +1,6 @@
-using BrideZa.Viewmodels.Base;
 using BrideZa.Models;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
-using ModalPage = BrideZa.Views.Base.ModalPage;
-using BrideZa.Store;
 using System.Text.Json;
 using BrideZa.ViewModels.ModalViewModels;
 

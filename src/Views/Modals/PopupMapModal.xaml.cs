@@ -1,7 +1,5 @@
 using BrideZa.Models;
-using BrideZa.Models.Mapsui;
 using BrideZa.Services;
-using BrideZa.ViewModels.MasterViewModels;
 using BrideZa.ViewModels.ModalViewModels;
 using BruTile;
 using BruTile.Cache;
@@ -239,7 +237,7 @@ public partial class PopupMapModal : ContentPage
         using var httpClient = new HttpClient();
         httpClient.Timeout = new TimeSpan(0, 0,App.ConstantsVar.GeneralTimeout);
 
-        using (var stream = await httpClient.GetStreamAsync("https://api.mapbox.com/styles/v1/example-user/example-style/wmts?access_token=YOUR_MAPBOX_ACCESS_TOKEN"))
+        using (var stream = await httpClient.GetStreamAsync(App.ConstantsVar.MapboxURL + "/styles/v1/example-user/example-style/wmts?access_token=YOUR_MAPBOX_ACCESS_TOKEN"))
         {
             // The capabilities file's first tile source is used as the online base map.
             var wmtsTileSource = WmtsParser.Parse(stream, BoundingBoxAxisOrderInterpretation.Natural).First();

@@ -27,6 +27,8 @@ namespace BrideZa.Views.Popups
             Color = Colors.White;
 
             CreatePdfViewer();
+            // GetResultAsync completes when the popup closes, with the result Close was given.
+            Closed += (s, e) => _tcs.TrySetResult(e.Result is true);
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using BrideZa.Services.RevenueCat;
 using BrideZa.ViewModels;
 using System;
 using BrideZa.Services;

@@ -1,6 +1,5 @@
 using Syncfusion.Maui.Chat;
 using Syncfusion.Maui.ListView;
-using BrideZa.ViewModels.ModalViewModels.ChatViewModels.ViewModels;
 using BrideZa.ViewModels.ModalViewModels.ChatViewModels;
 using System.Threading.Tasks;
 

@@ -1,0 +1,89 @@
+using BrideZa.Models;
+using BrideZa.Services;
+using Newtonsoft.Json;
+
+namespace BrideZa.Views;
+
+/// <summary>
+/// The stored routes. A tap opens one in EditRoutePage; the switch chooses whether it is drawn on
+/// the map.
+/// </summary>
+public class RoutesList : ContentPage
+{
+    public ISQLiteDatastore SqlDataStore { get; } = Application.Current.Handler.MauiContext.Services.GetService<ISQLiteDatastore>();
+
+    private readonly CollectionView routeList;
+
+    public RoutesList()
+    {
+        Title = "Routes";
+        if (Application.Current.Resources.TryGetValue("PageBackgroundColor", out var pageBackground))
+            BackgroundColor = (Color)pageBackground;
+
+        var newItem = new ToolbarItem { Text = "New" };
+        newItem.Clicked += NewRoute_Clicked;
+        ToolbarItems.Add(newItem);
+
+        routeList = new CollectionView
+        {
+            EmptyView = "No routes found",
+            ItemTemplate = new DataTemplate(() =>
+            {
+                var tap = new TapGestureRecognizer();
+                tap.Tapped += Route_Tapped;
+                tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, ".");
+
+                var name = new Label { FontSize = 18 };
+                name.SetBinding(Label.TextProperty, "Name");
+                var description = new Label { FontSize = 13 };
+                description.SetBinding(Label.TextProperty, "Description");
+
+                var loadOnMap = new Switch { HorizontalOptions = LayoutOptions.EndAndExpand, VerticalOptions = LayoutOptions.Center };
+                loadOnMap.SetBinding(Switch.IsToggledProperty, "LoadOnMap");
+                loadOnMap.Toggled += LoadOnMap_Toggled;
+
+                var text = new StackLayout { Children = { name, description } };
+                text.GestureRecognizers.Add(tap);
+                return new StackLayout
+                {
+                    Orientation = StackOrientation.Horizontal,
+                    Padding = 10,
+                    Children = { text, loadOnMap }
+                };
+            })
+        };
+        Content = routeList;
+    }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        // Reloads on each appearance so edits made on EditRoutePage show up when returning.
+        routeList.ItemsSource = (await SqlDataStore.GetRoutes()).ToList();
+    }
+
+    private async void Route_Tapped(object sender, EventArgs e)
+    {
+        var route = (Route)((TappedEventArgs)e).Parameter;
+        // EditRouteViewModel reads "isNew" only as a bool object, so it goes in a dictionary
+        // rather than the query string.
+        await Shell.Current.GoToAsync("EditRoutePage", new Dictionary<string, object>
+        {
+            { "route", JsonConvert.SerializeObject(route) },
+            { "isNew", false },
+        });
+    }
+
+    private async void NewRoute_Clicked(object sender, EventArgs e)
+    {
+        await Shell.Current.GoToAsync("EditRoutePage", new Dictionary<string, object> { { "isNew", true } });
+    }
+
+    private async void LoadOnMap_Toggled(object sender, ToggledEventArgs e)
+    {
+        if (((Switch)sender).BindingContext is Route route)
+        {
+            await SqlDataStore.UpdateRoute(route);
+        }
+    }
+}
