@@ -149,6 +149,15 @@ public class CustomMapLayers
         return NaknekRiverFence.IsPointInPolygon(testCoordinate);
     }
 
+    /// <summary>
+    /// The highlight over an inspected chart; its tag keeps the two actions it forwards to: keep
+    /// the chart as downloaded, and clear its designation.
+    /// </summary>
+    public static ILayer CreateHighlightLayerFowarding(Action keep, Action clear)
+    {
+        return new MemoryLayer { Name = "Highlight", Tag = (keep, clear) };
+    }
+
     public static ILayer CreatePolygonLayer()
     {
         return new Layer("Polygons")

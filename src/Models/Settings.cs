@@ -101,6 +101,45 @@ namespace BrideZa.Models
         [TextBlob("AllowedAISDestinationsBlob")]
         public List<AISTarget> AllowedAISDestinations { get; set; } = new List<AISTarget>();
         public string AllowedAISDestinationsBlob { get; set; } = "";
+        public bool DisplayNMEA { get; set; } = true;
+        public bool StopAISUpdatesInBackgroundWhenMinimized { get; set; }
+        public bool HighlightPinOnAisUpdate { get; set; }
+        public bool DisplayTargetType { get; set; }
+        public bool DisplayStatus { get; set; }
+        public bool DisplayHeading { get; set; }
+        public AISDisplayTypes BoatDisplayType { get; set; }
+        public bool MaxDistanceFilter { get; set; }
+        public bool TargetDistanceFromYou { get; set; }
+        public string UserDesignatedAISMMSI { get; set; } = "";
+        public string UserDesignatedAISClass { get; set; } = "";
+        [TextBlob("AISTargetsBlob")]
+        public List<LocationResponseMessage> AISTargets { get; set; } = new List<LocationResponseMessage>();
+        public string AISTargetsBlob { get; set; } = "";
+
+        // Group members
+        public bool DisplayGroupMembers { get; set; } = true;
+        public double RemoveGroupBoatsAfterMinutes { get; set; } = 60;
+        public int StreetViewLevel { get; set; }
+        public DateTime PanicEndTime { get; set; } = DateTime.MinValue;
+
+        // Charts and fog
+        public bool EnableBackupServers { get; set; }
+        [TextBlob("CheckedChartsBlob")]
+        public List<string> CheckedCharts { get; set; } = new List<string>();
+        public string CheckedChartsBlob { get; set; } = "";
+        /// <summary>
+        /// Chart name to FileDesignation
+        /// </summary>
+        [TextBlob("FileDesignationsBlob")]
+        public Dictionary<string, int> FileDesignations { get; set; } = new Dictionary<string, int>();
+        public string FileDesignationsBlob { get; set; } = "";
+        public bool FoggyWeatherMode { get; set; }
+        [TextBlob("FoggyDayChartsBlob")]
+        public List<string> FoggyDayCharts { get; set; } = new List<string>();
+        public string FoggyDayChartsBlob { get; set; } = "";
+        [TextBlob("FogWeatherColorBlob")]
+        public Color FogWeatherColor { get; set; } = Colors.Gray.WithAlpha(0.5f);
+        public string FogWeatherColorBlob { get; set; } = "";
 
         // Grid
         /// <summary>
@@ -163,5 +202,14 @@ namespace BrideZa.Models
         public int TrackLineInterval { get; set; } = 30;
         public int MaximumTrackPoints { get; set; } = 1000;
         public string TrackLineColor { get; set; } = "#FFFF0000";
+    }
+
+    /// <summary>
+    /// How AIS boats are shown: by zoom level, or filtered
+    /// </summary>
+    public enum AISDisplayTypes
+    {
+        Zoom,
+        Filtered
     }
 }

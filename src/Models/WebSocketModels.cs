@@ -105,6 +105,32 @@ namespace BrideZa.Models
         public string IconName { get; set; }
         public List<string> GroupGUIDs { get; set; } = new List<string>();
         public LocationMessageInfo LocationMessageInfo { get; set; }
+        public string Lat { get; set; }
+        public string Lon { get; set; }
+        public string Class { get; set; }
+        public string NavStatus { get; set; }
+        public string Speed { get; set; }
+        public string COG { get; set; }
+        public string Timestamp { get; set; }
+        public DateTime Updated { get; set; }
+        public LocationPin Pin { get; set; }
+    }
+
+    /// <summary>
+    /// How a shared position is shown on the map
+    /// </summary>
+    public class LocationPin
+    {
+        public string Tag { get; set; }
+        public string Title { get; set; }
+        public DateTime DateTimeUpdated { get; set; }
+        public float? Bearing { get; set; }
+
+        /// <summary>
+        /// Shared positions carry no street-view level or man-overboard state here, so both answer false
+        /// </summary>
+        public bool IsStreetView(int level) => false;
+        public bool IsInMOB() => false;
     }
 
     /// <summary>
@@ -120,6 +146,12 @@ namespace BrideZa.Models
         public string Compass { get; set; }
         public string Dest { get; set; }
         public string UpdatedTime { get; set; }
+        public string GuID { get; set; }
+        public string None { get; set; }
+        public string Online { get; set; }
+        public double X { get; set; }
+        public double Y { get; set; }
+        public DateTime Updated { get; set; }
     }
 
     /// <summary>

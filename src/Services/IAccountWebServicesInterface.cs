@@ -8,6 +8,7 @@ namespace BrideZa.Services;
 public interface IAccountWebServicesInterface
 {
     public Task<HttpResponseMessage?> AddUserToGroup(string groupGUID, string user);
+    public Task<HttpResponseMessage?> SaveGroup(Group group);
     public Task<Group?> GetGroup(string groupGUID);
     public Task<GetUserRootClass> SaveUserInfo();
     public Task<bool> UpdateVessel(string vessel);

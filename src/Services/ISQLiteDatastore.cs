@@ -17,6 +17,7 @@ public interface ISQLiteDatastore
     public Task UpdateMap(Models.MBTileMaps mbtiledb);
     public Task UpdateMapList(List<Models.MBTileMaps> maps);
     public Task DeleteMap(Models.MBTileMaps mbtiledb);
+    public Task<string> GetMbtilesStyleSheet(string stylesStorageKey);
     public void CheckLocalMaps();
     /// <summary>
     /// The bool result reports the outcome of adding any maps not already stored; the exact meaning

@@ -392,6 +392,7 @@ namespace BrideZa.Services
     public class LocationMsgReceivedEventHandler : System.EventArgs
     {
         public LocationResponseMessage LocationResponse;
+        public LocationResponseMessage OldLocationResponse;
 
         public LocationMsgReceivedEventHandler(LocationResponseMessage locationResponse)
         {

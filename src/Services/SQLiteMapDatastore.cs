@@ -195,6 +195,13 @@ public class SQLiteMapDatastore : ISQLiteDatastore
         }
 
     }
+    /// <summary>
+    /// The style sheet kept at a chart's styles storage key (a file path); empty when none is kept.
+    /// </summary>
+    public async Task<string> GetMbtilesStyleSheet(string stylesStorageKey)
+    {
+        return File.Exists(stylesStorageKey) ? await File.ReadAllTextAsync(stylesStorageKey) : "";
+    }
     public async Task<MBTileMaps> GetMap(int id)
     {
         return await _connection.FindAsync<MBTileMaps>(id);

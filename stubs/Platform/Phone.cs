@@ -68,6 +68,7 @@ public sealed class Phone
         Set(typeof(DeviceInfo), info);
         Set(typeof(DeviceDisplay), info);
         Set(typeof(AppInfo), info);
+        DependencyService.RegisterSingleton<Microsoft.Maui.Controls.Internals.IFontNamedSizeService>(new PhoneFontSizes());
         Patches.Apply();
     }
 
@@ -210,4 +211,15 @@ static class Patches
         __result = Task.FromResult<Stream>(File.OpenRead(__instance.FullPath));
         return false;
     }
+}
+
+/// <summary>Android's named font sizes (sp), which Device.GetNamedSize and XAML's FontSize="Large" ask for.</summary>
+sealed class PhoneFontSizes : Microsoft.Maui.Controls.Internals.IFontNamedSizeService
+{
+    public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+    {
+        NamedSize.Micro => 10, NamedSize.Small => 14, NamedSize.Medium => 17, NamedSize.Large => 22,
+        NamedSize.Caption => 12, NamedSize.Title => 24, NamedSize.Subtitle => 16, NamedSize.Header => 14,
+        _ => 14,
+    };
 }
