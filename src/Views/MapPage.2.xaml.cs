@@ -275,7 +275,7 @@ public partial class MapPage : ContentPage
 
         foreach (var station in stationList)
         {
-            station.Distance = DistanceInKnots(new MPoint(station.lat, station.lng), new MPoint(e.Latitude, e.Longitude));
+            station.Distance = DistanceInKnots(new MPoint(station.lng, station.lat), new MPoint(e.Longitude, e.Latitude));
         }
 
         // Stations are sorted nearest first, so trimming the list keeps the closest
