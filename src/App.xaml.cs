@@ -166,8 +166,8 @@ namespace BrideZa
                 
                 // Configure task exception handler to catch unobserved exceptions
                 System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (sender, e) => {
-                    // Handle and observe the exception to prevent crashes
-                    CrashPrevention.CleanupMemory();
+                    // Handle and observe the exception to prevent crashes (no CleanupMemory here: this runs on the
+                    // finalizer thread, where waiting for pending finalizers deadlocks with the main thread's cleanup)
                     e.SetObserved();
                 };
                 

@@ -321,8 +321,8 @@ namespace BrideZa.Services
                     var sd = (TrackMadeGood)sentence;
                     // Course and speed are only cached here and are attached to the next position
                     // fix; a value that fails to parse sets the cached field to 0.
-                    double.TryParse(sd.CourseOverGroundMagnetic.ToString(), out _lastHeading);
-                    double.TryParse(sd.Speed.ToString(), out _speed);
+                    double.TryParse(sd.CourseOverGroundMagnetic?.Degrees.ToString(), out _lastHeading);
+                    double.TryParse(sd.Speed.Knots.ToString(), out _speed);
                 }
                 else if (typeof(DepthBelowSurface) == sentence.GetType())
                 {

@@ -181,12 +181,14 @@ namespace BrideZa.ViewModels
                 file = null;
                 return "";
             }
-            string pathHere = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "available_maps");
+            string pathHere = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BrideZa");
             string newFile = Path.Combine(pathHere, file.FileName);
-            // The "available_maps" folder must already exist. A file with the same name is
-            // replaced.
+            // The file goes where the maps are read (the "BrideZa" folder, made if missing); a file
+            // with the same name is replaced. A record lists it as DownloadCustomMap's does.
+            Directory.CreateDirectory(pathHere);
             File.Create(newFile).Dispose();
             File.Copy(file.FullPath, newFile, true);
+            await SqlDataStore.AddMap(new MBTileMaps { FileName = file.FileName, Name = file.FileName, Description = "Local file", Downloaded = true, Size = "NA", URL = "N/A", LoadOnMap = false });
             await Task.Delay(2000);
             return newFile;
         }

@@ -660,7 +660,7 @@ namespace BrideZa.ViewModels
                         var stationList = (await SqlDataStore.GetStationsInArea((Double)LogEntryVar.Lat, (Double)LogEntryVar.Lng, 1)).ToList();
                         foreach (var cur in stationList)
                         {
-                            cur.Distance = DistanceInKnots(new MPoint(cur.lat, cur.lng), new MPoint((Double)LogEntryVar.Lat, (Double)LogEntryVar.Lng));
+                            cur.Distance = DistanceInKnots(new MPoint(cur.lng, cur.lat), new MPoint((Double)LogEntryVar.Lng, (Double)LogEntryVar.Lat));
                         }
                         Station = stationList.OrderBy(e => e.Distance).ToList()[0];
 

@@ -41,10 +41,10 @@ namespace BrideZa.ViewModels
         {
             if (item == null)
                 return;
-                // The whole entry is sent as JSON in the navigation query string and isNew is
-                // false, so the page opens it for editing.
+                // The whole entry is sent as escaped JSON in the navigation query string (so '&', '+'
+                // and '#' in its text survive) and isNew is false, so the page opens it for editing.
                 string itemSerialized = System.Text.Json.JsonSerializer.Serialize(item);
-                    await Shell.Current.GoToAsync($"./{nameof(LogEntryPage)}?logEntry={itemSerialized}&isNew={false}");
+                    await Shell.Current.GoToAsync($"./{nameof(LogEntryPage)}?logEntry={Uri.EscapeDataString(itemSerialized)}&isNew={false}");
         }
 
         public async void SaveCSV(List<LogEntry> logs)
@@ -55,12 +55,12 @@ namespace BrideZa.ViewModels
                 foreach (var log in logs)
                 {
                     // Only the first weather day gives the description and wind; without weather
-                    // both are left blank and 0.
+                    // (or without a wind speed) they are left blank and 0.
                     string weather;
                     double wind;
                     if (log.Weather != null) {
                          weather = log.Weather.days[0].description??"";
-                         wind = (double)log.Weather.days[0].windspeed;
+                         wind = log.Weather.days[0].windspeed ?? 0;
                     }else
                     {
                         weather = "";

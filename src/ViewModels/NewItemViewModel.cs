@@ -169,7 +169,7 @@ namespace BrideZa.ViewModels
             try
             {
                 IsBusy = true;
-                _awsInterface.DownloadMapsJson();
+                await _awsInterface.DownloadMapsJson();
                 LoadImagesfromWeb();
                 await MapsLoad(null);
                 App.ShowToast("Maps data refreshed");
@@ -451,7 +451,8 @@ namespace BrideZa.ViewModels
                 }
 
                 // The app-wide GUID list blocks a second start for the same map across view
-                // models. Nothing here removes the GUID when a download ends.
+                // models. The GUID is removed when the download ends, so a failed or cancelled
+                // download can be started again.
                 if (!App.DownloadingMapList.Contains(clickedMap.GUID))
                 {
                     App.ShowToast("Downloading " + clickedMap.Name + ".\nPlease wait.");
@@ -465,10 +466,10 @@ namespace BrideZa.ViewModels
                     string pathToNewFile = System.IO.Path.Combine(mapFolder, clickedMap.FileName);
                     
                     // The S3 download is started on the main thread. Its progress arrives through
-                    // DownloadStatusHandler, not through this await.
-                    await MainThread.InvokeOnMainThreadAsync(() => {
-                        _awsInterface.DownloadGenericS3File("available_maps/" + clickedMap.FileName, pathToNewFile, App.ConstantsVar.MapsBucket, null, clickedMap);
-                    });
+                    // DownloadStatusHandler; this await returns when the download has ended.
+                    await MainThread.InvokeOnMainThreadAsync(() =>
+                        _awsInterface.DownloadGenericS3File("available_maps/" + clickedMap.FileName, pathToNewFile, App.ConstantsVar.MapsBucket, null, clickedMap));
+                    App.DownloadingMapList.Remove(clickedMap.GUID);
                 }
             }
             catch (UnauthorizedAccessException ex)

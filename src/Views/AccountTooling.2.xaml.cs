@@ -70,13 +70,14 @@ namespace BrideZa.Views
 
                 App.LocationSharing.cts?.Cancel();
                 // Both sharing token sources are cancelled before the socket close, so work
-                // observing either token is told to stop.
+                // observing either token is told to stop; the close itself takes no token, since
+                // a cancelled one would leave the socket open as the signed-out user.
                 App.LocationSharing.LocationSharingCTS?.Cancel();
                 // Anything thrown while starting the close, such as from a null client or token
                 // source, is caught so logout still finishes.
                 try
                 {
-                    App.LocationSharing.client.CloseAsync(WebSocketCloseStatus.NormalClosure, "UserLoggingOut", App.LocationSharing.cts.Token);
+                    App.LocationSharing.client.CloseAsync(WebSocketCloseStatus.NormalClosure, "UserLoggingOut", CancellationToken.None);
                 }
                 catch(System.Exception x)
                 {

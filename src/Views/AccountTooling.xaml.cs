@@ -98,11 +98,11 @@ public partial class AccountTooling : ContentPage
     private async void GroupTapGestureRecognizer_Tapped(object sender, EventArgs e)
     {
         // The button's BindingContext is the Group of its list row. The group is passed to the
-        // next page as serialized JSON in the query string.
+        // next page as serialized JSON, escaped for the query string.
         var group = (sender as Button).BindingContext as Group;
         string groupString = System.Text.Json.JsonSerializer.Serialize(group);
 
-        await Shell.Current.GoToAsync($"./EditGroup?group={groupString}&isNew={false}");
+        await Shell.Current.GoToAsync($"./EditGroup?group={Uri.EscapeDataString(groupString)}&isNew={false}");
     }
 
     private async void GroupChat_Clicked(object sender, EventArgs e)
@@ -110,7 +110,7 @@ public partial class AccountTooling : ContentPage
         var group = (sender as Button).BindingContext as Group;
         string groupString = System.Text.Json.JsonSerializer.Serialize(group);
 
-        await Shell.Current.GoToAsync($"./ChatWindow?group={groupString}");
+        await Shell.Current.GoToAsync($"./ChatWindow?group={Uri.EscapeDataString(groupString)}");
     }
 
 
@@ -212,7 +212,7 @@ public partial class AccountTooling : ContentPage
                     if(group != null)
                     {
                         var groupString = System.Text.Json.JsonSerializer.Serialize(group);
-                        await Shell.Current.GoToAsync($"./ChatWindow?group={groupString}");
+                        await Shell.Current.GoToAsync($"./ChatWindow?group={Uri.EscapeDataString(groupString)}");
                     }
                 }
             }
@@ -901,7 +901,7 @@ public partial class AccountTooling : ContentPage
             string groupString = System.Text.Json.JsonSerializer.Serialize(group);
 
             // isNew=true tells EditGroup to treat this as a new group rather than an edit.
-            await Shell.Current.GoToAsync($"./EditGroup?group={groupString}&isNew={true}");
+            await Shell.Current.GoToAsync($"./EditGroup?group={Uri.EscapeDataString(groupString)}&isNew={true}");
         }
 
     }

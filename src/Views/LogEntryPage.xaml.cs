@@ -44,8 +44,8 @@ public partial class LogEntryPage : ContentPage, IQueryAttributable
             {
                 // The entry arrives URL-encoded JSON in a string query value; it is decoded before
                 // Newtonsoft deserializes it. Both keys must be present or the page keeps its
-                // current data. Callers send the JSON unescaped, so a '+' (a time zone offset) is
-                // kept rather than read as a space.
+                // current data. Callers send the JSON escaped, so '&', '+' (a time zone offset) and
+                // '#' in it arrive intact.
                 String json = Uri.UnescapeDataString((string)query["logEntry"]);
                 // bool.Parse accepts only "True" or "False" in any case; any other text throws and
                 // is swallowed by the catch below.
@@ -94,8 +94,10 @@ public partial class LogEntryPage : ContentPage, IQueryAttributable
         DelayedStartTimer();
         LoadTides();
         LoadWeather();
-        // Subscriptions are made here and dropped in OnDisappearing, so messages are handled only
-        // while the page is visible and repeated visits do not stack handlers.
+        // Subscriptions are made here and dropped when the page leaves the stack, so the popup
+        // map's answer (sent as it closes, before this page appears again) is not lost; repeated
+        // visits do not stack handlers.
+        WeakReferenceMessenger.Default.UnregisterAll(this);
         RegisterMessengers();
 
     }
@@ -113,7 +115,8 @@ public partial class LogEntryPage : ContentPage, IQueryAttributable
     protected override void OnDisappearing()
     {
         base.OnDisappearing();
-        WeakReferenceMessenger.Default.UnregisterAll(this);
+        if (!Navigation.NavigationStack.Contains(this))
+            WeakReferenceMessenger.Default.UnregisterAll(this);
     }
 
     async void LoadTides()
@@ -204,7 +207,8 @@ public partial class LogEntryPage : ContentPage, IQueryAttributable
 
     async void LoadMapView(object sender, EventArgs e)
     {
-        // Catches are sent to the map as JSON in the query string so it can draw them.
+        // Catches are sent to the map as escaped JSON in the query string so it can draw them
+        // (Shell would read a '+' in their dates as a space).
         var count = JsonSerializer.Serialize(vm.LogEntryVar.Catches);
 
         if (vm.LogEntryVar.Lat != null && vm.LogEntryVar.Lng != null)
@@ -214,7 +218,7 @@ public partial class LogEntryPage : ContentPage, IQueryAttributable
             // starting position.
             var parameters = $"./{getLocation}?messagesString=GetLocation&position=True&lat={vm.LogEntryVar.Lat}&lng={vm.LogEntryVar.Lng}" +
                             $"&tracklinesGUID={vm.LogEntryVar.TrackLineGUID}" +
-                            $"&catches={count}";
+                            $"&catches={Uri.EscapeDataString(count)}";
             await Shell.Current.GoToAsync(parameters);
         }
         else
@@ -222,7 +226,7 @@ public partial class LogEntryPage : ContentPage, IQueryAttributable
             var getLocation = "PopupMapModal";
             var parameters = $"./{getLocation}?messagesString=GetLocation" +
                             $"&tracklinesGUID={vm.LogEntryVar.TrackLineGUID}" +
-                            $"&catches={count}";
+                            $"&catches={Uri.EscapeDataString(count)}";
             await Shell.Current.GoToAsync(parameters);
         }
     }

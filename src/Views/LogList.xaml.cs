@@ -68,13 +68,14 @@ public partial class LogList : ContentPage
     {
     }
 
-    private void DeleteCatch_Invoked(object sender, EventArgs e)
+    private async void DeleteCatch_Invoked(object sender, EventArgs e)
     {
         // The swipe item's CommandParameter is bound to the row itself, so the cast yields that
         // row's LogEntry.
         LogEntry logC = (LogEntry)((SwipeItem)sender).CommandParameter;
-        vm.SqlDataStore.DeleteLogEntry(logC);
-        // Reload with the current search text so the list stays filtered after a delete.
+        await vm.SqlDataStore.DeleteLogEntry(logC);
+        // Reload with the current search text (once the delete is done, so the row is gone) so
+        // the list stays filtered after a delete.
         LoadLogs(SearchString);
     }
 

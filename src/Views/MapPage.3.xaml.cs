@@ -684,7 +684,7 @@ public partial class MapPage : ContentPage
                     // This polls the current location every 100 ms. After any exception it waits
                     // 10 s before trying again, so a failing check does not spin.
                     await Task.Delay(100);
-                    CheckLineDistance(App.AppSettings.CurrentLocation);
+                    CheckLineDistance(App.CurrentPosition);
                 }
                 catch (Exception ex)
                 {

@@ -284,9 +284,9 @@ namespace BrideZa.Views
 					
 					if (_vm.settings.ShowAISVessels)
 					{
-						// The destination filter applies only when the allowed list has entries.
-						// An empty list lets every destination through.
-						if (App.AppSettings != null && App.AppSettings.AllowedAISDestinations.Count > 0 && !App.AppSettings.AllowedAISDestinations.Any(d => d.Destination == e.LocationResponse.LocationMessageInfo.Dest))
+						// The allowed-MMSI filter applies only when the allowed list has entries.
+						// An empty list lets every target through.
+						if (App.AppSettings != null && App.AppSettings.AllowedAISDestinations.Count > 0 && !App.AppSettings.AllowedAISDestinations.Any(d => d.MMSI == e.LocationResponse.MMSI))
 						{
 							return; //Do not show this AIS target, it is not in the allowed destinations
 						}
@@ -358,7 +358,7 @@ namespace BrideZa.Views
 					try
 					{
 						var pin = new MapPin();
-						
+						pin.Position = position1;
 						pin.Tag = message_tag;
 						pin.Address = message_address;
 						pin.Icon = null;

@@ -127,8 +127,10 @@ public sealed class Phone
         element.Handler = handler;
     }
 
+    // a one-button alert (a notice) has nothing to choose: it is shown through Log and dismissed
     async Task<bool> Alert(Page page, AlertArguments a)
-        => a.Accept != null && Same(await Answer(new Dialog("alert", page.GetType().Name, a.Title, a.Message, [a.Accept, a.Cancel])), a.Accept);
+        => a.Accept == null ? Notice($"alert on {page.GetType().Name}: {a.Title} | {a.Message} [{a.Cancel}]")
+            : Same(await Answer(new Dialog("alert", page.GetType().Name, a.Title, a.Message, [a.Accept, a.Cancel])), a.Accept);
 
     async Task<string> Sheet(Page page, ActionSheetArguments a)
     {
@@ -139,6 +141,8 @@ public sealed class Phone
 
     Task<string> Prompt(Page page, PromptArguments a)
         => Answer(new Dialog("prompt", page.GetType().Name, a.Title, a.Message, [a.Accept, a.Cancel], a.InitialValue));
+
+    bool Notice(string text) { Log?.Invoke(text); return false; }
 
     static bool Same(string answer, string button) => string.Equals(answer?.Trim(), button, StringComparison.OrdinalIgnoreCase);
 

@@ -31,6 +31,16 @@ public class NavigationModalJobsTests(AppFixture app)
         return false;
     }
 
+    /// <summary>Back on the map tab's root page, as a tap on the tab would leave it.</summary>
+    MapPage Map()
+    {
+        app.Phone.Loop.Run(() => ((AppShell)Shell.Current).ChangeTab("NavTab"));
+        app.Phone.Loop.WaitIdle(Wait);
+        app.Phone.Loop.Run(() => Shell.Current.Navigation.PopToRootAsync(false));
+        app.Phone.Loop.WaitIdle(Wait);
+        return app.Phone.Loop.Run(() => (MapPage)Shell.Current.CurrentPage);
+    }
+
     Page Current => app.Phone.Loop.Run(() => Shell.Current.CurrentPage);
 
     void Back()
@@ -52,7 +62,7 @@ public class NavigationModalJobsTests(AppFixture app)
     [Fact]
     public void Tides_nearest_stations_open_the_days_highs_and_lows()
     {
-        var map = app.Phone.Loop.Run(() => (MapPage)Shell.Current.CurrentPage);
+        var map = Map();
         Assert.True(Soon(() => Db.GetTideStations().Result?.Count() >= 4)); // stations came from the tides server at start
 
         Call(map, "LoadTideSelection", new Mapsui.UI.Maui.Position(59.0, -158.75));
@@ -68,5 +78,256 @@ public class NavigationModalJobsTests(AppFixture app)
         Assert.All(vm.TideData, p => Assert.InRange(p.t.Date, DateTime.Today, DateTime.Today.AddDays(1)));
         Assert.InRange(vm.TideHeight, vm.TideData.Min(p => p.v), vm.TideData.Max(p => p.v));
         Back();
+    }
+
+    /// <summary>Adds user waypoints north of the current position, the given nautical miles away.</summary>
+    List<Waypoint> AddWaypoints(params double[] miles)
+    {
+        var here = App.CurrentPosition;
+        var list = miles.Select(nm => new Waypoint { Name = $"wp-{Guid.NewGuid():N}", Lat = here.Latitude + nm / 60, Lng = here.Longitude }).ToList();
+        foreach (var w in list) Db.AddWaypoint(w).GetAwaiter().GetResult();
+        return list;
+    }
+
+    [Fact]
+    public void Waypoints_listed_with_distance_edited_and_deleted_out_of_routes()
+    {
+        var wps = AddWaypoints(30, 6);
+        var route = new Route { Name = $"r-{Guid.NewGuid():N}", Waypoints = [wps[0].GUID, wps[1].GUID] };
+        Db.AddRoute(route).GetAwaiter().GetResult();
+        var map = Map();
+
+        Call(map, "PushWaypointsPage", null, EventArgs.Empty);
+        var list = app.Phone.Loop.Run(() => (ViewWaypointsPage)Current);
+        var vm = (BrideZa.ViewModels.ViewWaypointsViewModel)list.BindingContext;
+        Assert.True(Until(() => vm.Waypoints.Count(w => wps.Any(x => x.GUID == w.GUID)) == 2));
+        var shown = app.Phone.Loop.Run(() => vm.Waypoints.Where(w => wps.Any(x => x.GUID == w.GUID)).ToList());
+        Assert.Equal(wps[1].GUID, shown[0].GUID); // nearest first
+        Assert.InRange(shown[0].Distance, 5.9, 6.1);
+
+        Call(list, "TapGestureRecognizer_Tapped", null, new TappedEventArgs(shown[0]));
+        var edit = app.Phone.Loop.Run(() => (EditWaypointPage)Current);
+        var evm = (BrideZa.ViewModels.EditWaypointViewModel)edit.BindingContext;
+        app.Phone.Loop.Run(() =>
+        {
+            evm.WaypointEdit.Name += "-edited";
+            evm.WaypointEdit.Description = "reef";
+            evm.WaypointEdit.LoadOnMap = false;
+        });
+        var icon = "DrasaRo.Resources.Icons.buoy.png"; // the first commit ships no icon resources, so Icons is empty
+        Call(edit, "Icon_Tapped", null, new TappedEventArgs(new LogIcons { Name = icon }));
+        Back(); // leaving saves
+        var saved = Db.GetWaypoints(false).Result.Single(w => w.GUID == wps[1].GUID);
+        Assert.Equal((wps[1].Name + "-edited", "reef", false, icon), (saved.Name, saved.Description, saved.LoadOnMap, saved.IconSource));
+
+        Call(list, "TapGestureRecognizer_Tapped", null, new TappedEventArgs(saved));
+        edit = app.Phone.Loop.Run(() => (EditWaypointPage)Current);
+        app.Phone.Answers.Enqueue("Delete");
+        Call(edit, "DeleteWaypoint_Clicked", null, EventArgs.Empty);
+        Assert.DoesNotContain(Db.GetWaypoints(false).Result, w => w.GUID == wps[1].GUID);
+        Assert.Equal([wps[0].GUID], Db.GetRoutes().Result.Single(r => r.GUID == route.GUID).Waypoints);
+        Assert.Same(list, Current);
+        Back();
+    }
+
+    [Fact]
+    public void Routes_built_in_order_coloured_exported_and_deleted()
+    {
+        var wps = AddWaypoints(1, 2, 3);
+        var map = Map();
+        Call(map, "PushRoutesPage", null, EventArgs.Empty);
+        var routes = app.Phone.Loop.Run(() => (RoutesList)Current);
+        Call(routes, "NewRoute_Clicked", null, EventArgs.Empty);
+        var page = app.Phone.Loop.Run(() => (EditRoutePage)Current);
+        var vm = (BrideZa.ViewModels.EditRouteViewModel)page.BindingContext;
+        Assert.True(Until(() => wps.All(w => vm.AllWaypoints.Any(a => a.GUID == w.GUID))));
+        var name = $"route-{Guid.NewGuid():N}";
+        app.Phone.Loop.Run(() =>
+        {
+            foreach (var w in wps) vm.AddRouteWaypoints(vm.AllWaypoints.First(a => a.GUID == w.GUID));
+            vm.RemoveRouteWaypoints(vm.WaypointList[1]);
+            vm.RouteEdit.Name = name;
+            vm.RouteEdit.LoadOnMap = true; // "Display on map": export asks for it
+            vm.SelectedColorName = vm.ColorNames.First(c => c != "Black");
+        });
+        Assert.True(app.Phone.Loop.Run(() => vm.SaveRoute()).GetAwaiter().GetResult());
+        var saved = Db.GetRoutes().Result.Single(r => r.Name == name);
+        Assert.Equal([wps[0].GUID, wps[2].GUID], saved.Waypoints);
+        Assert.Equal(vm.SelectedColorName, saved.ColorLine);
+
+        app.Phone.Loop.Run(() => vm.ExportGeoJson());
+        app.Phone.Loop.WaitIdle(Wait);
+        var path = Path.Combine(app.Home, name + ".json");
+        Assert.Contains($"share file {path}", app.Phone.Opened);
+        var geo = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(path));
+        Assert.Equal(["Point", "Point", "LineString"], geo["features"]!.Select(f => (string)f["geometry"]!["type"]!));
+
+        app.Phone.Answers.Enqueue("Delete");
+        Call(page, "Delete_Clicked", null, EventArgs.Empty);
+        Assert.DoesNotContain(Db.GetRoutes().Result, r => r.Name == name);
+        Assert.Same(routes, Current);
+        Back();
+    }
+
+    [Fact]
+    public void Settings_saved_on_leaving_clear_tides_feedback_and_about()
+    {
+        Call(Map(), "LoadSettings", null, EventArgs.Empty);
+        var settings = app.Phone.Loop.Run(() => (SettingsPage)Current);
+        var vm = (BrideZa.ViewModels.SettingsViewModel)settings.BindingContext;
+        app.Phone.Loop.Run(() => vm.Items.TidesListToShowOnMap = 7);
+
+        using var db = new SQLite.SQLiteConnection(Path.Combine(app.Home, "MySQLite.db3"));
+        Assert.True(Soon(() => db.Table<TidePrediction>().Count() > 0)); // the offline tides loaded at start
+        app.Phone.Answers.Enqueue("Ok");
+        Call(settings, "ClearLocalTides", null, EventArgs.Empty);
+        Assert.True(Soon(() => db.Table<TidePrediction>().Count() == 0));
+
+        var body = $"feedback-{Guid.NewGuid():N}";
+        Call(settings, "SendFeedback", null, EventArgs.Empty);
+        var feedback = app.Phone.Loop.Run(() => (FeedbackPage)Current);
+        app.Phone.Loop.Run(() => ((BrideZa.ViewModels.FeedbackViewModel)feedback.BindingContext).Feedback = body);
+        Call(feedback, "Send_Clicked", null, EventArgs.Empty);
+        var state = app.Server.Services.GetRequiredService<BrideZaServer.State>();
+        lock (state) Assert.Contains(state.Feedback, f => f["body"] == body && f["PurchaseToken"] == vm.Items.SubValidationToken);
+        Assert.Same(settings, Current); // back after the thank-you
+
+        Call(settings, "AboutButton", null, EventArgs.Empty);
+        var about = app.Phone.Loop.Run(() => ((StackLayout)((AboutPage)Current).Content).Children.OfType<Label>().Select(l => l.Text).ToList());
+        Assert.Equal(["BrideZa", "Version " + typeof(App).Assembly.GetName().Version], about);
+        Back();
+
+        Back(); // leaving the settings page saves the row the start reads
+        Assert.Equal(7, Db.GetSetting(1).Result.TidesListToShowOnMap);
+    }
+
+    [Fact]
+    public void Watch_alarm_alerts_and_sounds_at_zero_resets_and_stops()
+    {
+        Call(Map(), "WatchAlarm_Clicked", null, EventArgs.Empty);
+        var page = app.Phone.Loop.Run(() => (WatchAlarmControlModal)Current);
+        var vm = (WatchAlarmControlViewModel)page.BindingContext;
+        var buttons = app.Phone.Loop.Run(() => ((StackLayout)page.Content).Children.OfType<Button>().ToList()); // Start / Reset, Stop
+        void Tap(int i) => app.Phone.Loop.Run(() => ((IButtonController)buttons[i]).SendClicked());
+        var history = () => app.Phone.Loop.Run(() => vm.Resethistory.Select(h => h.Type).ToList());
+        var player = Plugin.SimpleAudioPlayer.CrossSimpleAudioPlayer.Current;
+        var answer = app.Phone.Answer;
+        DrasaRo.Platform.Dialog alarm = null;
+        var stop = new TaskCompletionSource<string>();
+        app.Phone.Answer = d => d.Title == "Watch Alarm" ? Task.FromResult(alarm = d).ContinueWith(_ => stop.Task).Unwrap() : answer(d);
+        try
+        {
+            app.Phone.Loop.Run(() => vm.CountdownValue = 0);
+            Tap(0);
+            Assert.True(Soon(() => alarm != null)); // at zero
+            Assert.Equal(["Reset", "Stop"], alarm.Buttons);
+            Assert.True(Soon(() => player.IsPlaying)); // unanswered for five seconds: the sound plays
+            stop.SetResult("Stop");
+            Assert.True(Soon(() => !player.IsPlaying));
+            Assert.Equal(["Stopped", "Alarm Sounding", "Start"], history().Take(3));
+
+            app.Phone.Loop.Run(() => vm.CountdownValue = 15);
+            Assert.True(Soon(() => { Tap(0); return history()[0] == "Start"; })); // once the stopped clock has ended
+            Assert.True(Soon(() => vm.TimerCount < TimeSpan.FromMinutes(-14))); // counting down
+            Tap(0);
+            Tap(1);
+            Assert.Equal(["Stopped", "Reset", "Start"], history().Take(3));
+        }
+        finally
+        {
+            app.Phone.Answer = answer;
+            Back();
+        }
+    }
+
+    [Fact]
+    public void Weather_for_a_point_shows_forecast_days_and_marine_zone()
+    {
+        var map = Map();
+        var days = app.Phone.Loop.Run(() => App.AppSettings.WeatherForcastedDefaultDays);
+        app.Phone.Answers.Enqueue("Get Weather");
+        Call(map, "LongClick", new Mapsui.UI.Maui.Position(58.8, -158.6));
+        var vm = (BrideZa.ViewModels.WeatherViewModel)app.Phone.Loop.Run(() => (WeatherDetail)Current).BindingContext;
+        Assert.True(Until(() => vm.NOAAWeather != null));
+        Assert.Equal(days + 1, vm.Weather.days.Count); // today through today + days
+        Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), vm.Weather.days[0].datetime);
+        Assert.Equal(("PKZ901", "Nushagak Bay"), (vm.NOAAWeather.ZoneID, vm.NOAAWeather.ZoneName));
+        Assert.NotEmpty(vm.NOAAWeather.WeatherList);
+        Back();
+    }
+
+    [Fact]
+    public void Tide_overlay_shows_the_chosen_station_and_the_station_list_searches_by_name()
+    {
+        var map = Map();
+        Assert.True(Soon(() => Db.GetTideStations().Result?.Count() >= 4));
+        app.Phone.Answers.Enqueue("Ok"); // "To enable the tide overlay please select a tide station."
+        Call(map, "TideOverlay_Clicked", null, EventArgs.Empty);
+        app.Phone.Answers.Enqueue("View Tides");
+        Call(map, "LongClick", new Mapsui.UI.Maui.Position(58.85, -158.55));
+        var nearest = app.Phone.Loop.Run(() => ((IEnumerable<NoaaTideStations>)Field<CollectionView>(map, "TideStationList").ItemsSource).First());
+        Call(map, "TapGestureRecognizer_Tapped", null, new TappedEventArgs(nearest));
+        Assert.True(app.Phone.Loop.Run(() => Field<ContentView>(map, "TideOverlayView").IsVisible));
+        var overlay = app.Phone.Loop.Run(() => (TideViewModalViewModel)Field<StackLayout>(map, "TideOverlayStackLayout").BindingContext);
+        Assert.Equal("Clarks Point, Nushagak Bay", overlay.Station.name);
+        Assert.True(Until(() => overlay.TideChartData.Count > 0));
+        Assert.Same(map, Current); // chosen for the overlay, not opened
+        Call(map, "TideOverlayGestureRecognizer_Tapped", null, EventArgs.Empty);
+
+        Call(map, "LoadTideStationsList_Clicked", null, EventArgs.Empty);
+        var list = app.Phone.Loop.Run(() => (TideStationList)Current);
+        var vm = (TideStationModalViewModel)list.BindingContext;
+        app.Phone.Loop.Run(() => Field<SearchBar>(list, "SearchBar").Text = "nushagak");
+        Assert.True(Until(() => vm.TideStationList.Count == 2));
+        Call(list, "TapGestureRecognizer_Tapped", null, new TappedEventArgs(vm.TideStationList.First(s => s.id == "9465374")));
+        Assert.Equal("Dillingham, Nushagak River", app.Phone.Loop.Run(() => ((TideViewModalViewModel)Current.BindingContext).Station.name));
+        Back();
+        Back();
+    }
+
+    [Fact]
+    public void Distance_helper_takes_x_as_longitude_and_shrinks_it_with_latitude()
+    {
+        Assert.Equal(60.0, MapPage.DistanceInKnots(new Mapsui.MPoint(-158, 59), new Mapsui.MPoint(-158, 60)));
+        Assert.Equal(30.4, MapPage.DistanceInKnots(new Mapsui.MPoint(-158, 59.5), new Mapsui.MPoint(-157, 59.5))); // about 60 nm x cos 59.5
+        Assert.Equal(21598.3, MapPage.DistanceInKnots(null, new Mapsui.MPoint(0, 0))); // no point: far beyond any station
+    }
+
+    [Fact]
+    public void Stations_in_area_widen_the_box_up_to_three_degrees()
+    {
+        Assert.True(Soon(() => Db.GetTideStations().Result?.Count() >= 4));
+        Assert.Equal(["9454050"], Db.GetStationsInArea(61.5, -147.3, 1).Result.Select(s => s.id)); // Cordova, 1.55 degrees of longitude away
+        Assert.Empty(Db.GetStationsInArea(30, -140, 1).Result);
+        Assert.Equal(["9447130"], Db.GetTideStations("", "9447130").Result.Select(s => s.id));
+        Assert.Equal(["9447130"], Db.GetTideStations("wa").Result.Select(s => s.id)); // by name or state
+    }
+
+    [Fact]
+    public void Route_export_needs_display_on_map_and_two_waypoints()
+    {
+        var wps = AddWaypoints(4, 5);
+        var vm = app.Phone.Loop.Run(() => new BrideZa.ViewModels.EditRouteViewModel());
+        var opened = app.Phone.Opened.Count;
+        foreach (var (guids, onMap) in new[] { (new List<string> { wps[0].GUID }, true), (wps.Select(w => w.GUID).ToList(), false) })
+        {
+            app.Phone.Loop.Run(() => vm.RouteEdit = new Route { Name = $"x-{Guid.NewGuid():N}", Waypoints = guids, LoadOnMap = onMap });
+            app.Phone.Loop.Run(() => vm.ExportGeoJson());
+            app.Phone.Loop.WaitIdle(Wait);
+            Assert.False(File.Exists(Path.Combine(app.Home, vm.RouteEdit.Name + ".json")));
+        }
+        Assert.Equal(opened, app.Phone.Opened.Count);
+    }
+
+    [Fact]
+    public void System_waypoints_open_read_only()
+    {
+        var vm = app.Phone.Loop.Run(() =>
+        {
+            var edit = new BrideZa.ViewModels.EditWaypointViewModel();
+            edit.ApplyQueryAttributes(new Dictionary<string, object> { ["waypoint"] = Newtonsoft.Json.JsonConvert.SerializeObject(new Waypoint { WayPointType = "SystemCreated" }) });
+            return edit;
+        });
+        Assert.True(vm.ReadOnly);
     }
 }

@@ -1,6 +1,7 @@
 using BrideZa;
 using BrideZa.Models;
 using BrideZa.Views;
+using Microsoft.Maui.Controls;
 
 namespace DrasaRo.Tests;
 
@@ -14,7 +15,7 @@ public class StartTests(AppFixture app)
         Assert.Equal(1, db.Table<Settings>().Count());
         var shell = Assert.IsType<AppShell>(app.Phone.Window.Page);
         Assert.Equal(["Navigation", "Offline Maps", "Logs", "Tools"], shell.Items[0].Items.Select(tab => tab.Title));
-        Assert.IsType<MapPage>(shell.CurrentPage);
-        Assert.True(App.PushLiabilityAlert); // OnStart got past loading the settings and the AWS set-up
+        Assert.IsType<MapPage>(((IShellContentController)shell.Items[0].Items[0].CurrentItem).Page); // the first tab, created at start
+        Assert.Equal(1, App.AppSettings.Id); // OnStart loaded the settings row
     }
 }

@@ -46,9 +46,10 @@ namespace BrideZa.ViewModels.ModalViewModels
             if (query.TryGetValue("tracklinesGUID", out var trackLine))
                 TrackLineGUID = HttpUtility.UrlDecode(trackLine as string);
 
-            // The log's catches as JSON, written by System.Text.Json.
+            // The log's catches as JSON, written by System.Text.Json; unescaped without turning the
+            // '+' of their dates' offsets into spaces.
             if (query.TryGetValue("catches", out var catches))
-                Catches = JsonSerializer.Deserialize<List<Catch>>(HttpUtility.UrlDecode(catches as string)) ?? new List<Catch>();
+                Catches = JsonSerializer.Deserialize<List<Catch>>(Uri.UnescapeDataString(catches as string)) ?? new List<Catch>();
         }
     }
 }
