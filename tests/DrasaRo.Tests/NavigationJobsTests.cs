@@ -81,10 +81,10 @@ public class NavigationJobsTests(AppFixture app)
             var display = app.Phone.Loop.Run(() => Map.GetVisualTreeDescendants().OfType<Switch>().Single(s => Grid.GetRow(s) == 2));
             app.Phone.Loop.Run(() => { display.IsToggled = !display.IsToggled; display.IsToggled = !display.IsToggled; });
             Assert.True(Until(() => app.Phone.Loop.Run(() => Find<ChartMapView>("mapView").Drawables.Any(d => d.Label == "navjobs-line"))));
+            CrossSimpleAudioPlayer.Current.Loop = false; // an earlier alarm may have left the player looping
             App.CurrentPosition = new Location(47.0005, -122.0);
-            // the alarm sounds and switches the line alarm off (its one-button alert never reaches Phone.Answer)
-            Assert.True(Until(() => CrossSimpleAudioPlayer.Current.Loop));
-            Assert.False(vm.settings.LineAlarm);
+            // the alarm sounds and switches the line alarm off
+            Assert.True(Until(() => CrossSimpleAudioPlayer.Current.Loop && !vm.settings.LineAlarm));
             Assert.Equal("0.03", vm.inlandSlider.DistToLines);
         }
         finally

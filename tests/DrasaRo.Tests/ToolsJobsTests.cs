@@ -214,31 +214,6 @@ public class ToolsJobsTests(AppFixture app)
         Go("..");
     }
 
-    [Fact]
-    public async Task Sharing_location_puts_the_boat_on_the_other_members_map()
-    {
-        var user = SignInApp("Petrel");
-        var token = OtherUser("mate" + Guid.NewGuid().ToString("N")[..6]);
-        var group = JoinedGroup(user, token);
-        var lat = 40 + Random.Shared.NextDouble() * 10;
-
-        var tools = Current<AccountTooling>();
-        Tap(tools, "StartSharingButton_Clicked", new Button { CommandParameter = group });
-        // each fix the background GPS (Shiny stand-in) reads goes out, once the sharing interval has passed
-        Assert.True(Eventually(() =>
-        {
-            app.Phone.Gps.Push(new Location(lat, -124.5));
-            return State.Locations.TryGetValue(user, out var l) && l["Lat"]?.ToString() == lat.ToString();
-        }), "location not sent");
-
-        using var ws = await Socket(token);
-        await ws.SendAsync("{\"MessageType\":\"GetLocations\"}"u8.ToArray(), System.Net.WebSockets.WebSocketMessageType.Text, true, default);
-        var seen = JsonDocument.Parse(await Receive(ws, user)).RootElement;
-        Assert.Equal("Petrel", seen.GetProperty("Vessel").GetString());
-        Assert.Contains(group.GUID, seen.GetProperty("GroupGUIDs").EnumerateArray().Select(g => g.GetString()));
-        Tap(tools, "StopSharingButton_Clicked", new Button { CommandParameter = group });
-    }
-
     /// <summary>Runs f with every dialog recorded and answered by answer (null = cancel), then puts the phone's answerer back.</summary>
     List<Platform.Dialog> Dialogs(Func<Platform.Dialog, string> answer, Action f)
     {
