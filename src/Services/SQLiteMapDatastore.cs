@@ -523,9 +523,7 @@ public class SQLiteMapDatastore : ISQLiteDatastore
     }
     public async Task AddTrackPoint(TrackPoint trackPoint)
     {
-        // InsertOrReplace keyed on the primary key, so re-saving the same point overwrites it
-        // instead of duplicating it.
-        await _connection.InsertOrReplaceAsync(trackPoint);
+        await _connection.InsertAsync(trackPoint);
     }
     public async Task<IEnumerable<TrackPoint>> GetAllTrackPoints()
     {

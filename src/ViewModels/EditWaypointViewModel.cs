@@ -302,12 +302,41 @@ namespace BrideZa.ViewModels
                 // form.
                 WaypointEdit.GroupGUIDList = string.Join(",", groupslist.ToArray()).Replace(" ", "");
 
-                UpdateSharing();
+                // A new version: a send of the same one (as when it was shared) holds back sends
+                // of it for 5 minutes, and the message below carries the new group list too.
+                WaypointEdit.LastUpdatedTicks = DateTime.UtcNow.Ticks;
 
                 // Update the group with the waypoint removed
                 App.LocationSharing.SendWaypointorRoute(WaypointEdit, null, group.GUID);
 
                 // refresh the shared groups
+                LoadSharedGroups();
+            }
+            catch (Exception ex)
+            {
+                Debug.WriteLine(ex);
+            }
+        }
+
+        /// <summary>
+        /// The counterpart of StopSharingGroup: the group holds the waypoint and the waypoint names
+        /// the group, then the waypoint is sent.
+        /// </summary>
+        public async void ShareWithGroup(Group group)
+        {
+            try
+            {
+                if (!group.SharedFeaturesGUIDs.Contains(WaypointEdit.GUID))
+                    group.SharedFeaturesGUIDs.Add(WaypointEdit.GUID);
+                await SqlDataStore.UpdateGroup(group);
+
+                var groupslist = new List<string>((WaypointEdit.GroupGUIDList ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries));
+                if (!groupslist.Contains(group.GUID))
+                    groupslist.Add(group.GUID);
+                WaypointEdit.GroupGUIDList = string.Join(",", groupslist);
+                WaypointEdit.LastUpdatedTicks = DateTime.UtcNow.Ticks;
+
+                UpdateSharing();
                 LoadSharedGroups();
             }
             catch (Exception ex)

@@ -372,7 +372,7 @@ namespace BrideZa.ViewModels
                                 if ((typeof(LabelStyle)) == style.GetType())
                                 {
                                     var TrackColor = ((LabelStyle)style).ForeColor;
-                                    var color = App.LocationSharing.ColorListCodes[SearchGridColor];
+                                    var color = settings.CodedGrid ? App.LocationSharing.ColorListCodes[SearchGridColor] : null; // uncoded cells are found by label alone
                                     // Built in the order alpha, blue, green, red, so
                                     // ColorListCodes values must use that order to match.
                                     var color1 = TrackColor.A.ToString() + "," + TrackColor.B.ToString() + "," + TrackColor.G.ToString() + "," + TrackColor.R.ToString();

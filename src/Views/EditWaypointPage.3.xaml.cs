@@ -8,6 +8,21 @@ namespace BrideZa.Views;
 
 public partial class EditWaypointPage : ContentPage
 {
+    // Item template for the group share list: a row per group, tapped to share with it.
+    private DataTemplate CreateGroupShareTemplate()
+    {
+        return new DataTemplate(() =>
+        {
+            var groupTap = new TapGestureRecognizer();
+            groupTap.Tapped += GroupShare_Tapped;
+            groupTap.SetBinding(TapGestureRecognizer.CommandParameterProperty, ".");
+            var groupNameLabel = new Label { Padding = 10 };
+            groupNameLabel.SetBinding(Label.TextProperty, "GroupName");
+            groupNameLabel.GestureRecognizers.Add(groupTap);
+            return groupNameLabel;
+        });
+    }
+
     private DataTemplate CreateSharedGroupTemplate()
     {
         // This factory runs once per row, so each row gets its own controls.

@@ -54,8 +54,9 @@ public partial class EditWaypointPage : ContentPage
         }
     }
 
-    private void ShareWaypointButton_Clicked(object sender, EventArgs e)
+    private async void ShareWaypointButton_Clicked(object sender, EventArgs e)
     {
+        GroupShareList.ItemsSource = await vm.SqlDataStore.GetGroups();
         GroupShareMenuView.IsVisible = true;
     }
 
@@ -71,6 +72,12 @@ public partial class EditWaypointPage : ContentPage
         vm.WaypointEdit.IconSource = tappedIcon.Name;
         // Reloading the options moves the "Current" mark to the chosen icon.
         vm.LoadIconOptions();
+    }
+
+    private void GroupShare_Tapped(object sender, EventArgs e)
+    {
+        vm.ShareWithGroup((Group)((TappedEventArgs)e).Parameter);
+        GroupShareMenuView.IsVisible = false;
     }
 
     private void StopSharingButton_Clicked(object sender, EventArgs e)
@@ -312,8 +319,8 @@ public partial class EditWaypointPage : ContentPage
         closeTap.Tapped += CloseGroupShare_Tapped;
         closeLabel.GestureRecognizers.Add(closeTap);
 
-        // No item template exists for the group share list, so it keeps the default one.
-        GroupShareList = new CollectionView();
+        // The user's groups, filled when Share is tapped; tapping one shares the waypoint with it.
+        GroupShareList = new CollectionView { ItemTemplate = CreateGroupShareTemplate() };
 
         TidePopupStackLayout = new StackLayout
         {

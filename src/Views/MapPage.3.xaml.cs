@@ -869,12 +869,12 @@ public partial class MapPage : ContentPage
             if (_vm.settings.CurrentOverlay != string.Empty && _vm.settings.DownloadingOverlays == false)
             {
                 bool overlayPath = true;
-                var mbTileMaps = await _vm.datastore.GetMapsAsync();
+                var mbTileMaps = await _vm.datastore.GetLocalMapsAsync(null);
                 foreach (var map in mbTileMaps)
                 {
                     // Every stored overlay must still have its tiles on disk. One missing path is
                     // enough to offer redownload or clear for all of them.
-                    if (CheckFilePathForTiles(map.LocalPath))
+                    if (CheckFilePathForTiles(Path.Combine(map.LocalPath, map.FileName)))
                     {
                         ShowHideLoadingAnimation(false);
                     }
@@ -951,6 +951,7 @@ public partial class MapPage : ContentPage
 
                 }
             }
+            LoadMapOverlays(false, displayOverlaysMissingError);
         }
         catch (Exception ex)
         {
@@ -959,11 +960,11 @@ public partial class MapPage : ContentPage
     }
 
     /// <summary>
-    /// An overlay's tiles are on disk when its folder exists.
+    /// An overlay's tiles are on disk when its file exists.
     /// </summary>
     private bool CheckFilePathForTiles(string path)
     {
-        return !string.IsNullOrEmpty(path) && Directory.Exists(path);
+        return !string.IsNullOrEmpty(path) && File.Exists(path);
     }
 
     private void ShowHideLoadingAnimation(bool show)

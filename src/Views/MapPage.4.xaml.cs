@@ -394,12 +394,17 @@ namespace BrideZa.Views
 
         private async void StartTrackMonitor()
         {
-           
+            while (_continueTrackMonitor && _vm.settings.TracklinesEnabled)
+            {
+                SaveTrackLinePosition(_currentTrack.GUID, _currentTrack.Name);
+                await Task.Delay(TimeSpan.FromSeconds(_vm.settings.TrackLineInterval));
+            }
         }
 
         private void TracklinesEnabled_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-
+            if (e.PropertyName == nameof(Switch.IsToggled) && ((Switch)sender).IsToggled)
+                StartTrackMonitor();
         }
 
         private void SaveTrackLinePosition(string group = "Default", string name = "Default")
@@ -432,9 +437,15 @@ namespace BrideZa.Views
             DisplayAlert("Track Line", "Track line " + _currentTrack.Name + " has been loaded", "Ok");
         }
 
-        private void SaveTrackLine_Clicked(object? sender, EventArgs e)
+        private async void SaveTrackLine_Clicked(object? sender, EventArgs e)
         {
-
+            var name = await DisplayPromptAsync("Save Track", "Track name", initialValue: _currentTrack.Name);
+            if (string.IsNullOrWhiteSpace(name))
+                return;
+            _currentTrack.Name = name;
+            _currentTrack.TrackPoint = (await _vm.SqlDataStore.GetTrackLinePoints(_currentTrack.GUID)).ToList();
+            _vm.SaveTrackLine(_currentTrack);
+            popupMenuView.IsVisible = false;
         }
 
         private async void LoadTrack_Clicked(object sender, EventArgs e)

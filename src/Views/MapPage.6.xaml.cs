@@ -359,6 +359,7 @@ namespace BrideZa.Views
 					{
 						var pin = new MapPin();
 						pin.Position = position1;
+						pin.Label = e.LocationResponse.Vessel;
 						pin.Tag = message_tag;
 						pin.Address = message_address;
 						pin.Icon = null;
@@ -366,6 +367,9 @@ namespace BrideZa.Views
 						pin.UniqueIdentifier = uniqueIdentifierTmp;
 						pin.MaxVisible = message_maxvisible;
 						pin.IconImageKey = message_icon;
+						// The sender's earlier pin is replaced by this update.
+						foreach (var old in mapView.Pins.OfType<MapPin>().Where(p => uniqueIdentifierTmp != "" && p.UniqueIdentifier == uniqueIdentifierTmp).ToList())
+							mapView.Pins.Remove(old);
 						mapView.Pins.Add(pin);
 					}catch(Exception){
 					}

@@ -81,6 +81,9 @@ public partial class MapPage : ContentPage
         {
         }
 
+    private void NotificationReceived(object sender, Notification e)
+        => MainThread.BeginInvokeOnMainThread(() => _vm.NotificationList.Add(e));
+
     
     public MapPage(ISQLiteDatastore sqlDatastore)
     {
@@ -508,6 +511,7 @@ private void UpdateAisCallout(bool enabled)
         DeviceDisplay.MainDisplayInfoChanged += OnMainDisplayInfoChanged;
         App.LocationSharing.OnLocationMessageReceived += LocationMsgReceived;
         App.LocationSharing.ChatMessageEventHandler += ChatMsgReceived;
+        App.NotificationHandler += NotificationReceived;
         App.LocationSharing.OnWaypointRouteReceived += WaypointRecieved;
 
         App.AISLocalMessageHandler += LocationMsgReceived;
@@ -821,6 +825,7 @@ private void UpdateAisCallout(bool enabled)
         DeviceDisplay.MainDisplayInfoChanged -= OnMainDisplayInfoChanged;
         App.LocationSharing.OnLocationMessageReceived -= LocationMsgReceived;
         App.LocationSharing.ChatMessageEventHandler -= ChatMsgReceived;
+        App.NotificationHandler -= NotificationReceived;
         App.LocationSharing.OnWaypointRouteReceived -= WaypointRecieved;
 
         App.AISLocalMessageHandler -= LocationMsgReceived;

@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Text.Json;
 using BrideZa;
 using BrideZa.Models;
 using BrideZa.Services;
@@ -214,5 +216,178 @@ public class NavigationJobsTests(AppFixture app)
         Assert.True(Until(() => Basemap(l => l.Name == "NOAACharts"), 20));
         app.Phone.Loop.Run(() => picker.SelectedItem = "Streets");
         Assert.True(Until(() => Basemap(l => l.Name != "NOAACharts")));
+    }
+
+    List<TrackPoint> StoredPoints(double lat)
+    {
+        using var db = new SQLite.SQLiteConnection(Path.Combine(app.Home, "MySQLite.db3"));
+        return db.Table<TrackPoint>().Where(p => p.Lat == lat).ToList();
+    }
+
+    /// <summary>Runs use with the map's "Track lines" switch on (the first point is saved at once), then switches
+    /// it off and resets the track.</summary>
+    void Tracking(Action use)
+    {
+        var vm = app.Phone.Loop.Run(() => (MapViewModel)Map.BindingContext);
+        Switch Switch() => Map.GetVisualTreeDescendants().OfType<Switch>().Single(s => Grid.GetRow(s) == 7);
+        vm.settings.TrackLineInterval = 1; // Settings' "Track line interval", so the monitor ends soon after the switch goes off
+        try
+        {
+            app.Phone.Loop.Run(() => Switch().IsToggled = true);
+            use();
+        }
+        finally
+        {
+            app.Phone.Loop.Run(() => Switch().IsToggled = false);
+            Thread.Sleep(1500); // the monitor's last wait ends and it stops
+            vm.settings.TrackLineInterval = 30;
+            Click(Map, "Reset Track");
+            App.CurrentPosition = new Location(10, 10);
+        }
+    }
+
+    [Fact]
+    public void Track_lines_switch_saves_the_boats_positions_as_it_moves_and_save_track_keeps_them()
+    {
+        var store = app.Phone.MauiApp.Services.GetRequiredService<ISQLiteDatastore>();
+        var name = "navjobs-saved-" + Guid.NewGuid().ToString("N")[..6];
+        App.CurrentPosition = new Location(47.2345, -122.3);
+        Tracking(() =>
+        {
+            Assert.True(Until(() => StoredPoints(47.2345).Count > 0));
+            App.CurrentPosition = new Location(47.2355, -122.3); // the boat moves: its next point is kept beside the first
+            Assert.True(Until(() => StoredPoints(47.2355).Count > 0));
+            Assert.NotEmpty(StoredPoints(47.2345));
+            app.Phone.Answers.Enqueue(name);
+            Click(Map, "Save Track");
+            TrackLines saved = null;
+            Assert.True(Until(() => (saved = store.GetTrackLines().GetAwaiter().GetResult().FirstOrDefault(t => t.Name == name)) != null));
+            Assert.Equal(StoredPoints(47.2345)[0].TrackGUID, saved.GUID);
+            Assert.Contains(saved.TrackPoint, p => p.Lat == 47.2345 && p.Lng == -122.3);
+        });
+    }
+
+    [Fact]
+    public void Chat_message_from_another_user_adds_a_notification_that_opens_the_tools_tab()
+    {
+        var vm = app.Phone.Loop.Run(() => (MapViewModel)Map.BindingContext);
+        var shell = (AppShell)app.Phone.Window.Page;
+        var text = "navjobs-" + Guid.NewGuid().ToString("N")[..6];
+        FromSocket(new ChatMessage { User = "another-user", Vessel = "Petrel", MessageString = text, GroupGUID = Guid.NewGuid().ToString() });
+        Notification note = null;
+        Assert.True(Until(() => (note = app.Phone.Loop.Run(() => vm.NotificationList.FirstOrDefault(n => n.Message == "Petrel: " + text))) != null));
+        var settings = vm.settings;
+        try
+        {
+            // the tap on the notification: its template's TapGestureRecognizer, bound to the notification
+            var selected = app.Phone.Loop.Run(() =>
+            {
+                var list = Map.GetVisualTreeDescendants().OfType<CollectionView>().Single(c => c.ItemsSource == vm.NotificationList);
+                var card = (View)list.ItemTemplate.CreateContent();
+                card.BindingContext = note;
+                var tap = card.GestureRecognizers.OfType<TapGestureRecognizer>().Single();
+                typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tap, [card, null]);
+                return App.SelectedNotification;
+            });
+            Assert.Same(note, selected);
+            Assert.DoesNotContain(note, app.Phone.Loop.Run(() => vm.NotificationList.ToList()));
+            Assert.True(Until(() => app.Phone.Loop.Run(() => shell.CurrentPage) is AccountTooling));
+        }
+        finally
+        {
+            app.Phone.Loop.Run(() => shell.ChangeTab("NavTab"));
+            Assert.True(Until(() => app.Phone.Loop.Run(() => shell.CurrentPage) is MapPage));
+            Until(() => vm.settings != settings); // the map reloads its settings on appearing
+            app.Phone.Loop.Run(() => vm.NotificationList.Clear());
+        }
+    }
+
+    /// <summary>A message arriving on the sharing websocket, handed to the app's receive handling.</summary>
+    static void FromSocket(object message)
+    {
+        var socket = typeof(LocationToolsClass).GetField("_webService", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(App.LocationSharing);
+        socket.GetType().GetMethod("ProcessReceivedMessage", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(socket, [JsonSerializer.Serialize(message)]);
+    }
+
+    static LocationResponseMessage Shared(string user, string group, double lat, DateTime updated) => new()
+    {
+        LocationType = "UserLocation", User = "mate", Vessel = "Petrel", UserGUID = user, GroupGUIDs = [group],
+        LocationMessageInfo = new() { Lat = $"{lat}", Lng = "-124.4", Spd = "6", Hdg = "180", UpdatedTime = $"{updated.ToUniversalTime().Ticks}" },
+    };
+
+    /// <summary>Runs use with a displayed group in the datastore, then removes it and its members' pins.</summary>
+    void WithGroup(Action<string, Func<string, List<Pin>>> use)
+    {
+        var store = app.Phone.MauiApp.Services.GetRequiredService<ISQLiteDatastore>();
+        var map = Find<ChartMapView>("mapView");
+        var group = new Group { GroupName = "navjobs-group" }; // shown on the map by default
+        store.UpdateGroup(group).GetAwaiter().GetResult();
+        List<Pin> Pins(string user) => app.Phone.Loop.Run(() => map.Pins.Where(p => (p.Tag as string)?.Contains("UserShared:" + user) == true).ToList());
+        try { use(group.GUID, Pins); }
+        finally
+        {
+            store.DeleteGroup(group);
+            app.Phone.Loop.Run(() => { foreach (var p in map.Pins.Where(p => (p.Tag as string)?.Contains(group.GUID) == true).ToList()) map.Pins.Remove(p); });
+        }
+    }
+
+    [Fact]
+    public void Group_members_shared_position_shows_as_a_labelled_pin_that_moves_with_the_next_message() => WithGroup((group, pins) =>
+    {
+        var user = Guid.NewGuid().ToString();
+        FromSocket(Shared(user, group, 45.1, DateTime.UtcNow));
+        Assert.True(Until(() => pins(user) is [var p] && p.Position.Latitude == 45.1 && p.Label == "Petrel"));
+        FromSocket(Shared(user, group, 45.2, DateTime.UtcNow));
+        Assert.True(Until(() => pins(user) is [var p] && p.Position.Latitude == 45.2));
+    });
+
+    [Fact]
+    public void Shared_boat_older_than_the_removal_setting_is_dropped_by_the_age_check() => WithGroup((group, pins) =>
+    {
+        var vm = app.Phone.Loop.Run(() => (MapViewModel)Map.BindingContext);
+        var (stale, fresh) = (Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
+        vm.settings.RemoveGroupBoatsAfterMinutes = 5; // Settings' "remove group boats after"
+        try
+        {
+            FromSocket(Shared(stale, group, 44.1, DateTime.UtcNow.AddMinutes(-7)));
+            FromSocket(Shared(fresh, group, 44.2, DateTime.UtcNow));
+            Assert.True(Until(() => pins(stale).Count == 1 && pins(fresh).Count == 1));
+            // the once-a-minute age check, run now
+            app.Phone.Loop.Run(() => typeof(MapPage).GetMethod("CheckForAnnotationObjects", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Map, []));
+            Assert.True(Until(() => pins(stale).Count == 0));
+            Assert.Single(pins(fresh));
+        }
+        finally
+        {
+            vm.settings.RemoveGroupBoatsAfterMinutes = 60;
+        }
+    });
+
+    [Fact]
+    public void Follow_me_keeps_the_map_following_until_the_map_is_touched()
+    {
+        var map = Find<ChartMapView>("mapView");
+        void Touch() => app.Phone.Loop.Run(() =>
+            ((EventHandler<Mapsui.UI.TouchedEventArgs>)typeof(MapView).GetField("TouchMove", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(map))
+                .Invoke(map, new Mapsui.UI.TouchedEventArgs()));
+        // a pan switches Mapsui's own follow off; following switches it back on
+        bool Following()
+        {
+            app.Phone.Loop.Run(() => map.MyLocationFollow = false);
+            Thread.Sleep(700);
+            return app.Phone.Loop.Run(() => map.MyLocationFollow);
+        }
+        Touch(); // not following, whatever the start left
+        Click(Map, "Follow");
+        try
+        {
+            Assert.True(Following());
+            Assert.True(Following());
+        }
+        finally
+        {
+            Touch();
+        }
+        Assert.False(Following());
     }
 }

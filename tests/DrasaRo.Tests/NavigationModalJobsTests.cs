@@ -131,6 +131,35 @@ public class NavigationModalJobsTests(AppFixture app)
     }
 
     [Fact]
+    public void Waypoint_shared_with_a_group_and_sharing_stopped()
+    {
+        var wp = AddWaypoints(7)[0];
+        var group = new Group { GroupName = $"g-{Guid.NewGuid():N}" };
+        Db.AddGroup(group);
+        Group Stored() => Db.GetGroups().Result.SingleOrDefault(g => g.GUID == group.GUID);
+        Assert.True(Soon(() => Stored() != null));
+        Call(Map(), "PushWaypointsPage", null, EventArgs.Empty);
+        Call(Current, "TapGestureRecognizer_Tapped", null, new TappedEventArgs(wp));
+        var edit = app.Phone.Loop.Run(() => (EditWaypointPage)Current);
+        var vm = (BrideZa.ViewModels.EditWaypointViewModel)edit.BindingContext;
+
+        Call(edit, "ShareWaypointButton_Clicked", null, EventArgs.Empty);
+        var shown = app.Phone.Loop.Run(() => ((IEnumerable<Group>)Field<CollectionView>(edit, "GroupShareList").ItemsSource).Single(g => g.GUID == group.GUID));
+        Call(edit, "GroupShare_Tapped", null, new TappedEventArgs(shown));
+        Assert.True(Until(() => vm.SharedGroups.Any(g => g.GUID == group.GUID)));
+        Assert.Equal([wp.GUID], Stored().SharedFeaturesGUIDs);
+        Assert.Equal(group.GUID, vm.WaypointEdit.GroupGUIDList);
+
+        Call(edit, "StopSharingButton_Clicked", new Button { CommandParameter = vm.SharedGroups.Single(g => g.GUID == group.GUID) }, EventArgs.Empty);
+        Assert.True(Until(() => vm.SharedGroups.Count == 0));
+        Assert.Empty(Stored().SharedFeaturesGUIDs);
+        Back(); // leaving saves the waypoint's group list
+        Assert.True(Soon(() => Db.GetWaypoints(false).Result.Single(w => w.GUID == wp.GUID).GroupGUIDList == ""));
+        Back();
+        Db.DeleteGroup(group);
+    }
+
+    [Fact]
     public void Routes_built_in_order_coloured_exported_and_deleted()
     {
         var wps = AddWaypoints(1, 2, 3);
@@ -199,6 +228,24 @@ public class NavigationModalJobsTests(AppFixture app)
 
         Back(); // leaving the settings page saves the row the start reads
         Assert.Equal(7, Db.GetSetting(1).Result.TidesListToShowOnMap);
+    }
+
+    [Fact]
+    public void Settings_help_button_shows_its_text()
+    {
+        Call(Map(), "LoadSettings", null, EventArgs.Empty);
+        var settings = app.Phone.Loop.Run(() => (SettingsPage)Current);
+        var seen = new List<string>();
+        var log = app.Phone.Log;
+        app.Phone.Log = t => { lock (seen) seen.Add(t); log?.Invoke(t); };
+        try
+        {
+            app.Phone.Loop.Run(() => ((IButtonController)settings.GetVisualTreeDescendants().OfType<Button>().First(b => "Navigation".Equals(b.CommandParameter))).SendClicked());
+            app.Phone.Loop.WaitIdle(Wait);
+        }
+        finally { app.Phone.Log = log; }
+        lock (seen) Assert.Contains($"alert on SettingsPage: Navigation | {App.ConstantsVar.NavigationHelp} [Ok]", seen);
+        Back();
     }
 
     [Fact]

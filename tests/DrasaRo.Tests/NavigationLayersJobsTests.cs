@@ -1,0 +1,201 @@
+using System.Reflection;
+using BrideZa;
+using BrideZa.Models;
+using BrideZa.Services;
+using BrideZa.ViewModels;
+using BrideZa.Views;
+using DrasaRo.Platform;
+using Microsoft.Extensions.DependencyInjection;
+using Mapsui.UI.Maui;
+
+namespace DrasaRo.Tests;
+
+/// <summary>The Navigation tab's offline overlays (issue 11, job 3) and district grid (job 6).</summary>
+[Collection("app")]
+public class NavigationLayersJobsTests(AppFixture app)
+{
+    MapPage Map => app.Phone.Loop.Run(() => (MapPage)((IShellContentController)((AppShell)app.Phone.Window.Page).Items[0].Items[0].Items[0]).GetOrCreateContent());
+
+    T Find<T>(string name) where T : Element => app.Phone.Loop.Run(() => Map.FindByName<T>(name));
+
+    static bool Until(Func<bool> done, int seconds = 10)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; Thread.Sleep(100))
+            if (done()) return true;
+        return done();
+    }
+
+    static string MapsFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BrideZa");
+
+    SQLite.SQLiteConnection Db() => new(Path.Combine(app.Home, "MySQLite.db3"));
+
+    // the user leaves the Navigation tab and comes back: the map's OnAppearing checks and loads the overlays
+    void Reappear()
+    {
+        var shell = (Shell)app.Phone.Window.Page;
+        app.Phone.Loop.Run(() => shell.GoToAsync("//LogList")).GetAwaiter().GetResult();
+        app.Phone.Loop.Run(() => shell.GoToAsync("//MapPage")).GetAwaiter().GetResult();
+    }
+
+    // the map's own overlay check (run 2 s after it appears, and after a base map change), without its delay
+    void CheckOverlays(bool showErrors)
+        => app.Phone.Loop.Run(() => typeof(MapPage).GetMethod("CheckforOverlays", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Map, [showErrors, false]));
+
+    bool Layer(string name) => app.Phone.Loop.Run(() => Find<ChartMapView>("mapView").Map.Layers.Any(l => l.Name == name && (l.Tag as string) == "CustomMap"));
+
+    [Fact]
+    public void Downloaded_overlay_marked_to_show_is_a_layer_on_the_map()
+    {
+        var file = $"navlayers-{Guid.NewGuid():N}.mbtiles";
+        Directory.CreateDirectory(MapsFolder);
+        using (var http = new HttpClient())
+            File.WriteAllBytes(Path.Combine(MapsFolder, file), http.GetByteArrayAsync(app.ServerUrl + "/custom_overlay.mbtiles").GetAwaiter().GetResult());
+        var store = app.Phone.MauiApp.Services.GetRequiredService<ISQLiteDatastore>();
+        var row = new MBTileMaps { Name = "navlayers overlay", FileName = file, Downloaded = true, LoadOnMap = true, MapOpacity = 60 };
+        store.AddMap(row).GetAwaiter().GetResult(); // the row the Offline Maps tab keeps for a downloaded map
+        try
+        {
+            Reappear();
+            Assert.True(Until(() => Layer(file), 20));
+            row.LoadOnMap = false; // switched off on the Offline Maps tab
+            store.UpdateMap(row).GetAwaiter().GetResult();
+            Reappear();
+            Assert.True(Until(() => !Layer(file), 20));
+        }
+        finally
+        {
+            store.DeleteMap(row).GetAwaiter().GetResult();
+            File.Delete(Path.Combine(MapsFolder, file));
+        }
+    }
+
+    [Fact]
+    public void Missing_overlay_file_offers_redownload_or_clear_and_clear_removes_it()
+    {
+        using var db = Db();
+        var kept = db.Table<MBTileMaps>().ToList(); // "Clear" removes every downloaded map; put the others back afterwards
+        var vm = app.Phone.Loop.Run(() => (MapViewModel)Map.BindingContext);
+        var row = new MBTileMaps { Name = "navlayers missing", FileName = $"navlayers-missing-{Guid.NewGuid():N}.mbtiles", Downloaded = true, LoadOnMap = true };
+        db.Insert(row);
+        var seen = new List<Dialog>();
+        var answer = app.Phone.Answer;
+        app.Phone.Answer = d => { seen.Add(d); return answer(d); };
+        try
+        {
+            vm.settings.CurrentOverlay = row.Name; // the overlay the settings remember
+            app.Phone.Answers.Enqueue("Clear overlay settings");
+            CheckOverlays(true);
+            Assert.True(Until(() => vm.settings.CurrentOverlay == ""));
+            var sheet = seen.First(d => d.Title == "Overlay Error");
+            Assert.Contains("Try redownloading navlayers missing", sheet.Buttons);
+            Assert.Null(db.Find<MBTileMaps>(row.LocalId));
+        }
+        finally
+        {
+            app.Phone.Answer = answer;
+            vm.settings.CurrentOverlay = "";
+            db.Delete<MBTileMaps>(row.LocalId);
+            foreach (var map in kept)
+                db.InsertOrReplace(map);
+            App.RefreshMapOverlays = true; // as the Offline Maps tab flags a change: the put-back overlays are loaded again
+            CheckOverlays(false);
+            Assert.True(Until(() => !App.RefreshMapOverlays));
+        }
+    }
+
+    IEnumerable<Polygon> Cells() => app.Phone.Loop.Run(() => Find<ChartMapView>("mapView").Drawables.OfType<Polygon>().Where(d => (d.Tag as string) == "GridLine").ToList());
+
+    static Mapsui.Styles.LabelStyle Label(Polygon cell) => cell.Feature.Styles.OfType<Mapsui.Styles.LabelStyle>().Single();
+
+    // the map as it is once it has appeared: OnAppearing makes its settings the app's, which the grid reads
+    MapViewModel Shown()
+    {
+        var vm = app.Phone.Loop.Run(() => (MapViewModel)Map.BindingContext);
+        if (!ReferenceEquals(App.AppSettings, vm.settings))
+            Reappear();
+        Assert.True(Until(() => ReferenceEquals(App.AppSettings, vm.settings)));
+        return vm;
+    }
+
+    void Choose(string district) => app.Phone.Loop.Run(() => Find<Picker>("GridPicker").SelectedItem = district);
+
+    void Search(string label, string color)
+    {
+        var vm = app.Phone.Loop.Run(() => (MapViewModel)Map.BindingContext);
+        vm.SearchGridLabel = label;
+        vm.SearchGridColor = color;
+        app.Phone.Loop.Run(() => ((IButtonController)Map.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Search Grid")).SendClicked());
+    }
+
+    // the cell's centre (corners 0 and 2) in map coordinates, where the search centres the map
+    static Mapsui.MPoint Centre(Polygon cell)
+    {
+        Mapsui.MPoint a = cell.Positions[0].ToMapsui(), b = cell.Positions[2].ToMapsui();
+        return new((a.X + b.X) / 2, (a.Y + b.Y) / 2);
+    }
+
+    bool CentredOn(Polygon cell) => app.Phone.Loop.Run(() => Find<ChartMapView>("mapView").Map.Navigator.Center) is { } c
+        && Math.Abs(c.X - Centre(cell).X) < 1 && Math.Abs(c.Y - Centre(cell).Y) < 1;
+
+    [Fact]
+    public void District_grid_draws_labelled_cells_inside_the_fence_and_search_centres_on_a_cell()
+    {
+        Shown();
+        try
+        {
+            Choose("Nushagak");
+            Assert.True(Until(() => Cells().Any()));
+            var cells = Cells().ToList();
+            foreach (var cell in cells)
+            {
+                var centre = new CoordinateSharp.Coordinate((cell.Positions[0].Latitude + cell.Positions[2].Latitude) / 2, (cell.Positions[0].Longitude + cell.Positions[2].Longitude) / 2);
+                Assert.True(App.LocationSharing.NushGeoFence.IsPointInPolygon(centre));
+            }
+            var labels = cells.Select(c => Label(c).Text).ToList();
+            Assert.Equal(labels.Count, labels.Distinct().Count()); // column letter + row: one cell a label
+            var target = cells[cells.Count / 2];
+            Search($" {Label(target).Text.ToLower()} ", null);
+            Assert.True(Until(() => CentredOn(target)));
+            Assert.False(Find<Label>("GridCellSearchWarningLabel").IsVisible);
+        }
+        finally
+        {
+            Choose("None");
+        }
+        Assert.Empty(Cells());
+    }
+
+    // the colour's name as grid search offers it (ColorListCodes holds alpha, blue, green, red)
+    static string Colour(Polygon cell)
+    {
+        var c = Label(cell).ForeColor;
+        return App.LocationSharing.ColorListCodes.Single(k => k.Value == $"{c.A},{c.B},{c.G},{c.R}").Key;
+    }
+
+    [Fact]
+    public void Coded_grid_search_tells_same_numbered_cells_apart_by_colour()
+    {
+        var vm = Shown();
+        vm.settings.CodedGrid = true; // Settings' "coded grid" switch
+        try
+        {
+            Choose("Egegik");
+            Assert.True(Until(() => Cells().Any()));
+            // each colour counts from the same starting number, so a number is found in several colours
+            var twins = Cells().GroupBy(c => Label(c).Text.Trim()).First(g => g.Select(Colour).Distinct().Count() > 1)
+                .GroupBy(Colour).Select(g => g.First()).Take(2).ToList();
+            foreach (var cell in twins)
+            {
+                Search(Label(cell).Text.Trim(), Colour(cell));
+                Assert.True(Until(() => CentredOn(cell)));
+            }
+            Search("999", Colour(twins[0]));
+            Assert.True(Until(() => Find<Label>("GridCellSearchWarningLabel").IsVisible));
+        }
+        finally
+        {
+            vm.settings.CodedGrid = false;
+            Choose("None");
+        }
+    }
+}
