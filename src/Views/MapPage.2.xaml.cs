@@ -257,7 +257,7 @@ public partial class MapPage : ContentPage
 
             // The log entry travels as JSON inside the query string, and the receiving page
             // deserializes it.
-            await Shell.Current.GoToAsync($"./LogEntryPage?logEntry={json}&isNew={true}");
+            await Shell.Current.GoToAsync($"./LogEntryPage?logEntry={Uri.EscapeDataString(json)}&isNew={true}");
 
         }
         else if (pageResult == "Get Weather")

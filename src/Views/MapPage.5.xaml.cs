@@ -202,7 +202,7 @@ public partial class MapPage : ContentPage
     private async void PushLogPage(LogEntry log)
     {
         var jsonLog = JsonSerializer.Serialize(log);
-        await Shell.Current.GoToAsync($"./LogEntryPage?logEntry={jsonLog}&isNew={false}");
+        await Shell.Current.GoToAsync($"./LogEntryPage?logEntry={Uri.EscapeDataString(jsonLog)}&isNew={false}");
     }
     //This is used for changing logs that are loaded
     private bool NameInPins(string name)

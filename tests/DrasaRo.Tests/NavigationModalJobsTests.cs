@@ -288,6 +288,17 @@ public class NavigationModalJobsTests(AppFixture app)
     }
 
     [Fact]
+    public void Long_press_new_log_opens_a_new_log_at_that_point()
+    {
+        var map = Map();
+        app.Phone.Answers.Enqueue("New Log Entry");
+        Call(map, "LongClick", new Mapsui.UI.Maui.Position(58.81, -158.61));
+        var entry = app.Phone.Loop.Run(() => Assert.IsType<LogEntryPage>(Current)).vm.LogEntryVar;
+        Assert.Equal(("New Log", 58.81, -158.61), (entry.Name, entry.Lat, entry.Lng));
+        Back();
+    }
+
+    [Fact]
     public void Weather_for_a_point_shows_forecast_days_and_marine_zone()
     {
         var map = Map();
