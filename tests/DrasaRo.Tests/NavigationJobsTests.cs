@@ -100,11 +100,25 @@ public class NavigationJobsTests(AppFixture app)
         }
     }
 
-    static LocationMsgReceivedEventHandler Ais(string mmsi, double lat) => new(new LocationResponseMessage
+    static LocationMsgReceivedEventHandler Ais(string mmsi, double lat, int minutesOld = 0) => new(new LocationResponseMessage
     {
         LocationType = "AIS_Update", MMSI = mmsi, Vessel = "V" + mmsi,
-        LocationMessageInfo = new() { Lat = $"{lat}", Lng = "-124.5", Spd = "7", Hdg = "90", UpdatedTime = $"{DateTime.UtcNow.Ticks}" },
+        LocationMessageInfo = new() { Lat = $"{lat}", Lng = "-124.5", Spd = "7", Hdg = "90", UpdatedTime = $"{DateTime.UtcNow.AddMinutes(-minutesOld).Ticks}" },
     });
+
+    [Fact]
+    public void Ais_targets_older_than_an_hour_are_ignored_and_stale_ones_age_out_at_the_minute_check()
+    {
+        var map = Find<ChartMapView>("mapView");
+        bool Shown(string mmsi) => app.Phone.Loop.Run(() => map.Pins.Any(p => (p.Tag as string)?.StartsWith("MMSI:" + mmsi) == true));
+        App.AISLocalMessageHandler?.Invoke(null, Ais("366000333", 46.3, 20));
+        App.AISLocalMessageHandler?.Invoke(null, Ais("366000444", 46.4));
+        App.AISLocalMessageHandler?.Invoke(null, Ais("366000555", 46.5, 120));
+        Assert.True(Until(() => Shown("366000333") && Shown("366000444")));
+        Assert.False(Shown("366000555"));
+        Assert.True(Until(() => !Shown("366000333"), 65)); // the map's AIS age timer ticks once a minute
+        Assert.True(Shown("366000444"));
+    }
 
     [Fact]
     public void Ais_filter_by_mmsi_decides_which_targets_show()
