@@ -14,5 +14,6 @@ public interface IAccountWebServicesInterface
     public Task<bool> UpdateVessel(string vessel);
     public Task<GetUserRootClass?> GetUser();
     public Task AcceptGroupMembership(string groupGUID, string action = "AcceptGroup");
+    public Task LeaveGroup(string groupGUID);
     public Task<ProcessorRoot?> GetTenders();
 }

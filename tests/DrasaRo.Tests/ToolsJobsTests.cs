@@ -22,12 +22,29 @@ public class ToolsJobsTests(AppFixture app)
 
     T Current<T>() where T : Page => Assert.IsType<T>(app.Phone.Loop.Run(() => Shell.Current.CurrentPage));
 
-    /// <summary>What a tap does: the page's own handler, on the main loop, then waits until the app is idle.</summary>
+    /// <summary>What a tap does: the page's own handler, on the main loop, then waits until the app is idle.
+    /// A Func sender is made in the same turn (a button bound to what the page holds at the tap).</summary>
     void Tap(object page, string handler, object sender = null, EventArgs args = null)
     {
         var m = page.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-        app.Phone.Loop.Run(() => m.Invoke(page, [sender, args ?? EventArgs.Empty]));
+        app.Phone.Loop.Run(() => m.Invoke(page, [sender is Func<object> f ? f() : sender, args ?? EventArgs.Empty]));
         app.Phone.Loop.WaitIdle(TimeSpan.FromSeconds(30));
+    }
+
+    BrideZa.Services.ISQLiteDatastore Db => app.Phone.MauiApp.Services.GetRequiredService<BrideZa.Services.ISQLiteDatastore>();
+
+    BrideZa.ViewModels.AccountToolingViewModal ToolsVm => (BrideZa.ViewModels.AccountToolingViewModal)Current<AccountTooling>().BindingContext;
+
+    /// <summary>A group card's button: bound to the group instance GroupList holds at the tap (a reload replaces them).</summary>
+    Func<object> Card(string guid, Action<BrideZa.Models.Group> change = null)
+    {
+        var vm = ToolsVm;
+        return () =>
+        {
+            var group = vm.GroupList.Single(g => g.GUID == guid);
+            change?.Invoke(group);
+            return new Button { CommandParameter = group, BindingContext = group };
+        };
     }
 
     static string StoredCode(string user, string field)
@@ -69,6 +86,9 @@ public class ToolsJobsTests(AppFixture app)
         (vm.Username, vm.Password) = (user, "longpassword1");
         app.Phone.Answers.Enqueue(vessel);
         Tap(signIn, "SignIn_Button_Clicked");
+        // the socket opens for the new user; a connect within 5 s of the last attempt is skipped and the
+        // sharing timer tries again (30 s), so what the app sends meanwhile would be dropped
+        Assert.True(Eventually(() => App.LocationSharing.client?.State == System.Net.WebSockets.WebSocketState.Open));
         return user;
     }
 
@@ -143,10 +163,16 @@ public class ToolsJobsTests(AppFixture app)
         app.Phone.Loop.WaitIdle(TimeSpan.FromSeconds(30));
         var listed = Assert.Single(vm.GroupList, g => g.GUID == group.GUID);
         Assert.Equal(2, listed.Members.Count);
+
+        // the card's Display on Map and Show Label switches are kept
+        var (onMap, label) = (listed.LoadOnMap, listed.DisplayCallout);
+        Thread.Sleep(600); // a toggle within 500 ms of the last save is dropped
+        Tap(Current<AccountTooling>(), "Switch_Toggled", Card(group.GUID, g => (g.LoadOnMap, g.DisplayCallout) = (!onMap, !label)), new ToggledEventArgs(!onMap));
+        Assert.True(Eventually(() => Db.GetGroup(null, group.GUID).Result is var kept && kept.LoadOnMap == !onMap && kept.DisplayCallout == !label, false));
     }
 
     /// <summary>A group the other user owns and the app's user has joined, as the app lists it.</summary>
-    BrideZa.Models.Group JoinedGroup(string appUser, string token)
+    BrideZa.Models.Group JoinedGroup(string appUser, string token, Func<string, Task> beforeJoining = null)
     {
         var guid = Guid.NewGuid().ToString();
         var create = new HttpRequestMessage(HttpMethod.Post, $"{App.ConstantsVar.AccountAPIURL}/groups/create_group")
@@ -154,6 +180,7 @@ public class ToolsJobsTests(AppFixture app)
         create.Headers.Add("token", token);
         create.Headers.Add("x-api-key", "key");
         Assert.True(new HttpClient().Send(create).IsSuccessStatusCode);
+        beforeJoining?.Invoke(guid).GetAwaiter().GetResult();
         Manage(token, "InviteMember", $"{{\"group\":\"{guid}\",\"Member\":\"{appUser}\"}}");
         var vm = (BrideZa.ViewModels.AccountToolingViewModal)Current<AccountTooling>().BindingContext;
         app.Phone.Loop.Run(() => App.AccountWebService.AcceptGroupMembership(guid)).GetAwaiter().GetResult();
@@ -185,11 +212,24 @@ public class ToolsJobsTests(AppFixture app)
         }
     }
 
-    bool Eventually(Func<bool> f)
+    /// <summary>Polls f on the main loop (off it for the database, whose calls are awaited).</summary>
+    bool Eventually(Func<bool> f, bool onLoop = true)
     {
         for (var i = 0; i < 100; i++, Thread.Sleep(700))
-            if (app.Phone.Loop.Run(f)) return true;
+            if (onLoop ? app.Phone.Loop.Run(f) : f()) return true;
         return false;
+    }
+
+    [Fact]
+    public void Group_left_from_its_page_is_gone_for_the_server_and_the_list()
+    {
+        var user = SignInApp();
+        var group = JoinedGroup(user, OtherUser("owner" + Guid.NewGuid().ToString("N")[..6]));
+        Tap(Current<AccountTooling>(), "GroupTapGestureRecognizer_Tapped", Card(group.GUID));
+        app.Phone.Answers.Enqueue("Yes");
+        Tap(Current<EditGroup>(), "LeaveGroup_Clicked");
+        Assert.DoesNotContain(State.Groups[group.GUID].Roster, m => m.User == user);
+        Assert.True(Eventually(() => { ToolsVm.LoadGroups(); return !ToolsVm.GroupList.Any(g => g.GUID == group.GUID); }));
     }
 
     [Fact]
@@ -214,13 +254,123 @@ public class ToolsJobsTests(AppFixture app)
         Go("..");
     }
 
+    static Task Send(System.Net.WebSockets.ClientWebSocket ws, string json)
+        => ws.SendAsync(System.Text.Encoding.UTF8.GetBytes(json), System.Net.WebSockets.WebSocketMessageType.Text, true, default);
+
+    [Fact]
+    public async Task Chat_loads_earlier_messages_on_demand()
+    {
+        var user = SignInApp("Skua");
+        var token = OtherUser("mate" + Guid.NewGuid().ToString("N")[..6]);
+        using var ws = await Socket(token);
+        // before the app's user joins, 26 messages a minute apart: the server's latest chats are the last 25
+        var t0 = DateTimeOffset.UtcNow.AddHours(-1).ToUnixTimeMilliseconds();
+        var group = JoinedGroup(user, token, async guid =>
+        {
+            for (var i = 0; i < 26; i++)
+                await Send(ws, $"{{\"MessageType\":\"ChatMessage\",\"GroupGUID\":\"{guid}\",\"GUID\":\"{Guid.NewGuid()}\",\"SentTime\":{t0 + i * 60000},\"MessageString\":\"m{i}\"}}");
+            Assert.True(Eventually(() => State.Chats.TryGetValue(guid, out var c) && c.Count == 26));
+        });
+
+        BrideZa.ViewModels.ModalViewModels.ChatViewModels.ChatWindowViewModel Open()
+        {
+            Tap(Current<AccountTooling>(), "GroupChat_Clicked", new Button { BindingContext = group });
+            return (BrideZa.ViewModels.ModalViewModels.ChatViewModels.ChatWindowViewModel)Current<BrideZa.Views.Modals.Chat.ChatWindow>().BindingContext;
+        }
+        bool Shows(BrideZa.ViewModels.ModalViewModels.ChatViewModels.ChatWindowViewModel vm, string text)
+            => vm.Messages.OfType<Syncfusion.Maui.Chat.TextMessage>().Any(m => m.Text == text);
+        var first = Open();
+        Assert.True(Eventually(() => Shows(first, "m25") && Shows(first, "m1")));
+        Go("..");
+
+        // opened again, the window starts from the stored ones; loading more asks for those before the first
+        var vm = Open();
+        Assert.True(Eventually(() => Shows(vm, "m1")));
+        Assert.False(Shows(vm, "m0"));
+        Assert.True(app.Phone.Loop.Run(() => vm.LoadMoreCommand.CanExecute(null)));
+        app.Phone.Loop.Run(() => vm.LoadMoreCommand.Execute(null));
+        Assert.True(Eventually(() => Shows(vm, "m0")));
+        Go("..");
+    }
+
+    [Fact]
+    public async Task Waypoint_shared_through_the_popup_reaches_the_other_member_and_theirs_is_stored()
+    {
+        var user = SignInApp("Tern");
+        var token = OtherUser("mate" + Guid.NewGuid().ToString("N")[..6]);
+        var group = JoinedGroup(user, token);
+        var mine = new BrideZa.Models.Waypoint { Name = "Reef " + user, Lat = 58.7, Lng = -157.1, OwnerGUID = App.AppSettings.UserSub };
+        await Db.AddWaypoint(mine);
+        using var ws = await Socket(token);
+
+        var tools = Current<AccountTooling>();
+        Tap(tools, "ShareWaypoint_Clicked", Card(group.GUID));
+        BrideZa.Views.Popups.WaypointSharingPopup popup = null;
+        Assert.True(Eventually(() => (popup = tools.LogicalChildren.OfType<BrideZa.Views.Popups.WaypointSharingPopup>().LastOrDefault()) != null));
+        // the popup's row for the waypoint, as its list draws it: Share
+        app.Phone.Loop.Run(() =>
+        {
+            var list = popup.GetVisualTreeDescendants().OfType<CollectionView>().Single();
+            var row = (View)list.ItemTemplate.CreateContent();
+            row.BindingContext = list.ItemsSource.Cast<BrideZa.Models.Waypoint>().Single(w => w.GUID == mine.GUID);
+            ((IButtonController)row.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Share")).SendClicked();
+        });
+        var got = JsonDocument.Parse(await Receive(ws, mine.GUID)).RootElement;
+        Assert.Equal(("TransferWayPoint", mine.Name), (got.GetProperty("MessageType").GetString(), got.GetProperty("Waypoint").GetProperty("Name").GetString()));
+        Assert.Contains(mine.GUID, State.Groups[group.GUID].SharedFeaturesGUIDs);
+        Assert.False(app.Phone.Loop.Run(() => tools.LogicalChildren.Contains(popup)));
+
+        // the other member's waypoint, shared with the group, is stored by the app
+        var theirs = Guid.NewGuid().ToString();
+        await Send(ws, $"{{\"msg\":\"UploadWayPoint\",\"token\":\"{token}\",\"Waypoint\":{{\"GUID\":\"{theirs}\",\"Name\":\"Buoy\",\"Lat\":58.8,\"Lng\":-157.2,\"GroupGUIDList\":\"{group.GUID}\",\"LastUpdatedTicks\":{DateTime.UtcNow.Ticks}}}}}");
+        Assert.True(Eventually(() => Db.GetWaypoints(false).Result.Any(w => w.GUID == theirs && w.Name == "Buoy"), false));
+        foreach (var w in Db.GetWaypoints(false).Result.Where(w => w.GUID == theirs || w.GUID == mine.GUID).ToList())
+            await Db.DeleteWaypoint(w);
+    }
+
+    [Fact]
+    public async Task Sharing_location_puts_the_boat_on_the_other_members_map()
+    {
+        var user = SignInApp("Petrel");
+        var token = OtherUser("mate" + Guid.NewGuid().ToString("N")[..6]);
+        var group = JoinedGroup(user, token);
+        var tools = Current<AccountTooling>();
+        Tap(tools, "StartSharingButton_Clicked", Card(group.GUID));
+
+        // The boat moves on (about 550 m a fix): the background GPS delegate passes on a fix only 200 m and
+        // a minute after the last one it passed, and a send waits SharingFrequency (30 s) after the last.
+        var start = 40 + Random.Shared.NextDouble() * 10;
+        var lat = start;
+        var sent = false;
+        for (var deadline = DateTime.Now.AddSeconds(150); !sent && DateTime.Now < deadline; Thread.Sleep(1000))
+        {
+            app.Phone.Loop.Run(() => app.Phone.Gps.Push(new Location(lat += 0.005, -124.5)));
+            sent = State.Locations.TryGetValue(user, out var l) && double.Parse(l["Lat"].ToString(), System.Globalization.CultureInfo.InvariantCulture) > start;
+        }
+        Assert.True(sent, "location not sent");
+
+        using var ws = await Socket(token);
+        await ws.SendAsync("{\"MessageType\":\"GetLocations\"}"u8.ToArray(), System.Net.WebSockets.WebSocketMessageType.Text, true, default);
+        var seen = JsonDocument.Parse(await Receive(ws, user)).RootElement;
+        Assert.Equal("Petrel", seen.GetProperty("Vessel").GetString());
+        Assert.Contains(group.GUID, seen.GetProperty("GroupGUIDs").EnumerateArray().Select(g => g.GetString()));
+        Assert.True(double.Parse(seen.GetProperty("LocationMessageInfo").GetProperty("Lat").GetString(), System.Globalization.CultureInfo.InvariantCulture) > start);
+        Tap(tools, "StopSharingButton_Clicked", Card(group.GUID));
+    }
+
     /// <summary>Runs f with every dialog recorded and answered by answer (null = cancel), then puts the phone's answerer back.</summary>
-    List<Platform.Dialog> Dialogs(Func<Platform.Dialog, string> answer, Action f)
+    List<Platform.Dialog> Dialogs(Func<Platform.Dialog, string> answer, Action f, Func<List<Platform.Dialog>, bool> until = null)
     {
         var seen = new List<Platform.Dialog>();
         var old = app.Phone.Answer;
         app.Phone.Answer = d => { lock (seen) seen.Add(d); return Task.FromResult(answer(d)); };
-        try { f(); Thread.Sleep(500); app.Phone.Loop.WaitIdle(TimeSpan.FromSeconds(10)); }
+        try
+        {
+            f();
+            for (var i = 0; i < 60 && until != null && !until(seen); i++) Thread.Sleep(500); // the handler may wait on the pool
+            Thread.Sleep(500);
+            app.Phone.Loop.WaitIdle(TimeSpan.FromSeconds(10));
+        }
         finally { app.Phone.Answer = old; }
         return seen;
     }
@@ -256,14 +406,15 @@ public class ToolsJobsTests(AppFixture app)
         Go("SignIn");
         var page = Current<SignIn>();
         var vm = (SignInViewModel)page.BindingContext;
-        (vm.Username, vm.Password) = (user, "wrongpassword");
-        Tap(page, "SignIn_Button_Clicked");
+        // typed just before each tap: the page fills in the last signed-in user's name when it has read the settings
+        Func<object> Typed(string password) => () => { (vm.Username, vm.Password) = (user, password); return null; };
+        Tap(page, "SignIn_Button_Clicked", Typed("wrongpassword"));
         Current<SignIn>(); // refused: the page stays
 
         // the code prompt, a too-short password (asked again), then a good one
         var answers = new Queue<string>(["short", "newpassword99"]);
         var seen = Dialogs(d => d.Kind != "prompt" ? null : d.Title == "Forgot Password" ? StoredCode(user, "PasswordResetCode") : answers.Dequeue(),
-            () => Tap(page, "ForgotPW_Clicked"));
+            () => Tap(page, "ForgotPW_Clicked", Typed("")), seen => seen.Count >= 3 && StoredCode(user, "PasswordResetCode") == null);
         Assert.Equal(["Forgot Password", "New Password", "New Password"], seen.Select(d => d.Title)); // one-button alerts reach no answerer
         Cognito(user).StartWithSrpAuthAsync(new InitiateSrpAuthRequest { Password = "newpassword99" }).GetAwaiter().GetResult();
         Go("..");
@@ -295,6 +446,31 @@ public class ToolsJobsTests(AppFixture app)
         Assert.Equal(["Navigation", "Offline Maps", "Logs", "Tools", "Tools"], steps.Select(c => c[..c.IndexOf(':')]));
         Tap(tutorial, "Previous_Clicked_1");
         Assert.StartsWith("Logs", Caption());
+    }
+
+    [Fact]
+    public void Document_store_lists_the_fishing_documents_and_opens_the_chosen_one()
+    {
+        Go("//AccountTooling");
+        var tools = Current<AccountTooling>();
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FishingDoc_permit_notice.pdf");
+        Assert.True(Eventually(() => File.Exists(file))); // downloaded after the start
+        Tap(tools, "ViewDocumentStorePDF_Clicked");
+        var popup = app.Phone.Loop.Run(() => tools.LogicalChildren.OfType<BrideZa.Views.Popups.DocumentStorePopup>().Single());
+        // the popup's category row, then its document's row, as the lists draw them: View
+        app.Phone.Loop.Run(() =>
+        {
+            var categories = popup.GetVisualTreeDescendants().OfType<CollectionView>().First();
+            var category = (View)categories.ItemTemplate.CreateContent();
+            category.BindingContext = Assert.Single(categories.ItemsSource.Cast<BrideZa.Models.FishingDocContainer>(), c => c.Name == "Nushagak District");
+            var documents = category.GetVisualTreeDescendants().OfType<CollectionView>().Single();
+            var row = (View)documents.ItemTemplate.CreateContent();
+            row.BindingContext = Assert.Single(documents.ItemsSource.Cast<BrideZa.Models.FishingDocument>());
+            ((IButtonController)row.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "View")).SendClicked();
+        });
+        app.Phone.Loop.WaitIdle(TimeSpan.FromSeconds(10));
+        // the phone is Android: the document goes to the viewer through the launcher, then the store closes
+        Assert.True(Eventually(() => app.Phone.Opened.Any(o => o.Contains("FishingDoc_permit_notice.pdf")) && !tools.LogicalChildren.Contains(popup)));
     }
 
     [Fact]

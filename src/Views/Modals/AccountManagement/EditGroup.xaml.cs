@@ -33,4 +33,13 @@ public partial class EditGroup : ContentPage
         }
         await Shell.Current.GoToAsync("..");
     }
+
+    private async void LeaveGroup_Clicked(object sender, EventArgs e)
+    {
+        if (!await DisplayAlert("Leave Group", "Leave " + vm.group.GroupName + "?", "Yes", "No"))
+            return;
+        await App.AccountWebService.LeaveGroup(vm.group.GUID);
+        vm.SqlDataStore.DeleteGroup(vm.group);
+        await Shell.Current.GoToAsync("..");
+    }
 }
