@@ -69,6 +69,7 @@ namespace BrideZa
             Routing.RegisterRoute("TermsPage", typeof(Views.Modals.TermsPage));
 
             Routing.RegisterRoute("ChatWindow", typeof(Views.Modals.Chat.ChatWindow));
+            Routing.RegisterRoute("MyAccount", typeof(Views.Modals.AccountManagement.MyAccount));
         }
 
         public void ChangeTab(string name)

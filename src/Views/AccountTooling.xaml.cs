@@ -90,6 +90,11 @@ public partial class AccountTooling : ContentPage
         await Shell.Current.GoToAsync($"./SignUp");
     }
 
+    private async void MyAccount_Button_Clicked(object sender, EventArgs e)
+    {
+        await Shell.Current.GoToAsync($"./MyAccount");
+    }
+
     private async void WatchAlarm_Button_Clicked(object sender, EventArgs e)
     {
         await Shell.Current.GoToAsync($"./WatchAlarmControlModal");
@@ -1103,6 +1108,15 @@ public partial class AccountTooling : ContentPage
       HorizontalOptions = LayoutOptions.CenterAndExpand,
       Spacing = 15
     };
+    var myAccountButton = new Button
+    {
+      Text = "My Account",
+      WidthRequest = isPhone ? 150 : 220,
+      Margin = new Thickness(0, 10, 0, 10)
+    };
+    myAccountButton.Clicked += MyAccount_Button_Clicked;
+    myAccountButton.SetBinding(IsVisibleProperty, new Binding("SignedIn"));
+    accountButtons.Children.Add(myAccountButton);
     accountButtons.Children.Add(logOutButton);
     accountButtons.Children.Add(SignInButton);
     accountButtons.Children.Add(signUpButton);

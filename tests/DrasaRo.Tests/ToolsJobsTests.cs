@@ -127,6 +127,14 @@ public class ToolsJobsTests(AppFixture app)
         var vm = (BrideZa.ViewModels.AccountToolingViewModal)tools.BindingContext;
         Assert.True(vm.SignedIn);
 
+        Tap(tools, "MyAccount_Button_Clicked");
+        var account = Current<MyAccount>();
+        string Shown() => app.Phone.Loop.Run(() => string.Join("|", account.GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text)));
+        Assert.True(Eventually(() => Shown() == $"User: {user}|Vessel: Sea Otter|Email: {user}@example.com|Subscription: None", false), Shown());
+        Go("..");
+        app.Phone.Loop.WaitIdle(TimeSpan.FromSeconds(30));
+        Assert.Same(tools, Current<AccountTooling>());
+
         app.Phone.Answers.Enqueue("Yes");
         Tap(tools, "LogOut_Button_Clicked");
         Assert.False(vm.SignedIn);
