@@ -15,7 +15,7 @@ using Microsoft.Maui.Devices.Sensors;
 namespace DrasaRo.Tests;
 
 [Collection("app")]
-public class NavigationJobsTests(AppFixture app)
+public partial class NavigationJobsTests(AppFixture app)
 {
     MapPage Map => app.Phone.Loop.Run(() => (MapPage)((IShellContentController)((AppShell)app.Phone.Window.Page).Items[0].Items[0].Items[0]).GetOrCreateContent());
 

@@ -10,21 +10,9 @@ using Mapsui.UI.Maui;
 
 namespace DrasaRo.Tests;
 
-/// <summary>The Navigation tab's offline overlays (issue 11, job 3) and district grid (job 6).</summary>
-[Collection("app")]
-public class NavigationLayersJobsTests(AppFixture app)
+/// <summary>The Navigation tab's offline overlays and district grid.</summary>
+public partial class NavigationJobsTests
 {
-    MapPage Map => app.Phone.Loop.Run(() => (MapPage)((IShellContentController)((AppShell)app.Phone.Window.Page).Items[0].Items[0].Items[0]).GetOrCreateContent());
-
-    T Find<T>(string name) where T : Element => app.Phone.Loop.Run(() => Map.FindByName<T>(name));
-
-    static bool Until(Func<bool> done, int seconds = 10)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; Thread.Sleep(100))
-            if (done()) return true;
-        return done();
-    }
-
     static string MapsFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BrideZa");
 
     SQLite.SQLiteConnection Db() => new(Path.Combine(app.Home, "MySQLite.db3"));
@@ -105,7 +93,7 @@ public class NavigationLayersJobsTests(AppFixture app)
 
     IEnumerable<Polygon> Cells() => app.Phone.Loop.Run(() => Find<ChartMapView>("mapView").Drawables.OfType<Polygon>().Where(d => (d.Tag as string) == "GridLine").ToList());
 
-    static Mapsui.Styles.LabelStyle Label(Polygon cell) => cell.Feature.Styles.OfType<Mapsui.Styles.LabelStyle>().Single();
+    static Mapsui.Styles.LabelStyle CellLabel(Polygon cell) => cell.Feature.Styles.OfType<Mapsui.Styles.LabelStyle>().Single();
 
     // the map as it is once it has appeared: OnAppearing makes its settings the app's, which the grid reads
     MapViewModel Shown()
@@ -151,10 +139,10 @@ public class NavigationLayersJobsTests(AppFixture app)
                 var centre = new CoordinateSharp.Coordinate((cell.Positions[0].Latitude + cell.Positions[2].Latitude) / 2, (cell.Positions[0].Longitude + cell.Positions[2].Longitude) / 2);
                 Assert.True(App.LocationSharing.NushGeoFence.IsPointInPolygon(centre));
             }
-            var labels = cells.Select(c => Label(c).Text).ToList();
+            var labels = cells.Select(c => CellLabel(c).Text).ToList();
             Assert.Equal(labels.Count, labels.Distinct().Count()); // column letter + row: one cell a label
             var target = cells[cells.Count / 2];
-            Search($" {Label(target).Text.ToLower()} ", null);
+            Search($" {CellLabel(target).Text.ToLower()} ", null);
             Assert.True(Until(() => CentredOn(target)));
             Assert.False(Find<Label>("GridCellSearchWarningLabel").IsVisible);
         }
@@ -168,7 +156,7 @@ public class NavigationLayersJobsTests(AppFixture app)
     // the colour's name as grid search offers it (ColorListCodes holds alpha, blue, green, red)
     static string Colour(Polygon cell)
     {
-        var c = Label(cell).ForeColor;
+        var c = CellLabel(cell).ForeColor;
         return App.LocationSharing.ColorListCodes.Single(k => k.Value == $"{c.A},{c.B},{c.G},{c.R}").Key;
     }
 
@@ -182,11 +170,11 @@ public class NavigationLayersJobsTests(AppFixture app)
             Choose("Egegik");
             Assert.True(Until(() => Cells().Any()));
             // each colour counts from the same starting number, so a number is found in several colours
-            var twins = Cells().GroupBy(c => Label(c).Text.Trim()).First(g => g.Select(Colour).Distinct().Count() > 1)
+            var twins = Cells().GroupBy(c => CellLabel(c).Text.Trim()).First(g => g.Select(Colour).Distinct().Count() > 1)
                 .GroupBy(Colour).Select(g => g.First()).Take(2).ToList();
             foreach (var cell in twins)
             {
-                Search(Label(cell).Text.Trim(), Colour(cell));
+                Search(CellLabel(cell).Text.Trim(), Colour(cell));
                 Assert.True(Until(() => CentredOn(cell)));
             }
             Search("999", Colour(twins[0]));
