@@ -495,4 +495,48 @@ public class ToolsJobsTests(AppFixture app)
         // the phone is Android: the downloaded PDF goes to the viewer through the launcher
         Assert.Contains(app.Phone.Opened, o => o.Contains("Announcement_season_opening.pdf"));
     }
+
+    [Fact]
+    public async Task Nmea_aivdm_goes_to_the_server_as_ais_and_comes_back_as_a_map_pin()
+    {
+        var user = SignInApp("Gannet");
+        var token = OtherUser("mate" + Guid.NewGuid().ToString("N")[..6]);
+        var group = JoinedGroup(user, token);
+        Tap(Current<AccountTooling>(), "StartSharingButton_Clicked", Card(group.GUID)); // AIS goes to the groups the user shares with
+        using var ws = await Socket(token);
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        using var stop = new CancellationTokenSource();
+        _ = NmeaDevice.NmeaServer.Serve(listener, ["!AIVDM,1,1,,A,15N60H@00ODaw:0Qaob4d3ht0000,0*37"], 200, stop.Token); // type 1: MMSI 367100001 at 58.815 N 158.6 W
+        var map = app.Phone.Loop.Run(() => (MapPage)((IShellContentController)((AppShell)app.Phone.Window.Page).Items[0].Items[0].Items[0]).GetOrCreateContent());
+        void Set(bool on, string host, int port, double offset) // Settings' switches and entries, as NavigationJobsTests' Nmea test sets them
+        {
+            foreach (var settings in new[] { App.AppSettings, ((BrideZa.ViewModels.MapViewModel)map.BindingContext).settings })
+                (settings.EnableUseNMEALocation, settings.NMEAServerHost, settings.NMEAServerPort, settings.DepthSounderOffset) = (on, host, port, offset);
+            Db.UpdateSetting(App.AppSettings).GetAwaiter().GetResult();
+        }
+        Set(true, "127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port, 0);
+        _ = Task.Run(() => App.ILocalNetworkServices.ConnectToNMEAServer(App.AppSettings.NMEAServerHost, App.AppSettings.NMEAServerPort, false));
+        try
+        {
+            Assert.True(Eventually(() => State.Ais.TryGetValue("367100001", out var t) && t.Lat == 58.815 && t.Groups.Contains(group.GUID), false));
+            Assert.Contains("\"AIS_Update\"", await Receive(ws, "367100001")); // relayed to the other member
+
+            // the sender gets its targets with the locations it asks for when its socket (re)opens
+            Go("//MapPage");
+            app.Phone.Loop.Run(() => App.LocationSharing.client.Abort()); // the connection drops; the app reconnects
+            var mapView = app.Phone.Loop.Run(() => map.FindByName<Mapsui.UI.Maui.MapView>("mapView"));
+            Assert.True(Eventually(() => mapView.Pins.Any(p => (p.Tag as string)?.StartsWith("MMSI:367100001") == true && p.Position.Latitude == 58.815)));
+        }
+        finally
+        {
+            App.ILocalNetworkServices.StopNMEAClient();
+            Set(false, "", 1456, 0);
+            stop.Cancel();
+            listener.Stop();
+            Go("//AccountTooling");
+            Tap(Current<AccountTooling>(), "StopSharingButton_Clicked", Card(group.GUID));
+            Go("//MapPage");
+        }
+    }
 }
