@@ -375,6 +375,15 @@ namespace BrideZa.Services
                             NMEAString = s
                         };
                         App.LocationSharing.SendAISMessage(nmeaMessage);
+
+                        // The map shows the target at once, as the server's AIS_Update would.
+                        var ais = NMEAMessage.ConvertFromAISString(c);
+                        if (ais.IsLocationUpdate() && ais.HasValidPosition)
+                            MainThread.BeginInvokeOnMainThread(() => App.AISLocalMessageHandler?.Invoke(this, new LocationMsgReceivedEventHandler(new LocationResponseMessage
+                            {
+                                LocationType = "AIS_Update", MMSI = ais.MMSI, Vessel = ais.VesselName,
+                                LocationMessageInfo = new LocationMessageInfo { Lat = ais.Lat, Lng = ais.Lng, Spd = ais.Speed, Hdg = ais.Heading, UpdatedTime = ais.TimestampUTCTicks.ToString() }
+                            })));
                     }
                 }
             }

@@ -176,7 +176,7 @@ public partial class NavigationJobsTests(AppFixture app)
         listener.Start();
         using var stop = new CancellationTokenSource();
         _ = NmeaDevice.NmeaServer.Serve(listener, ["$GPVTG,045.0,T,026.0,M,005.5,N,010.2,K,A*25", "$GPGLL,5848.0000,N,15839.0000,W,120000.00,A,A*7F",
-            "$SDDBS,78.7,f,24.0,M,13.1,F*3C"], 100, stop.Token); // DBS: the package decodes no DBT
+            "$SDDBS,78.7,f,24.0,M,13.1,F*3C", "!AIVDM,1,1,,A,15N60H@00ODaw:0Qaob4d3ht0000,0*37"], 100, stop.Token); // DBS: the package decodes no DBT
         var store = app.Phone.MauiApp.Services.GetRequiredService<ISQLiteDatastore>();
         void Set(bool on, string host, int port, double offset) // Settings' switches and entries, saved as Settings saves them
         {
@@ -193,6 +193,7 @@ public partial class NavigationJobsTests(AppFixture app)
             Assert.Equal(26, App.CurrentPosition.Course);
             Assert.True(Until(() => app.Phone.Loop.Run(() => Find<Label>("depthLabel").Text) == "77.24 ft"));
             Assert.Equal(58.8, Find<ChartMapView>("mapView").MyLocationLayer.MyLocation.Latitude, 6);
+            Assert.True(Until(() => app.Phone.Loop.Run(() => Find<ChartMapView>("mapView").Pins.Any(p => (p.Tag as string)?.StartsWith("MMSI:367100001") == true && Math.Abs(p.Position.Latitude - 58.815) < 1e-4)))); // AIVDM, decoded on the phone
         }
         finally
         {

@@ -497,7 +497,7 @@ public class ToolsJobsTests(AppFixture app)
     }
 
     [Fact]
-    public async Task Nmea_aivdm_goes_to_the_server_as_ais_and_comes_back_as_a_map_pin()
+    public async Task Nmea_aivdm_goes_to_the_server_as_ais_for_the_other_members()
     {
         var user = SignInApp("Gannet");
         var token = OtherUser("mate" + Guid.NewGuid().ToString("N")[..6]);
@@ -521,12 +521,6 @@ public class ToolsJobsTests(AppFixture app)
         {
             Assert.True(Eventually(() => State.Ais.TryGetValue("367100001", out var t) && t.Lat == 58.815 && t.Groups.Contains(group.GUID), false));
             Assert.Contains("\"AIS_Update\"", await Receive(ws, "367100001")); // relayed to the other member
-
-            // the sender gets its targets with the locations it asks for when its socket (re)opens
-            Go("//MapPage");
-            app.Phone.Loop.Run(() => App.LocationSharing.client.Abort()); // the connection drops; the app reconnects
-            var mapView = app.Phone.Loop.Run(() => map.FindByName<Mapsui.UI.Maui.MapView>("mapView"));
-            Assert.True(Eventually(() => mapView.Pins.Any(p => (p.Tag as string)?.StartsWith("MMSI:367100001") == true && p.Position.Latitude == 58.815)));
         }
         finally
         {
