@@ -64,7 +64,7 @@ public partial class NavigationJobsTests(AppFixture app)
     }
 
     [Fact]
-    public void Boundary_is_listed_drawn_measured_and_rings_the_alarm()
+    public void Boundary_is_listed_edited_drawn_measured_and_rings_the_alarm()
     {
         var store = app.Phone.MauiApp.Services.GetRequiredService<ISQLiteDatastore>();
         var line = new Boundaries { Name = "navjobs-line", GUID = Guid.NewGuid().ToString(), LoadOnMap = true,
@@ -74,6 +74,15 @@ public partial class NavigationJobsTests(AppFixture app)
         app.Phone.Loop.Run(() => shell.GoToAsync("BoundaryListPage")).GetAwaiter().GetResult();
         var list = Assert.IsType<BoundaryListPage>(app.Phone.Loop.Run(() => shell.CurrentPage));
         Assert.True(Until(() => app.Phone.Loop.Run(() => ((BoundaryList)list.BindingContext).Boundaries.Any(b => b.Name == "navjobs-line"))));
+        // a tap opens it in EditBoundaryPage; Add Point, its position typed, is saved on leaving
+        var listed = app.Phone.Loop.Run(() => ((BoundaryList)list.BindingContext).Boundaries.Single(b => b.Name == "navjobs-line"));
+        app.Phone.Loop.Run(() => typeof(BoundaryListPage).GetMethod("Boundary_Tapped", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, [null, new TappedEventArgs(listed)]));
+        Assert.True(Until(() => app.Phone.Loop.Run(() => shell.CurrentPage is EditBoundaryPage)));
+        var edit = (EditBoundaryPage)app.Phone.Loop.Run(() => shell.CurrentPage);
+        Click(edit, "Add Point");
+        app.Phone.Loop.Run(() => { var added = ((EditBoundaryViewModel)edit.BindingContext).points.Last(); (added.Lat, added.Lng) = ("47.0;", "-121.90"); });
+        app.Phone.Loop.Run(() => shell.GoToAsync("..")).GetAwaiter().GetResult();
+        Assert.True(Until(() => store.FindBoundary(line.GUID).GetAwaiter().GetResult().Points.Count == 3));
         app.Phone.Loop.Run(() => shell.GoToAsync("..")).GetAwaiter().GetResult();
 
         var vm = app.Phone.Loop.Run(() => (MapViewModel)Map.BindingContext);
