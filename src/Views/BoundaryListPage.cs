@@ -25,30 +25,7 @@ public class BoundaryListPage : ContentPage
         var list = new CollectionView
         {
             EmptyView = "No boundaries found",
-            ItemTemplate = new DataTemplate(() =>
-            {
-                var tap = new TapGestureRecognizer();
-                tap.Tapped += Boundary_Tapped;
-                tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, ".");
-
-                var name = new Label { FontSize = 18 };
-                name.SetBinding(Label.TextProperty, "Name");
-                var description = new Label { FontSize = 13 };
-                description.SetBinding(Label.TextProperty, "Description");
-
-                var loadOnMap = new Switch { HorizontalOptions = LayoutOptions.EndAndExpand, VerticalOptions = LayoutOptions.Center };
-                loadOnMap.SetBinding(Switch.IsToggledProperty, "LoadOnMap");
-                loadOnMap.Toggled += LoadOnMap_Toggled;
-
-                var text = new StackLayout { Children = { name, description } };
-                text.GestureRecognizers.Add(tap);
-                return new StackLayout
-                {
-                    Orientation = StackOrientation.Horizontal,
-                    Padding = 10,
-                    Children = { text, loadOnMap }
-                };
-            })
+            ItemTemplate = StoredItemRow.Template(Boundary_Tapped, LoadOnMap_Toggled)
         };
         list.SetBinding(ItemsView.ItemsSourceProperty, "Boundaries");
         Content = list;
