@@ -464,8 +464,8 @@ public partial class MapPage : ContentPage
             sumLng2 += pos.Longitude;
         }
 
-        sumLat2 = sumLat2 / (avgNumber / 2);
-        sumLng2 = sumLng2 / (avgNumber / 2);
+        sumLat2 = sumLat2 / positions2.Count;
+        sumLng2 = sumLng2 / positions2.Count;
 
         var eager = new EagerLoad(false);
         var c1 = new CoordinateSharp.Coordinate(sumLat1, sumLng1, DateTime.Now, eager);

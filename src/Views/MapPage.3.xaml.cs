@@ -343,7 +343,7 @@ public partial class MapPage : ContentPage
                                 string colorText = "";
                                 if (_vm.settings.IncludeColorLabelonGrid)
                                 {
-                                    colorText = "";
+                                    colorText = App.LocationSharing.ColorListCodes.First(c => c.Value == $"{polyColor.A},{polyColor.B},{polyColor.G},{polyColor.R}").Key;
                                 }
                                 displayText = colorText + " " + colorValues[polyColor].ToString();
 
@@ -685,6 +685,7 @@ public partial class MapPage : ContentPage
                     // 10 s before trying again, so a failing check does not spin.
                     await Task.Delay(100);
                     CheckLineDistance(App.CurrentPosition);
+                    await ComputeClosestBoundaryDistance(App.CurrentPosition);
                 }
                 catch (Exception ex)
                 {
@@ -737,7 +738,6 @@ public partial class MapPage : ContentPage
                 {
                     _closestBoundary = closestline2;
                     SetColorofClosestBoundary(closestline2);
-                    CheckAlarm(lineDistance.NauticalMiles);
                 }
             });
         }
@@ -994,7 +994,7 @@ public partial class MapPage : ContentPage
         {
             Name = name,
             Tag = tag,
-            Opacity = opacity
+            Opacity = opacity / 100
         };
         return mapLayer;
     }

@@ -87,6 +87,7 @@ namespace BrideZa.Views
 							var fileName = Path.GetFullPath(Path.Combine(offlinemapDir, map.FileName));
 							var mbtilesLayer = CreateMbTilesLayer1(fileName, map.FileName, "CustomMap", map.MapOpacity);
 							mapView.Map.Layers.Add(mbtilesLayer);
+							_vm.settings.CurrentOverlay = map.Name;
 						}else{
 							await DisplayAlert("Unsupported", "Custom map " + map.Name + " is unsupported.", "Ok");
 						}
@@ -127,7 +128,7 @@ namespace BrideZa.Views
 
 			// Load Boat Basemap Overlay
 			try{
-				var overlayName = "TenderTransitZone";
+				var overlayName = "Polygons";
 				// Any existing transit-zone layer is removed first so repeated calls leave exactly
 				// one copy.
 				if (CheckLayerhasTag(overlayName))

@@ -539,6 +539,7 @@ private void UpdateAisCallout(bool enabled)
                     CheckforOverlays(!App.RefreshMapOverlays, true);
                 });
                 App.AppSettings = _vm.settings = await _vm.datastore.GetSetting(1);
+                if (App.RefreshGridLines) MainThread.BeginInvokeOnMainThread(() => DisplayGrid(1.609344)); // a grid setting changed in Settings
             }
             catch (OperationCanceledException ex)
             {

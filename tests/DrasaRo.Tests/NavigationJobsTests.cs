@@ -37,6 +37,9 @@ public partial class NavigationJobsTests(AppFixture app)
         Assert.True(Until(() => App.CurrentPosition.Latitude == 47.61));
         Assert.True(Until(() => app.Phone.Loop.Run(() => Find<Label>("speed").Text) == "9.72\nknts"));
         Assert.Equal(47.61, Find<ChartMapView>("mapView").MyLocationLayer.MyLocation.Latitude);
+        for (var i = 1; i <= 5; i++) // due east: the heading runs from the older fixes' average to the newer ones' (Average Position Count 5)
+            app.Phone.Gps.Push(new Location(47.61, -122.35 + i * 0.0001) { Speed = 6, Course = 90, Accuracy = 5, Timestamp = DateTimeOffset.Now });
+        Assert.True(Until(() => Math.Abs(App.Heading - 90) < 1), $"heading {App.Heading}");
     }
 
     [Fact]
@@ -86,7 +89,12 @@ public partial class NavigationJobsTests(AppFixture app)
         app.Phone.Loop.Run(() => shell.GoToAsync("..")).GetAwaiter().GetResult();
 
         var vm = app.Phone.Loop.Run(() => (MapViewModel)Map.BindingContext);
-        vm.settings.AudioAlarm = vm.settings.LineAlarm = true; // Settings' switches, as the map holds them
+        var loaded = vm.settings;
+        Until(() => vm.settings != loaded); // the map reloads its settings on appearing
+        (vm.settings.AudioAlarm, vm.settings.LineAlarm) = (true, false); // Settings' switches, as the map holds them
+        var alarms = new List<string>();
+        var log = app.Phone.Log; // the alarm's one-button alert is shown through the log
+        app.Phone.Log = t => { if (t.Contains("BOUNDARY ALARM")) lock (alarms) alarms.Add(t); log?.Invoke(t); };
         try
         {
             var display = app.Phone.Loop.Run(() => Map.GetVisualTreeDescendants().OfType<Switch>().Single(s => Grid.GetRow(s) == 2));
@@ -94,12 +102,19 @@ public partial class NavigationJobsTests(AppFixture app)
             Assert.True(Until(() => app.Phone.Loop.Run(() => Find<ChartMapView>("mapView").Drawables.Any(d => d.Label == "navjobs-line"))));
             CrossSimpleAudioPlayer.Current.Loop = false; // an earlier alarm may have left the player looping
             App.CurrentPosition = new Location(47.0005, -122.0);
-            // the alarm sounds and switches the line alarm off
+            Assert.True(Until(() => app.Phone.Loop.Run(() => Find<Label>("boundary_distance").Text) != "--")); // the bar's distance
+            Thread.Sleep(1000);
+            Assert.Empty(alarms); // Line Alarm off: no alarm
+            vm.settings.LineAlarm = true;
+            // the alarm sounds once and switches the line alarm off
             Assert.True(Until(() => CrossSimpleAudioPlayer.Current.Loop && !vm.settings.LineAlarm));
+            Thread.Sleep(1000);
+            Assert.Single(alarms);
             Assert.Equal("0.03", vm.inlandSlider.DistToLines);
         }
         finally
         {
+            app.Phone.Log = log;
             line.LoadOnMap = false;
             store.UpdateBoundary(line).GetAwaiter().GetResult();
             app.Phone.Loop.Run(() => { var d = Map.GetVisualTreeDescendants().OfType<Switch>().Single(s => Grid.GetRow(s) == 2); d.IsToggled = !d.IsToggled; d.IsToggled = !d.IsToggled; });

@@ -31,13 +31,19 @@ public partial class NavigationJobsTests
 
     bool Layer(string name) => app.Phone.Loop.Run(() => Find<ChartMapView>("mapView").Map.Layers.Any(l => l.Name == name && (l.Tag as string) == "CustomMap"));
 
+    // a downloaded overlay's file in the maps folder, as the download leaves it
+    void Downloaded(string file)
+    {
+        Directory.CreateDirectory(MapsFolder);
+        using var http = new HttpClient();
+        File.WriteAllBytes(Path.Combine(MapsFolder, file), http.GetByteArrayAsync(app.ServerUrl + "/custom_overlay.mbtiles").GetAwaiter().GetResult());
+    }
+
     [Fact]
     public void Downloaded_overlay_marked_to_show_is_a_layer_on_the_map()
     {
         var file = $"navlayers-{Guid.NewGuid():N}.mbtiles";
-        Directory.CreateDirectory(MapsFolder);
-        using (var http = new HttpClient())
-            File.WriteAllBytes(Path.Combine(MapsFolder, file), http.GetByteArrayAsync(app.ServerUrl + "/custom_overlay.mbtiles").GetAwaiter().GetResult());
+        Downloaded(file);
         var store = app.Phone.MauiApp.Services.GetRequiredService<ISQLiteDatastore>();
         var row = new MBTileMaps { Name = "navlayers overlay", FileName = file, Downloaded = true, LoadOnMap = true, MapOpacity = 60 };
         store.AddMap(row).GetAwaiter().GetResult(); // the row the Offline Maps tab keeps for a downloaded map
@@ -45,6 +51,9 @@ public partial class NavigationJobsTests
         {
             Reappear();
             Assert.True(Until(() => Layer(file), 20));
+            var layers = app.Phone.Loop.Run(() => Find<ChartMapView>("mapView").Map.Layers.ToList());
+            Assert.Equal(0.6, ((Mapsui.Layers.BaseLayer)layers.Single(l => l.Name == file)).Opacity, 3); // MapOpacity 60 (%)
+            Assert.Single(layers, l => l.Name == "Polygons"); // the tender transit zone, once however often overlays load
             row.LoadOnMap = false; // switched off on the Offline Maps tab
             store.UpdateMap(row).GetAwaiter().GetResult();
             Reappear();
@@ -64,25 +73,28 @@ public partial class NavigationJobsTests
         var kept = db.Table<MBTileMaps>().ToList(); // "Clear" removes every downloaded map; put the others back afterwards
         var vm = app.Phone.Loop.Run(() => (MapViewModel)Map.BindingContext);
         var row = new MBTileMaps { Name = "navlayers missing", FileName = $"navlayers-missing-{Guid.NewGuid():N}.mbtiles", Downloaded = true, LoadOnMap = true };
+        Downloaded(row.FileName);
         db.Insert(row);
         var seen = new List<Dialog>();
         var answer = app.Phone.Answer;
-        app.Phone.Answer = d => { seen.Add(d); return answer(d); };
+        app.Phone.Answer = d => { lock (seen) seen.Add(d); return answer(d); };
         try
         {
-            vm.settings.CurrentOverlay = row.Name; // the overlay the settings remember
+            Reappear();
+            Assert.True(Until(() => Layer(row.FileName), 20)); // shown on the map
+            File.Delete(Path.Combine(MapsFolder, row.FileName));
             app.Phone.Answers.Enqueue("Clear overlay settings");
-            CheckOverlays(true);
-            Assert.True(Until(() => vm.settings.CurrentOverlay == ""));
+            Reappear();
+            Assert.True(Until(() => db.Find<MBTileMaps>(row.LocalId) == null, 20));
             var sheet = seen.First(d => d.Title == "Overlay Error");
             Assert.Contains("Try redownloading navlayers missing", sheet.Buttons);
-            Assert.Null(db.Find<MBTileMaps>(row.LocalId));
         }
         finally
         {
             app.Phone.Answer = answer;
             vm.settings.CurrentOverlay = "";
             db.Delete<MBTileMaps>(row.LocalId);
+            File.Delete(Path.Combine(MapsFolder, row.FileName));
             foreach (var map in kept)
                 db.InsertOrReplace(map);
             App.RefreshMapOverlays = true; // as the Offline Maps tab flags a change: the put-back overlays are loaded again
@@ -160,21 +172,39 @@ public partial class NavigationJobsTests
         return App.LocationSharing.ColorListCodes.Single(k => k.Value == $"{c.A},{c.B},{c.G},{c.R}").Key;
     }
 
+    // Settings' "Coded Grid" and "Display color label on grid" switches (the next switch), then back to the map
+    void CodedGridSwitches(bool on)
+    {
+        var (shell, vm) = ((Shell)app.Phone.Window.Page, Shown());
+        var settings = vm.settings;
+        app.Phone.Loop.Run(() => shell.GoToAsync("SettingsPage")).GetAwaiter().GetResult();
+        app.Phone.Loop.Run(() =>
+        {
+            var switches = shell.CurrentPage.GetVisualTreeDescendants().OfType<Switch>().ToList();
+            var coded = switches.FindIndex(s => s.StyleId == "CodeGridSwitch");
+            switches[coded].IsToggled = switches[coded + 1].IsToggled = on;
+        });
+        app.Phone.Loop.Run(() => shell.GoToAsync("..")).GetAwaiter().GetResult();
+        Assert.True(Until(() => vm.settings != settings)); // the map reloads the saved settings on appearing
+    }
+
     [Fact]
     public void Coded_grid_search_tells_same_numbered_cells_apart_by_colour()
     {
-        var vm = Shown();
-        vm.settings.CodedGrid = true; // Settings' "coded grid" switch
+        Shown();
+        Choose("Egegik");
         try
         {
-            Choose("Egegik");
             Assert.True(Until(() => Cells().Any()));
+            CodedGridSwitches(true);
+            // the map redraws its grid on coming back: each label is its colour and number
+            Assert.True(Until(() => Cells().Any() && Cells().All(c => CellLabel(c).Text.StartsWith(Colour(c) + " ")), 20));
             // each colour counts from the same starting number, so a number is found in several colours
-            var twins = Cells().GroupBy(c => CellLabel(c).Text.Trim()).First(g => g.Select(Colour).Distinct().Count() > 1)
+            var twins = Cells().GroupBy(c => CellLabel(c).Text.Split(' ')[1]).First(g => g.Select(Colour).Distinct().Count() > 1)
                 .GroupBy(Colour).Select(g => g.First()).Take(2).ToList();
             foreach (var cell in twins)
             {
-                Search(CellLabel(cell).Text.Trim(), Colour(cell));
+                Search(CellLabel(cell).Text.Split(' ')[1], Colour(cell));
                 Assert.True(Until(() => CentredOn(cell)));
             }
             Search("999", Colour(twins[0]));
@@ -182,7 +212,7 @@ public partial class NavigationJobsTests
         }
         finally
         {
-            vm.settings.CodedGrid = false;
+            CodedGridSwitches(false);
             Choose("None");
         }
     }
