@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using SQLite;
 using SQLiteNetExtensions.Attributes;
 
@@ -100,7 +101,8 @@ namespace BrideZa.Models
         public bool ShowAISLabels { get; set; } = true;
         [TextBlob("AllowedAISDestinationsBlob")]
         public List<AISTarget> AllowedAISDestinations { get; set; } = new List<AISTarget>();
-        public string AllowedAISDestinationsBlob { get; set; } = "";
+        // GetSetting/UpdateSetting read and write the row without the TextBlob calls, so the list keeps its text here
+        public string AllowedAISDestinationsBlob { get => JsonConvert.SerializeObject(AllowedAISDestinations); set => AllowedAISDestinations = JsonConvert.DeserializeObject<List<AISTarget>>(value ?? "") ?? new List<AISTarget>(); }
         public bool DisplayNMEA { get; set; } = true;
         public bool StopAISUpdatesInBackgroundWhenMinimized { get; set; }
         public bool HighlightPinOnAisUpdate { get; set; }

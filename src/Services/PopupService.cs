@@ -7,7 +7,7 @@ namespace BrideZa.Services;
 public static class PopupService
 {
     /// <summary>
-    /// Holds the most recently created popup. Each call replaces it.
+    /// Holds the popup shown, until it closes.
     /// </summary>
     private static WelcomePopup welcomePopup;
     public static void ShowWelcomePopup()
@@ -16,7 +16,10 @@ public static class PopupService
         // MainPage yet, nothing is shown.
         MainThread.BeginInvokeOnMainThread(() =>
         {
+            if (welcomePopup != null)
+                return;
             welcomePopup = new WelcomePopup();
+            welcomePopup.Closed += (s, e) => welcomePopup = null;
             if (Application.Current?.MainPage != null)
             {
                 Application.Current.MainPage.ShowPopup(welcomePopup);

@@ -515,7 +515,13 @@ namespace BrideZa.Views
 
         private void LoadTrackNameDescription()
         {
-
+            // The loaded track is the current one: its pins and line replace the earlier track's.
+            RemoveTrackPins();
+            lock (mapView.Drawables)
+                mapView.Drawables.Remove(mapView.Drawables.FirstOrDefault(a => a.Label == "CurrentTrackLine"));
+            foreach (var point in _currentTrack.TrackPoint)
+                AddTrackPointToMap(_currentTrack.GUID, point);
+            LoadTrackLines();
         }
 
         private void AddTrackPointToMap(string trackLineName, TrackPoint point)
@@ -605,7 +611,7 @@ namespace BrideZa.Views
                 var trackingPoints = new List<TrackPoint>();
                 if(_vm.settings.TrackLinesDisplayPoint || _vm.settings.TrackLinesDisplayLine)
                 {
-                     trackingPoints = (await _vm.SqlDataStore.GetAllTrackPoints()).ToList();
+                     trackingPoints = (await _vm.SqlDataStore.GetTrackLinePoints(_currentTrack.GUID)).ToList();
                 }
 
 

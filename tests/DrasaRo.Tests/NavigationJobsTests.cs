@@ -134,15 +134,23 @@ public partial class NavigationJobsTests(AppFixture app)
     {
         var shell = (AppShell)app.Phone.Window.Page;
         var map = Find<ChartMapView>("mapView");
-        app.Phone.Loop.Run(() => ((IButtonController)Map.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "AIS Filter")).SendClicked());
-        Until(() => app.Phone.Loop.Run(() => shell.CurrentPage is AISFilterModal), 5);
-        var filter = Assert.IsType<AISFilterModal>(app.Phone.Loop.Run(() => shell.CurrentPage));
+        AISFilterModal Open()
+        {
+            app.Phone.Loop.Run(() => ((IButtonController)Map.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "AIS Filter")).SendClicked());
+            Until(() => app.Phone.Loop.Run(() => shell.CurrentPage is AISFilterModal), 5);
+            return Assert.IsType<AISFilterModal>(app.Phone.Loop.Run(() => shell.CurrentPage));
+        }
+        var filter = Open();
         app.Phone.Loop.Run(() =>
         {
             filter.FindByName<Entry>("NewMMSIEntry").Text = "366000111";
             ((IButtonController)filter.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Add")).SendClicked();
         });
         app.Phone.Loop.Run(() => shell.Navigation.PopAsync()).GetAwaiter().GetResult();
+        var vm = app.Phone.Loop.Run(() => (MapViewModel)Map.BindingContext);
+        var settings = vm.settings;
+        Reappear();
+        Assert.True(Until(() => vm.settings != settings)); // the map reloads its settings from the row 2 s after it appears
         try
         {
             App.AISLocalMessageHandler?.Invoke(null, Ais("366000111", 46.1));
@@ -153,7 +161,9 @@ public partial class NavigationJobsTests(AppFixture app)
         }
         finally
         {
-            App.AppSettings.AllowedAISDestinations = [];
+            app.Phone.Answers.Enqueue("Yes");
+            Click(Open(), "Clear All Allowed Targets");
+            app.Phone.Loop.Run(() => shell.Navigation.PopAsync()).GetAwaiter().GetResult();
         }
     }
 
@@ -164,11 +174,20 @@ public partial class NavigationJobsTests(AppFixture app)
     public void Track_lines_are_listed_and_exported_to_share()
     {
         var store = app.Phone.MauiApp.Services.GetRequiredService<ISQLiteDatastore>();
-        store.AddTrackLine(new TrackLines { Name = "navjobs-track" }).GetAwaiter().GetResult();
+        var track = new TrackLines { Name = "navjobs-track" };
+        foreach (var lat in new[] { 46.71, 46.72, 46.73 }) // its points, as the Track lines switch stores them and Save Track keeps them
+        {
+            track.TrackPoint.Add(new TrackPoint { TrackGUID = track.GUID, Lat = lat, Lng = -158.1 });
+            store.AddTrackPoint(track.TrackPoint[^1]).GetAwaiter().GetResult();
+        }
+        store.AddTrackLine(track).GetAwaiter().GetResult();
         Click(Map, "Load Track");
-        Assert.True(Until(() => app.Phone.Loop.Run(() => Find<CollectionView>("TrackLineList").ItemsSource is IEnumerable<TrackLines> l && l.Any(t => t.Name == "navjobs-track"))));
+        Assert.True(Until(() => app.Phone.Loop.Run(() => Find<CollectionView>("TrackLineList").ItemsSource is IEnumerable<TrackLines> l && l.Any(t => t.GUID == track.GUID))));
         Assert.True(Find<ContentView>("TrackLineView").IsVisible);
-        app.Phone.Loop.Run(() => Find<ContentView>("TrackLineView").IsVisible = false);
+        // a tap on the listed track loads it: its points are the map's current track line
+        var listed = app.Phone.Loop.Run(() => ((IEnumerable<TrackLines>)Find<CollectionView>("TrackLineList").ItemsSource).Single(t => t.GUID == track.GUID));
+        app.Phone.Loop.Run(() => typeof(MapPage).GetMethod("TrackLine_tapped", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Map, [null, new TappedEventArgs(listed)]));
+        Assert.True(Until(() => app.Phone.Loop.Run(() => Find<ChartMapView>("mapView").Drawables.OfType<Polyline>().SingleOrDefault(d => d.Label == "CurrentTrackLine")?.Positions.Select(p => p.Latitude).SequenceEqual([46.71, 46.72, 46.73]) == true)));
 
         var shared = app.Phone.Opened.Count;
         Click(Map, "Export Track");
@@ -176,6 +195,7 @@ public partial class NavigationJobsTests(AppFixture app)
         var file = app.Phone.Opened[shared]["share file ".Length..];
         Assert.EndsWith(".json", file);
         Assert.Contains("\"FeatureCollection\"", File.ReadAllText(file));
+        Click(Map, "Reset Track");
     }
 
     [Fact]
@@ -219,6 +239,9 @@ public partial class NavigationJobsTests(AppFixture app)
         var shell = (AppShell)app.Phone.Window.Page;
         WelcomePopup popup = null;
         Assert.True(Until(() => (popup = app.Phone.Loop.Run(() => shell.LogicalChildren.OfType<WelcomePopup>().LastOrDefault())) != null));
+        Reappear(); // back on the map, still unpaid: the popup shown stays the only one
+        app.Phone.Loop.WaitIdle(TimeSpan.FromSeconds(10));
+        Assert.Same(popup, app.Phone.Loop.Run(() => shell.LogicalChildren.OfType<WelcomePopup>().Single()));
         foreach (var button in new[] { "Purchase Subscription", "Restore Purchase" })
         {
             app.Phone.Loop.Run(() => ((IButtonController)popup.GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == button)).SendClicked());
@@ -366,25 +389,16 @@ public partial class NavigationJobsTests(AppFixture app)
     });
 
     [Fact]
-    public void Shared_boat_older_than_the_removal_setting_is_dropped_by_the_age_check() => WithGroup((group, pins) =>
+    public void Shared_boat_older_than_an_hour_is_dropped_by_the_age_check() => WithGroup((group, pins) =>
     {
-        var vm = app.Phone.Loop.Run(() => (MapViewModel)Map.BindingContext);
         var (stale, fresh) = (Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
-        vm.settings.RemoveGroupBoatsAfterMinutes = 5; // Settings' "remove group boats after"
-        try
-        {
-            FromSocket(Shared(stale, group, 44.1, DateTime.UtcNow.AddMinutes(-7)));
-            FromSocket(Shared(fresh, group, 44.2, DateTime.UtcNow));
-            Assert.True(Until(() => pins(stale).Count == 1 && pins(fresh).Count == 1));
-            // the once-a-minute age check, run now
-            app.Phone.Loop.Run(() => typeof(MapPage).GetMethod("CheckForAnnotationObjects", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Map, []));
-            Assert.True(Until(() => pins(stale).Count == 0));
-            Assert.Single(pins(fresh));
-        }
-        finally
-        {
-            vm.settings.RemoveGroupBoatsAfterMinutes = 60;
-        }
+        FromSocket(Shared(stale, group, 44.1, DateTime.UtcNow.AddMinutes(-61)));
+        FromSocket(Shared(fresh, group, 44.2, DateTime.UtcNow));
+        Assert.True(Until(() => pins(stale).Count == 1 && pins(fresh).Count == 1));
+        // the once-a-minute age check, run now
+        app.Phone.Loop.Run(() => typeof(MapPage).GetMethod("CheckForAnnotationObjects", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Map, []));
+        Assert.True(Until(() => pins(stale).Count == 0));
+        Assert.Single(pins(fresh));
     });
 
     [Fact]
