@@ -391,10 +391,11 @@ public partial class NavigationJobsTests(AppFixture app)
     [Fact]
     public void Shared_boat_older_than_an_hour_is_dropped_by_the_age_check() => WithGroup((group, pins) =>
     {
-        var (stale, fresh) = (Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
-        FromSocket(Shared(stale, group, 44.1, DateTime.UtcNow.AddMinutes(-61)));
+        var (stale, fresh, sent) = (Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), DateTime.UtcNow.AddSeconds(3 - 3600));
+        FromSocket(Shared(stale, group, 44.1, sent)); // 3 s short of an hour old: still shown
         FromSocket(Shared(fresh, group, 44.2, DateTime.UtcNow));
         Assert.True(Until(() => pins(stale).Count == 1 && pins(fresh).Count == 1));
+        Until(() => DateTime.UtcNow > sent.AddSeconds(3601)); // its hour is up
         // the once-a-minute age check, run now
         app.Phone.Loop.Run(() => typeof(MapPage).GetMethod("CheckForAnnotationObjects", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Map, []));
         Assert.True(Until(() => pins(stale).Count == 0));
