@@ -395,13 +395,13 @@ namespace BrideZa.ViewModels
         }
 
         /// <summary>
-        /// Runs without being awaited, so the district from settings may overwrite
+        /// Runs without being awaited, so the district from settings may overwrite a new entry's
         /// LogEntryVar.District after the rest of setup has already finished.
         /// </summary>
         async void getSettings()
         {
             settingsVar = await SqlDataStore.GetSetting(1);
-            if (settingsVar.LastAreaUsed != null)
+            if (IsNew && settingsVar.LastAreaUsed != null)
             {
                 LogEntryVar.District = settingsVar.LastAreaUsed;
                 OnPropertyChanged(nameof(LogEntryVar));

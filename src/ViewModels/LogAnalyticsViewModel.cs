@@ -180,6 +180,7 @@ namespace BrideZa.ViewModels
         }
 
         LogEntry highestSet;
+        int highestSetCount;
         public LogEntry HighestSet
         {
             get { return highestSet; }
@@ -191,6 +192,7 @@ namespace BrideZa.ViewModels
         }
 
         LogEntry highestDelivery;
+        int highestDeliveryCount;
         public LogEntry HighestDelivery
         {
             get { return highestDelivery; }
@@ -447,6 +449,7 @@ namespace BrideZa.ViewModels
                             {
                                 if (filteredGearType == "All" || catchItem.GearDescription == filteredGearType)
                                 {
+                                    GearDescriptionCatch++;
                                     // The type match ignores case; catches whose type is neither
                                     // SET nor DELIVERY are skipped.
                                     if (catchItem.Type.ToUpper() == "SET")
@@ -474,10 +477,12 @@ namespace BrideZa.ViewModels
         private void ProcessSetData(LogEntry log, Catch catchItem, ref int tempHighestSetDay)
         {
             LogsWithSets++;
-            // Replaced whenever any catch on the current best log counts less than this catch.
-            if (HighestSet == null || (HighestSet.Catches.Count > 0 && HighestSet.Catches.Exists(e => e.Count < catchItem.Count)))
+            // Replaced when this set counts more than the best set so far; on a tie the earlier
+            // log keeps the record.
+            if (HighestSet == null || highestSetCount < catchItem.Count)
             {
                 HighestSet = log;
+                highestSetCount = catchItem.Count;
             }
             // The cumulative point uses the running total, e.g. sets of 40 then 25 give points 40
             // and 65.
@@ -500,9 +505,10 @@ namespace BrideZa.ViewModels
         {
             // Counts matching delivery catches, not logs, so a log with two deliveries adds two.
             LogsWithCatch++;
-            if (HighestDelivery == null || (HighestDelivery.Catches.Count > 0 && HighestDelivery.Catches.Exists(e => e.Count < catchItem.Count)))
+            if (HighestDelivery == null || highestDeliveryCount < catchItem.Count)
             {
                 HighestDelivery = log;
+                highestDeliveryCount = catchItem.Count;
             }
             NumberofDeliveries++;
             TotalDeliveries += catchItem.Count;

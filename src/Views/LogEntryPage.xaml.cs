@@ -52,6 +52,9 @@ public partial class LogEntryPage : ContentPage, IQueryAttributable
                 var isNew = bool.Parse((string)query["isNew"]);
                 // Deserialize the JSON string to LogEntry.
                 var log = JsonConvert.DeserializeObject<LogEntry>(json);
+                // Cleared once read: Shell hands the same query back when a page this one opened
+                // closes, and applying it again would replace the edits with the first copy.
+                query.Clear();
 
                 // The view model must be initialized before tides and weather are loaded, since
                 // both read from the entry it holds.
@@ -280,6 +283,18 @@ public partial class LogEntryPage : ContentPage, IQueryAttributable
                     CurrentCatch.Lat = position.Latitude;
                     CurrentCatch.Lng = position.Longitude;
                 }
+            }
+        });
+
+        WeakReferenceMessenger.Default.Register<CatchCountUpdatedMessage>(this, (r, m) =>
+        {
+            // The counter answers with its own copy of the catch, which takes the place of the one
+            // with the same GUID so its row shows the new count; the totals are then recomputed.
+            var CurrentCatch = vm.CatchList.FirstOrDefault(c => c.GUID == m.Value.GUID);
+            if (CurrentCatch != null)
+            {
+                vm.CatchList[vm.CatchList.IndexOf(CurrentCatch)] = m.Value;
+                vm.CatchChanged();
             }
         });
     }
@@ -560,6 +575,14 @@ public partial class LogEntryPage : ContentPage, IQueryAttributable
                             $"&tracklinesGUID={vm.LogEntryVar.TrackLineGUID}";
             await Shell.Current.GoToAsync(parameters);
         }
+    }
+
+    async void SwipeCatchCount_Invoked(object sender, EventArgs e)
+    {
+        var selctedItem = ((SwipeItem)sender).CommandParameter as Catch;
+
+        // The catch goes to the counter as escaped JSON with its count as the starting value.
+        await Shell.Current.GoToAsync($"./CounterPopupPage?catchItem={Uri.EscapeDataString(JsonConvert.SerializeObject(selctedItem))}&initialCount={selctedItem.Count}");
     }
 
     private void Entry_TextChanged(object sender, TextChangedEventArgs e)

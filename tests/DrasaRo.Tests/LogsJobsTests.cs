@@ -83,7 +83,8 @@ public class LogsJobsTests(AppFixture app)
     [Fact]
     public void Log_entry_edits_counts_saves_and_reopens_what_was_saved()
     {
-        var log = Save(new LogEntry { Name = "EntryAmp", TextBody = "cod & ling + 2 #3 = 100%", Tags = "a+b" });
+        var log = Save(new LogEntry { Name = "EntryAmp", District = "EntryNushagak", TextBody = "cod & ling + 2 #3 = 100%", Tags = "a+b" });
+        var other = Save(new LogEntry { Name = "EntryOther", District = "EntryTogiak" });
         var list = OpenLogList("EntryAmp");
         var page = Open(list, log);
         Assert.Equal("cod & ling + 2 #3 = 100%", page.vm.LogEntryVar.TextBody);
@@ -95,17 +96,24 @@ public class LogsJobsTests(AppFixture app)
         TypeCount(page, "3");
         Tap(page, "NewSetClicked");
         TypeCount(page, "2");
-        Assert.Equal((3, 2), (page.vm.TotalDelivery, page.vm.TotalSets));
+        Tap(page, "SwipeCatchCount_Invoked", new SwipeItem { CommandParameter = page.vm.CatchList[0] });
+        var counter = Assert.IsType<BrideZa.Views.Modals.CounterPopupPage>(Current);
+        Tap(counter, "IncrementButton_Clicked");
+        Tap(counter, "SaveButton_Clicked");
+        Assert.Same(page, Current);
+        Assert.Equal((4, 2), (page.vm.TotalDelivery, page.vm.TotalSets));
 
         app.Phone.Answers.Enqueue("Exit");
         Tap(page, "SaveLog");
         Assert.IsType<LogList>(Current);
         var saved = (LogEntry)Db.FindLogEntry(log.GUID).GetAwaiter().GetResult();
         Assert.Equal(("EntryEdited", "DrasaRo.Resources.Icons.crab.png"), (saved.Name, saved.IconSource));
-        Assert.Equal([("Delivery", 3), ("Set", 2)], saved.Catches.Select(c => (c.Type, c.Count)));
+        Assert.Equal([("Delivery", 4), ("Set", 2)], saved.Catches.Select(c => (c.Type, c.Count)));
 
         page = Open(list, saved);
-        Assert.Equal((2, 3, 2), (page.vm.CatchList.Count, page.vm.TotalDelivery, page.vm.TotalSets));
+        Assert.Equal((2, 4, 2), (page.vm.CatchList.Count, page.vm.TotalDelivery, page.vm.TotalSets));
+        Go("..");
+        Assert.Equal("EntryTogiak", Open(list, other).vm.LogEntryVar.District); // not the last-used EntryNushagak
         Go("..");
     }
 
@@ -164,8 +172,11 @@ public class LogsJobsTests(AppFixture app)
     [Fact]
     public void Place_and_catch_are_set_on_the_map_and_the_log_shows_that_days_tides()
     {
-        var log = Save(new LogEntry { Name = "PlaceLog", Catches = [new Catch { Name = "PlaceCatch" }] });
-        var page = Open(OpenLogList("PlaceLog"), log);
+        Tap(OpenLogList("PlaceLog"), "CreateNewLog"); // a new log: coming back from each page keeps its edits, saved once
+        var page = Assert.IsType<LogEntryPage>(Current);
+        var log = page.vm.LogEntryVar;
+        Main(() => log.Name = "PlaceLog");
+        Tap(page, "NewCatchClicked");
 
         Tap(page, "LoadMapView");
         PickOnMap(59.03, -158.46);
@@ -186,6 +197,9 @@ public class LogsJobsTests(AppFixture app)
         Tap(page, "SwipeCatchLocation_Invoked", new SwipeItem { CommandParameter = page.vm.CatchList[0] });
         PickOnMap(58.9, -158.5);
         Assert.Equal((58.9, -158.5), (page.vm.CatchList[0].Lat, page.vm.CatchList[0].Lng));
+        Thread.Sleep(1000); // lets an autosave land
+        var saved = Assert.Single(Db.GetLogEntries().GetAwaiter().GetResult(), l => l.GUID == log.GUID);
+        Assert.Equal(("PlaceLog", 59.03), (saved.Name, saved.Lat));
         Go("..");
     }
 
@@ -208,16 +222,17 @@ public class LogsJobsTests(AppFixture app)
     [Fact]
     public void Analytics_filters_shows_totals_records_and_charts_and_opens_the_log_behind_a_record()
     {
-        Save(new LogEntry { Name = "AnaLogA", District = "AnaNorth", Catches = [
+        var a = Save(new LogEntry { Name = "AnaLogA", District = "AnaNorth", Catches = [
             new Catch { Type = "Set", Count = 10, Species = "AnaCod", GearDescription = "AnaNet" },
             new Catch { Type = "Delivery", Count = 7, Species = "AnaCod", GearDescription = "AnaNet" }] });
         var big = Save(new LogEntry { Name = "AnaLogB", District = "AnaSouth", Catches = [
-            new Catch { Type = "Delivery", Count = 20, Species = "AnaLing", GearDescription = "AnaLine" }] });
+            new Catch { Type = "Delivery", Count = 20, Species = "AnaLing", GearDescription = "AnaLine" },
+            new Catch { Type = "Set", Count = 8, Species = "AnaLing", GearDescription = "AnaLine" }] });
         Tap(OpenLogList("AnaLog"), "LoadAnalyticsClicked");
         var page = Assert.IsType<LogAnalyticsPage>(Current);
         var vm = page.vm;
-        Assert.Equal((2, 27, 10), (vm.LogsAnalyzed, vm.TotalDeliveries, vm.TotalCatchSets));
-        Assert.Equal(big.GUID, vm.HighestDelivery.GUID);
+        Assert.Equal((2, 27, 18), (vm.LogsAnalyzed, vm.TotalDeliveries, vm.TotalCatchSets));
+        Assert.Equal((big.GUID, a.GUID), (vm.HighestDelivery.GUID, vm.HighestSet.GUID));
         Assert.Equal([7.0, 27.0], vm.DeliveryCumulativeChart.Select(c => (double)c.Catch));
 
         (int, int) Pick(string picker, string item)
@@ -228,9 +243,10 @@ public class LogsJobsTests(AppFixture app)
         }
         Assert.Equal((7, 10), Pick("SpeciesPicker", "AnaCod"));
         Pick("SpeciesPicker", "All");
-        Assert.Equal((20, 0), Pick("DistrictPicker", "AnaSouth"));
+        Assert.Equal((20, 8), Pick("DistrictPicker", "AnaSouth"));
         Pick("DistrictPicker", "All");
         Assert.Equal((7, 10), Pick("GearPicker", "AnaNet"));
+        Assert.Equal(2, vm.GearDescriptionCatch);
         Pick("GearPicker", "All");
 
         Tap(page, "LargestDelivery_Tapped");

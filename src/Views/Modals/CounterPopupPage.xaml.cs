@@ -78,9 +78,10 @@ public partial class CounterPopupPage : ContentPage, IQueryAttributable
             // Get catch item and initial count from navigation parameters
             if (query.ContainsKey("catchItem") && query.ContainsKey("initialCount"))
             {
-                // catchItem arrives as URL-encoded JSON, so it is decoded before deserializing; a
-                // non-string value makes the cast throw, which the catch below absorbs.
-                string catchItemJson = HttpUtility.UrlDecode((string)query["catchItem"]);
+                // catchItem arrives as URL-encoded JSON, so it is decoded before deserializing (as
+                // data, so the '+' of a date's offset stays); a non-string value makes the cast
+                // throw, which the catch below absorbs.
+                string catchItemJson = Uri.UnescapeDataString((string)query["catchItem"]);
                 catchItem = JsonConvert.DeserializeObject<Catch>(catchItemJson);
                 
                 // If initialCount does not parse, the count and the entry text keep their defaults
