@@ -40,7 +40,7 @@ namespace BrideZa.Models
         public double VisibleZoomEdit { get; set; }
 
         [MaxLength(255)]
-        public string OwnerGUID { get; set; } = "";
+        public string OwnerGUID { get; set; }
 
         /// <summary>
         /// Comma separated GUIDs of the groups it is shared with

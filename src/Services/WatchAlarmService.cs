@@ -82,6 +82,7 @@ public class WatchAlarmService
 
     public void StopClock()
     {
+        player?.Stop();
         if (ContinueWatchTimer == true)
         {
             ContinueWatchTimer = false;
@@ -91,8 +92,8 @@ public class WatchAlarmService
     }
 
     /// <summary>
-    /// The prompt and the 5 second wait race: if Reset is chosen within 5 seconds, resetClicked
-    /// skips the sound; otherwise the sound starts looping.
+    /// The prompt and the 5 second wait race: if it is answered within 5 seconds, the cleared
+    /// alarmRinging skips the sound; otherwise the sound starts looping.
     /// </summary>
     public async void StartAlarm()
     {
@@ -105,7 +106,7 @@ public class WatchAlarmService
 
         await Task.Delay(5000);
 
-        if (resetClicked == false)
+        if (alarmRinging == true)
         {
             AddWatchHistory("Alarm Sounding");
             player = CrossSimpleAudioPlayer.Current;
@@ -121,9 +122,6 @@ public class WatchAlarmService
             player.Loop = true;
             player.Play();
         }
-
-        // Cleared after each run so a later alarm is not skipped by an earlier reset.
-        resetClicked = false;
     }
 
     // Prompt with an alert
@@ -133,14 +131,14 @@ public class WatchAlarmService
         // into ContinueWatchTimer.
         ContinueWatchTimer = await Application.Current.MainPage.DisplayAlert("Watch Alarm", "Would you like to reset the alarm?", "Reset", "Stop");
 
+        player?.Stop();
+        alarmRinging = false;
         if (ContinueWatchTimer == true)
         {
-            resetClicked = true;
+            StartorResetAlarm();
         }
         else
         {
-            player?.Stop();
-            alarmRinging = false;
             AddWatchHistory("Stopped");
         }
     }
@@ -165,8 +163,6 @@ public class WatchAlarmService
 
     private ISimpleAudioPlayer player;
     public bool alarmRinging;
-
-    bool resetClicked = false;
 
     private void AddWatchHistory(string Type)
     {

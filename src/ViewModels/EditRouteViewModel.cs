@@ -274,13 +274,14 @@ namespace BrideZa.ViewModels
                 }
 
                 // Matches by Order instead of by GUID or reference, so a waypoint that appears
-                // twice in a route can be told apart. Orders are not renumbered after a removal,
-                // which can leave gaps such as 0, 2, 3.
+                // twice in a route can be told apart. Orders are renumbered after a removal, so
+                // they stay the list positions.
                 Waypoint foundWaypoint = waypointList.FirstOrDefault(w => w.Order == waypoint.Order);
 
                 if (foundWaypoint != null)
                 {
                     WaypointList.Remove(foundWaypoint);
+                    for (int i = 0; i < waypointList.Count; i++) waypointList[i].Order = i;
 
                     OnPropertyChanged(nameof(WaypointList));
                     OnPropertyChanged(nameof(HasNoWaypoints));

@@ -80,7 +80,7 @@ public partial class SettingsPage : ContentPage
         rotationSwitch.SetBinding(Switch.IsToggledProperty, "Items.AllowMapRotation");
 
         var sharingFrequencyEntry = new Entry { HorizontalTextAlignment = TextAlignment.End, WidthRequest = 100 };
-        sharingFrequencyEntry.SetBinding(Entry.TextProperty, "Items.SharingFrequency");
+        sharingFrequencyEntry.SetBinding(Entry.TextProperty, new Binding("Items.SharingFrequency", BindingMode.OneWay));
         sharingFrequencyEntry.TextChanged += SharingFrequency_TextChanged;
         var sharingFrequencyRow = CreateRow("Location Sharing interval in seconds", sharingFrequencyEntry);
         sharingFrequencyRow.Padding = new Thickness(10, 0, 10, 0);

@@ -134,6 +134,8 @@ public class NavigationModalJobsTests(AppFixture app)
     public void Waypoint_shared_with_a_group_and_sharing_stopped()
     {
         var wp = AddWaypoints(7)[0];
+        var sub = app.Phone.Loop.Run(() => App.AppSettings.UserSub);
+        app.Phone.Loop.Run(() => App.AppSettings.UserSub = sub == "" ? $"user-{Guid.NewGuid():N}" : sub); // signed in
         var group = new Group { GroupName = $"g-{Guid.NewGuid():N}" };
         Db.AddGroup(group);
         Group Stored() => Db.GetGroups().Result.SingleOrDefault(g => g.GUID == group.GUID);
@@ -142,6 +144,7 @@ public class NavigationModalJobsTests(AppFixture app)
         Call(Current, "TapGestureRecognizer_Tapped", null, new TappedEventArgs(wp));
         var edit = app.Phone.Loop.Run(() => (EditWaypointPage)Current);
         var vm = (BrideZa.ViewModels.EditWaypointViewModel)edit.BindingContext;
+        Assert.False(vm.ReadOnly); // own waypoint: Share Waypoint shows
 
         Call(edit, "ShareWaypointButton_Clicked", null, EventArgs.Empty);
         var shown = app.Phone.Loop.Run(() => ((IEnumerable<Group>)Field<CollectionView>(edit, "GroupShareList").ItemsSource).Single(g => g.GUID == group.GUID));
@@ -157,12 +160,13 @@ public class NavigationModalJobsTests(AppFixture app)
         Assert.True(Soon(() => Db.GetWaypoints(false).Result.Single(w => w.GUID == wp.GUID).GroupGUIDList == ""));
         Back();
         Db.DeleteGroup(group);
+        app.Phone.Loop.Run(() => App.AppSettings.UserSub = sub);
     }
 
     [Fact]
     public void Routes_built_in_order_coloured_exported_and_deleted()
     {
-        var wps = AddWaypoints(1, 2, 3);
+        var wps = AddWaypoints(1, 2, 3, 4);
         var map = Map();
         Call(map, "PushRoutesPage", null, EventArgs.Empty);
         var routes = app.Phone.Loop.Run(() => (RoutesList)Current);
@@ -173,8 +177,11 @@ public class NavigationModalJobsTests(AppFixture app)
         var name = $"route-{Guid.NewGuid():N}";
         app.Phone.Loop.Run(() =>
         {
-            foreach (var w in wps) vm.AddRouteWaypoints(vm.AllWaypoints.First(a => a.GUID == w.GUID));
+            void Add(Waypoint w) => vm.AddRouteWaypoints(vm.AllWaypoints.First(a => a.GUID == w.GUID));
+            foreach (var w in wps[..3]) Add(w);
             vm.RemoveRouteWaypoints(vm.WaypointList[1]);
+            Add(wps[3]);
+            vm.RemoveRouteWaypoints(vm.WaypointList[2]); // the one just added
             vm.RouteEdit.Name = name;
             vm.RouteEdit.LoadOnMap = true; // "Display on map": export asks for it
             vm.SelectedColorName = vm.ColorNames.First(c => c != "Black");
@@ -205,6 +212,12 @@ public class NavigationModalJobsTests(AppFixture app)
         var settings = app.Phone.Loop.Run(() => (SettingsPage)Current);
         var vm = (BrideZa.ViewModels.SettingsViewModel)settings.BindingContext;
         app.Phone.Loop.Run(() => vm.Items.TidesListToShowOnMap = 7);
+        var sharing = app.Phone.Loop.Run(() => settings.GetVisualTreeDescendants().OfType<StackLayout>()
+            .First(r => r.Children.FirstOrDefault() is Label { Text: "Location Sharing interval in seconds" }).GetVisualTreeDescendants().OfType<Entry>().Single());
+        var interval = app.Phone.Loop.Run(() => sharing.Text);
+        app.Phone.Loop.Run(() => sharing.Text = "2.0"); // below three seconds: a notice
+        app.Phone.Loop.WaitIdle(Wait);
+        Assert.Equal(interval, app.Phone.Loop.Run(() => sharing.Text)); // refused
 
         using var db = new SQLite.SQLiteConnection(Path.Combine(app.Home, "MySQLite.db3"));
         Assert.True(Soon(() => db.Table<TidePrediction>().Count() > 0)); // the offline tides loaded at start
@@ -227,7 +240,7 @@ public class NavigationModalJobsTests(AppFixture app)
         Back();
 
         Back(); // leaving the settings page saves the row the start reads
-        Assert.Equal(7, Db.GetSetting(1).Result.TidesListToShowOnMap);
+        Assert.Equal((7, interval), (Db.GetSetting(1).Result.TidesListToShowOnMap, Db.GetSetting(1).Result.SharingFrequency.ToString()));
     }
 
     [Fact]
@@ -259,30 +272,41 @@ public class NavigationModalJobsTests(AppFixture app)
         var history = () => app.Phone.Loop.Run(() => vm.Resethistory.Select(h => h.Type).ToList());
         var player = Plugin.SimpleAudioPlayer.CrossSimpleAudioPlayer.Current;
         var answer = app.Phone.Answer;
-        DrasaRo.Platform.Dialog alarm = null;
-        var stop = new TaskCompletionSource<string>();
-        app.Phone.Answer = d => d.Title == "Watch Alarm" ? Task.FromResult(alarm = d).ContinueWith(_ => stop.Task).Unwrap() : answer(d);
+        var alarms = new List<(DrasaRo.Platform.Dialog Dialog, TaskCompletionSource<string> Reply)>();
+        app.Phone.Answer = d => { if (d.Title != "Watch Alarm") return answer(d); lock (alarms) { alarms.Add((d, new())); return alarms[^1].Reply.Task; } };
+        void Reply(string button) { lock (alarms) alarms[^1].Reply.SetResult(button); }
+        int Alarms() { lock (alarms) return alarms.Count; }
         try
         {
             app.Phone.Loop.Run(() => vm.CountdownValue = 0);
             Tap(0);
-            Assert.True(Soon(() => alarm != null)); // at zero
-            Assert.Equal(["Reset", "Stop"], alarm.Buttons);
+            Assert.True(Soon(() => Alarms() == 1)); // at zero
+            Assert.Equal(["Reset", "Stop"], alarms[0].Dialog.Buttons);
             Assert.True(Soon(() => player.IsPlaying)); // unanswered for five seconds: the sound plays
-            stop.SetResult("Stop");
-            Assert.True(Soon(() => !player.IsPlaying));
-            Assert.Equal(["Stopped", "Alarm Sounding", "Start"], history().Take(3));
-
             app.Phone.Loop.Run(() => vm.CountdownValue = 15);
-            Assert.True(Soon(() => { Tap(0); return history()[0] == "Start"; })); // once the stopped clock has ended
-            Assert.True(Soon(() => vm.TimerCount < TimeSpan.FromMinutes(-14))); // counting down
+            Reply("Reset");
+            Assert.True(Soon(() => !player.IsPlaying && vm.TimerCount < TimeSpan.FromMinutes(-14))); // silenced, counting down again
+            Assert.Equal(["Reset", "Alarm Sounding", "Start"], history().Take(3));
+
+            app.Phone.Loop.Run(() => vm.CountdownValue = 0);
+            Tap(0); // reset to zero: the alert again
+            Assert.True(Soon(() => Alarms() == 2));
+            Thread.Sleep(1500);
+            Reply("Stop"); // within five seconds: no sound
+            Thread.Sleep(5000);
+            Assert.False(player.IsPlaying);
+            Assert.Equal(["Stopped", "Reset", "Reset"], history().Take(3));
+
             Tap(0);
-            Tap(1);
-            Assert.Equal(["Stopped", "Reset", "Start"], history().Take(3));
+            Assert.True(Soon(() => Alarms() == 3 && player.IsPlaying));
+            Tap(1); // the Stop button silences it
+            Assert.False(player.IsPlaying);
+            Reply("Stop");
         }
         finally
         {
             app.Phone.Answer = answer;
+            app.Phone.Loop.Run(() => vm.CountdownValue = 15);
             Back();
         }
     }
