@@ -67,6 +67,10 @@ namespace BrideZa
         /// </summary>
         public IEnumerable<MapRecommendationLists> MapRecommendations { get; } = new List<MapRecommendationLists>
         {
+            new MapRecommendationLists { Name = "Nushagak Bay", Description = "The Nushagak Bay overlay", MapConfigurations = new List<MBTileMaps>
+            {
+                new MBTileMaps { GUID = "6a1f4b9e-3c1d-4e7a-9a52-1b0c8d2e7f01", LoadOnMap = true, MapOpacity = 60, Priority = 1 }
+            } },
             new MapRecommendationLists { Name = "Enable All", Description = "Show every downloaded map", MapConfigurations = new List<MBTileMaps>() },
             new MapRecommendationLists { Name = "Disable All", Description = "Hide every map", MapConfigurations = new List<MBTileMaps>() }
         };

@@ -171,6 +171,7 @@ namespace BrideZa.ViewModels
                 IsBusy = true;
                 await _awsInterface.DownloadMapsJson();
                 LoadImagesfromWeb();
+                IsBusy = false; // MapsLoad sets it again, and returns at once while it is set
                 await MapsLoad(null);
                 App.ShowToast("Maps data refreshed");
             }
@@ -198,8 +199,7 @@ namespace BrideZa.ViewModels
 
         public async Task MapsLoad(string searchText)
         {
-            // Guarded by IsBusy. RefreshAndDownloadMaps sets IsBusy to true before calling this
-            // method, so the load returns at once on that path and the list is not reloaded there.
+            // Guarded by IsBusy. RefreshAndDownloadMaps clears IsBusy before calling this method.
             if (IsBusy)
                 return;
                 
@@ -440,10 +440,10 @@ namespace BrideZa.ViewModels
                 }
                 
                 // A map counts as already downloading when a status row with the same GUID exists
-                // and has not been cancelled. A cancelled row allows a restart.
+                // and has neither been cancelled nor finished. Such a row allows a restart.
                 foreach (DownloadStatusEvent existingEvent in StatusEvents)
                 {
-                    if (existingEvent.MapFile.GUID == clickedMap.GUID && !existingEvent.cancellationToken.Token.IsCancellationRequested)
+                    if (existingEvent.MapFile.GUID == clickedMap.GUID && !existingEvent.cancellationToken.Token.IsCancellationRequested && !existingEvent.DownloadFinished)
                     {
                         _ = Microsoft.Maui.Controls.Application.Current.MainPage.DisplayAlert("Exists", "This download is already on going. Please select it above to cancel and restart if necessary.", "Ok");
                         return;
@@ -467,9 +467,11 @@ namespace BrideZa.ViewModels
                     
                     // The S3 download is started on the main thread. Its progress arrives through
                     // DownloadStatusHandler; this await returns when the download has ended.
-                    await MainThread.InvokeOnMainThreadAsync(() =>
+                    var cts = await MainThread.InvokeOnMainThreadAsync(() =>
                         _awsInterface.DownloadGenericS3File("available_maps/" + clickedMap.FileName, pathToNewFile, App.ConstantsVar.MapsBucket, null, clickedMap));
                     App.DownloadingMapList.Remove(clickedMap.GUID);
+                    // A failed download comes back cancelled: the alert below tells of it
+                    cts.Token.ThrowIfCancellationRequested();
                 }
             }
             catch (UnauthorizedAccessException ex)
@@ -594,6 +596,7 @@ namespace BrideZa.ViewModels
                 {
                     int iterator = StatusEvents.IndexOf(item);
                     item.Percent = 1;
+                    item.DownloadFinished = true;
                     StatusEvents.RemoveAt(iterator);
                     StatusEvents.Insert(iterator, item);
                     return;

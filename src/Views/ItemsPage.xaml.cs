@@ -696,10 +696,9 @@ public partial class ItemsPage : ContentPage
             // Show immediate feedback
             App.ShowToast($"Loading {recommendation.Name} recommendations...");
             
-            // Start recommendation download in the background
-            _ = Task.Run(async () => await _downloadManager.StartRecommendationDownload(recommendation));
+            // Run the recommendation download in the background, then refresh
+            await Task.Run(async () => await _downloadManager.StartRecommendationDownload(recommendation));
             
-            // Immediately refresh to show empty states
             App.RefreshMapOverlays = true;
             await RefreshMapsAsync();
             

@@ -163,7 +163,6 @@ public partial class NewItemPage : ContentPage
 
 		NoResultsContainer = new StackLayout
 		{
-			IsVisible = false,
 			VerticalOptions = LayoutOptions.Center,
 			HorizontalOptions = LayoutOptions.Center
 		};
@@ -517,7 +516,7 @@ public partial class NewItemPage : ContentPage
 		nameLabel.SetBinding(Label.TextProperty, "Name");
 
 		var percentLabel = new Label { TextColor = Colors.LightGray, FontSize = 12 };
-		percentLabel.SetBinding(Label.TextProperty, new Binding("Percent", stringFormat: "{0:F0}%"));
+		percentLabel.SetBinding(Label.TextProperty, new Binding("Percent", stringFormat: "{0:P0}"));
 
 		var speedLabel = new Label { TextColor = Colors.LightGray, FontSize = 12 };
 		speedLabel.SetBinding(Label.TextProperty, new Binding("TransferSpeed", stringFormat: "{0:F1} MB/s"));
