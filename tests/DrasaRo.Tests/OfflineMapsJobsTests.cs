@@ -49,6 +49,18 @@ public class OfflineMapsJobsTests(AppFixture app) : IDisposable
         app.Phone.Loop.WaitIdle(TimeSpan.FromSeconds(30));
     }
 
+    // the alerts and action sheets shown while f runs (one-button alerts come through the phone's log), answered as before
+    List<string> Dialogs(Action f)
+    {
+        var seen = new List<string>();
+        var (answer, log) = (app.Phone.Answer, app.Phone.Log);
+        app.Phone.Answer = d => { lock (seen) seen.Add(d.ToString()); return answer(d); };
+        app.Phone.Log = t => { lock (seen) seen.Add(t); log?.Invoke(t); };
+        try { f(); }
+        finally { (app.Phone.Answer, app.Phone.Log) = (answer, log); }
+        return seen;
+    }
+
     static string MapsFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BrideZa");
 
     MBTileMaps Row(string guid)
@@ -83,10 +95,13 @@ public class OfflineMapsJobsTests(AppFixture app) : IDisposable
 
         Raise(page, "SearchBar_TextChanged", null, new TextChangedEventArgs("", "no such map"));
         Assert.Empty(vm.AvailableMapsList);
-        Assert.Equal("No maps found matching your search", Field<Label>(page, "NoResultsLabel").Text);
-        Raise(page, "SearchBar_TextChanged", null, new TextChangedEventArgs("", "Bristol"));
+        var none = Field<Label>(page, "NoResultsLabel");
+        Assert.Equal("No maps found matching your search", none.Text);
+        for (Element e = none; e is VisualElement v; e = e.Parent)
+            Assert.True(v.IsVisible); // shown, and so is what holds it
+        Exec(vm.RefreshAndDownloadCommand, null); // the toolbar's Refresh reloads the list
         Assert.Single(vm.AvailableMapsList, m => m.GUID == Nushagak);
-        Raise(page, "RefreshButton_Clicked", null, EventArgs.Empty);
+        Raise(page, "SearchBar_TextChanged", null, new TextChangedEventArgs("", "Bristol"));
         Assert.Single(vm.AvailableMapsList, m => m.GUID == Nushagak);
     });
 
@@ -101,8 +116,14 @@ public class OfflineMapsJobsTests(AppFixture app) : IDisposable
         {
             OnAvailableMaps((page, vm) =>
             {
-                Exec(vm.DownloadMapClicked, vm.AvailableMapsList.First(m => m.GUID == Nushagak));
-                Assert.Contains(vm.StatusEvents, e => e.MapFile.GUID == Nushagak); // its progress row
+                var map = vm.AvailableMapsList.First(m => m.GUID == Nushagak);
+                Exec(vm.DownloadMapClicked, map);
+                var done = vm.StatusEvents.Single(e => e.MapFile.GUID == Nushagak); // its progress row
+                var cell = (ViewCell)((ListView)((StackLayout)Field<Frame>(page, "StatusSection").Content).Children[1]).ItemTemplate.CreateContent();
+                cell.BindingContext = done;
+                Assert.StartsWith("100", ((Label)((Grid)cell.View).Children[1]).Text);
+                // finished: its row offers no Stop, and it can be downloaded again
+                Assert.Empty(Dialogs(() => { Exec(vm.TapCommand, done); Exec(vm.DownloadMapClicked, map); }));
             });
         }
         finally { App.NotificationHandler -= listen; }
@@ -118,17 +139,19 @@ public class OfflineMapsJobsTests(AppFixture app) : IDisposable
         var failed = 0;
         EventHandler<ApplicationLogEntry> listen = (s, e) => { if (e.Name.StartsWith("Download failed: bridezaavailablemaps/available_maps/missing-")) failed++; };
         App.ApplicationLogHandler += listen;
+        List<string> alerts;
         try
         {
-            OnAvailableMaps((page, vm) =>
+            alerts = Dialogs(() => OnAvailableMaps((page, vm) =>
             {
                 var missing = new MBTileMaps { GUID = Guid.NewGuid().ToString(), Name = "Missing", FileName = $"missing-{Guid.NewGuid():N}.mbtiles" };
                 Exec(vm.DownloadMapClicked, missing);
                 Exec(vm.DownloadMapClicked, missing);
-            });
+            }));
         }
         finally { App.ApplicationLogHandler -= listen; }
         Assert.Equal(2, failed);
+        Assert.Equal(2, alerts.Count(d => d.StartsWith("alert on AppShell: Map Downloader"))); // each failure is told
     }
 
     static List<MBTileMaps> Listed(ItemsPage tab) => ((ItemsViewModel)tab.BindingContext).MapGroup.SelectMany(g => g).ToList();
@@ -205,8 +228,9 @@ public class OfflineMapsJobsTests(AppFixture app) : IDisposable
         }
         var vm = Open();
         Assert.Equal(name, vm.Text);
-        vm.Item.MapOpacity = 150;
-        Raise(app.Phone.Loop.Run(() => Shell.CurrentPage), "Save_Clicked", null, EventArgs.Empty);
+        var detail = (ContentPage)app.Phone.Loop.Run(() => Shell.CurrentPage);
+        app.Phone.Loop.Run(() => ((StackLayout)detail.Content).Children.OfType<Slider>().Single().Value = 100); // opacity slider to the end
+        Raise(detail, "Save_Clicked", null, EventArgs.Empty);
         using var db = new SQLite.SQLiteConnection(Path.Combine(app.Home, "MySQLite.db3"));
         Assert.Equal(99, db.Find<MBTileMaps>(vm.Id).MapOpacity);
 
@@ -270,15 +294,17 @@ public class OfflineMapsJobsTests(AppFixture app) : IDisposable
         var tab = OfflineMapsTab();
         var offered = ((ItemsViewModel)tab.BindingContext).MapRecommendations;
 
-        Recommend(tab, new MapRecommendationLists { Name = "Nushagak set", MapConfigurations = [new MBTileMaps { GUID = Nushagak, LoadOnMap = true, MapOpacity = 33, Priority = 4 }] });
+        var set = offered.Single(r => r.MapConfigurations.Any(m => m.GUID == Nushagak));
+        Recommend(tab, set);
         Assert.True(SpinWait.SpinUntil(() => Row(Nushagak).LoadOnMap, TimeSpan.FromSeconds(30)));
         var row = Row(Nushagak);
         Assert.True(row.Downloaded && File.Exists(file));
-        Assert.Equal((33.0, 4), (row.MapOpacity, row.Priority));
+        Assert.Equal((set.MapConfigurations[0].MapOpacity, set.MapConfigurations[0].Priority), (row.MapOpacity, row.Priority));
         Assert.Equal("NOAA", db.Table<Settings>().First().BaseMapStyle);
 
         Recommend(tab, offered.Single(r => r.Name == "Disable All"));
-        Assert.True(SpinWait.SpinUntil(() => db.Table<MBTileMaps>().All(m => !m.LoadOnMap), TimeSpan.FromSeconds(10)));
+        Assert.DoesNotContain(Listed(tab), m => m.LoadOnMap); // the list shows the work done
+        Assert.True(db.Table<MBTileMaps>().All(m => !m.LoadOnMap));
         Recommend(tab, offered.Single(r => r.Name == "Enable All"));
         Assert.True(SpinWait.SpinUntil(() => db.Table<MBTileMaps>().Where(m => m.Downloaded).All(m => m.LoadOnMap), TimeSpan.FromSeconds(10)));
     }
