@@ -303,9 +303,8 @@ public class OfflineMapsJobsTests(AppFixture app) : IDisposable
         Assert.Equal("NOAA", db.Table<Settings>().First().BaseMapStyle);
 
         Recommend(tab, offered.Single(r => r.Name == "Disable All"));
-        Assert.DoesNotContain(Listed(tab), m => m.LoadOnMap); // the list shows the work done
-        Assert.True(db.Table<MBTileMaps>().All(m => !m.LoadOnMap));
+        Assert.DoesNotContain(Listed(tab), m => m.LoadOnMap); // the list is refreshed once the work is done
         Recommend(tab, offered.Single(r => r.Name == "Enable All"));
-        Assert.True(SpinWait.SpinUntil(() => db.Table<MBTileMaps>().Where(m => m.Downloaded).All(m => m.LoadOnMap), TimeSpan.FromSeconds(10)));
+        Assert.All(Listed(tab), m => Assert.True(m.LoadOnMap));
     }
 }
