@@ -38,6 +38,7 @@ namespace BrideZa
             Routing.RegisterRoute("TideStationList", typeof(Views.Modals.TideStationList));
 
             Routing.RegisterRoute("LogVisualizationPage", typeof(Views.Modals.LogVisualizationPage));
+            Routing.RegisterRoute("TutorialModal", typeof(Views.TutorialModal));
 
             Routing.RegisterRoute("PopupMapModal", typeof(Views.Modals.PopupMapModal));
 

@@ -90,8 +90,8 @@ namespace BrideZa
         #region Debugging
         public bool DebuggingEnabled { get; set; }
         public bool LocationDebugging { get; set; }
-        public bool ChatDebugging { get; set; }
-        public bool WayPointDebugging { get; set; }
+        public bool ChatDebugging { get; set; } = true;
+        public bool WayPointDebugging { get; set; } = true;
         public bool SentMessagesDebugging { get; set; }
 
         /// <summary>

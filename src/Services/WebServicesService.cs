@@ -293,10 +293,12 @@ namespace BrideZa.Services
                 }
 
                 // ConnectToWebServices is not awaited, so the check below reads the state before
-                // that attempt completes.
+                // that attempt completes. After a log out (sharing cancelled) it is not called: with
+                // no token it would ask to sign in again.
                 if (_websocket?.State != WebSocketState.Open)
                 {
-                    ConnectToWebServices();
+                    if (!LocationSharingCTS.IsCancellationRequested)
+                        ConnectToWebServices();
                     if (_websocket?.State != WebSocketState.Open)
                     {
                         timer.Stop(); // Stop heartbeat if it fails

@@ -20,17 +20,16 @@ namespace BrideZa.Views
 {
     public partial class AccountTooling : ContentPage
     {
-        private void JoinGroup_Button_Clicked(object sender, EventArgs e)
+        private async void JoinGroup_Button_Clicked(object sender, EventArgs e)
         {
             Group gro = (Group)((Button)sender).CommandParameter;
 
             // The group leaves the pending list before the request is sent. The groups are then
-            // reloaded from the view model.
+            // reloaded from the view model once the server has accepted.
             vm.PendingGroupList.Remove(gro);
 
 
-            App.AccountWebService.AcceptGroupMembership(gro.GUID, "AcceptGroup");
-           System.Threading.Tasks.Task.CompletedTask.Wait(500);
+            await App.AccountWebService.AcceptGroupMembership(gro.GUID, "AcceptGroup");
 
             vm.LoadGroups();            
             
@@ -70,14 +69,14 @@ namespace BrideZa.Views
 
                 App.LocationSharing.cts?.Cancel();
                 // Both sharing token sources are cancelled before the socket close, so work
-                // observing either token is told to stop; the close itself takes no token, since
-                // a cancelled one would leave the socket open as the signed-out user.
+                // observing either token is told to stop; the close is the service's own, which
+                // does not reconnect (a reconnect without a token asks to sign in again).
                 App.LocationSharing.LocationSharingCTS?.Cancel();
                 // Anything thrown while starting the close, such as from a null client or token
                 // source, is caught so logout still finishes.
                 try
                 {
-                    App.LocationSharing.client.CloseAsync(WebSocketCloseStatus.NormalClosure, "UserLoggingOut", CancellationToken.None);
+                    await Application.Current.Handler.MauiContext.Services.GetService<IWebServicesService>().DisconnectWebSocket();
                 }
                 catch(System.Exception x)
                 {
@@ -507,8 +506,9 @@ namespace BrideZa.Views
         private void AnnouncementSearch_TextChanged(object sender, TextChangedEventArgs e)
         {
             // Events raised before delayedStartFinished is set are ignored, so nothing loads until
-            // the page reports its delayed start as finished.
-            if (delayedStartFinished)
+            // the page reports its delayed start as finished; so is loadAnnouncement's clearing,
+            // done once the bar is hidden.
+            if (delayedStartFinished && AnnouncementSearchBar.IsVisible)
             {
 
                 // The search text becomes the current filter, so a later count change reloads with

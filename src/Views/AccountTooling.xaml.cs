@@ -322,7 +322,7 @@ public partial class AccountTooling : ContentPage
             // here.
             var isSignedIn = !string.IsNullOrEmpty(usersub);
             
-            MainThread.BeginInvokeOnMainThread(() =>
+            await MainThread.InvokeOnMainThreadAsync(() =>
             {
                 vm.SignedIn = isSignedIn;
                 if (isSignedIn)
@@ -415,9 +415,8 @@ public partial class AccountTooling : ContentPage
                 vm.GroupsLoaded = true;
             });
             
-            // vm.SignedIn is set through a posted main-thread action, so this reads the value from
-            // whenever that action ran. The online refresh starts only for signed-in users and is
-            // not awaited.
+            // vm.SignedIn was set on the main thread by LoadUserInfoAsync, which awaited it. The
+            // online refresh starts only for signed-in users and is not awaited.
             if(vm.SignedIn)
             {
                 _ = Task.Run(async () =>
@@ -999,6 +998,8 @@ public partial class AccountTooling : ContentPage
     };
     aboutItem.Clicked += AboutButton;
     ToolbarItems.Add(aboutItem);
+    ToolbarItems.Add(new ToolbarItem { Text = "Help", Command = new Command(async () => await Shell.Current.GoToAsync("./TutorialModal")) });
+    ToolbarItems.Add(new ToolbarItem { Text = "Troubleshooting", Command = new Command(async () => await Shell.Current.GoToAsync("./LogVisualizationPage")) });
 
     object? pageBackground = null;
     if (Application.Current is not null)

@@ -80,16 +80,22 @@ public class ToolsJobsTests(AppFixture app)
             app.Phone.Answers.Enqueue("Yes"); // an earlier test's user signs out first: its socket closes with it
             Tap(Current<AccountTooling>(), "LogOut_Button_Clicked");
         }
+        SignIn(user, vessel);
+        return user;
+    }
+
+    /// <summary>Signs the user in from the Tools tab, answering the vessel prompt when one is given.</summary>
+    void SignIn(string user, string vessel)
+    {
         Tap(Current<AccountTooling>(), "SignIn_Button_Clicked");
         var signIn = Current<SignIn>();
         var vm = (SignInViewModel)signIn.BindingContext;
         (vm.Username, vm.Password) = (user, "longpassword1");
-        app.Phone.Answers.Enqueue(vessel);
+        if (vessel != null) app.Phone.Answers.Enqueue(vessel);
         Tap(signIn, "SignIn_Button_Clicked");
         // the socket opens for the new user; a connect within 5 s of the last attempt is skipped and the
         // sharing timer tries again (30 s), so what the app sends meanwhile would be dropped
         Assert.True(Eventually(() => App.LocationSharing.client?.State == System.Net.WebSockets.WebSocketState.Open));
-        return user;
     }
 
     /// <summary>The second user: signed up and in through the Cognito stand-in's classes; returns its access token.</summary>
@@ -139,6 +145,14 @@ public class ToolsJobsTests(AppFixture app)
         Tap(tools, "LogOut_Button_Clicked");
         Assert.False(vm.SignedIn);
         Assert.Null(SecureStorage.GetAsync("user_sub").Result);
+        Assert.NotEqual(System.Net.WebSockets.WebSocketState.Open, App.LocationSharing.client?.State ?? default);
+        Thread.Sleep(31000); // a reconnect (the listener's after 3 s, the heartbeat's within 30 s) would find no token and ask to sign in
+        Assert.False(App.AppSettings.SignInError);
+
+        // invited while signed out: signed in again, the Tools tab shows the invitation
+        var guid = Invited(user, OtherUser("owner" + Guid.NewGuid().ToString("N")[..6]));
+        SignIn(user, null);
+        Assert.True(Eventually(() => vm.PendingGroupList.Any(g => g.GUID == guid)));
     }
 
     [Fact]
@@ -179,8 +193,21 @@ public class ToolsJobsTests(AppFixture app)
         Assert.True(Eventually(() => Db.GetGroup(null, group.GUID).Result is var kept && kept.LoadOnMap == !onMap && kept.DisplayCallout == !label, false));
     }
 
-    /// <summary>A group the other user owns and the app's user has joined, as the app lists it.</summary>
+    /// <summary>A group the other user owns and the app's user has joined with the Tools tab's Join Group, as the app lists it.</summary>
     BrideZa.Models.Group JoinedGroup(string appUser, string token, Func<string, Task> beforeJoining = null)
+    {
+        var guid = Invited(appUser, token, beforeJoining);
+        Go("//LogList");
+        Go("//AccountTooling"); // the tab opened again shows the invitation
+        var vm = ToolsVm;
+        Assert.True(Eventually(() => vm.PendingGroupList.Any(g => g.GUID == guid)));
+        Tap(Current<AccountTooling>(), "JoinGroup_Button_Clicked", (Func<object>)(() => new Button { CommandParameter = vm.PendingGroupList.Single(g => g.GUID == guid) }));
+        Assert.True(Eventually(() => vm.GroupList.Any(g => g.GUID == guid)));
+        return app.Phone.Loop.Run(() => vm.GroupList.Single(g => g.GUID == guid));
+    }
+
+    /// <summary>A group the other user creates and invites the app's user to; returns its GUID.</summary>
+    string Invited(string appUser, string token, Func<string, Task> beforeJoining = null)
     {
         var guid = Guid.NewGuid().ToString();
         var create = new HttpRequestMessage(HttpMethod.Post, $"{App.ConstantsVar.AccountAPIURL}/groups/create_group")
@@ -190,10 +217,7 @@ public class ToolsJobsTests(AppFixture app)
         Assert.True(new HttpClient().Send(create).IsSuccessStatusCode);
         beforeJoining?.Invoke(guid).GetAwaiter().GetResult();
         Manage(token, "InviteMember", $"{{\"group\":\"{guid}\",\"Member\":\"{appUser}\"}}");
-        var vm = (BrideZa.ViewModels.AccountToolingViewModal)Current<AccountTooling>().BindingContext;
-        app.Phone.Loop.Run(() => App.AccountWebService.AcceptGroupMembership(guid)).GetAwaiter().GetResult();
-        Assert.True(Eventually(() => { vm.LoadGroups(); return vm.GroupList.Any(g => g.GUID == guid); }));
-        return vm.GroupList.Single(g => g.GUID == guid);
+        return guid;
     }
 
     /// <summary>The other user's websocket, as WebServicesService opens it.</summary>
@@ -431,7 +455,13 @@ public class ToolsJobsTests(AppFixture app)
     [Fact]
     public void LogVisualization_shows_log_lines_and_switches_debugging_and_the_tutorial_steps()
     {
-        Go("LogVisualizationPage");
+        Go("//AccountTooling");
+        void Open(string item) // a tap on the Tools tab's toolbar item
+        {
+            app.Phone.Loop.Run(() => ((IMenuItemController)Current<AccountTooling>().ToolbarItems.Single(i => i.Text == item)).Activate());
+            app.Phone.Loop.WaitIdle(TimeSpan.FromSeconds(10));
+        }
+        Open("Troubleshooting");
         var page = Current<BrideZa.Views.Modals.LogVisualizationPage>();
         var vm = (BrideZa.ViewModels.ModalViewModels.LogVisualizationViewModel)page.BindingContext;
         app.Phone.Loop.Run(() => App.ApplicationLogHandler?.Invoke(this, new BrideZa.Models.ApplicationLogEntry { Name = "probe", Message = "first" }));
@@ -441,19 +471,23 @@ public class ToolsJobsTests(AppFixture app)
         app.Phone.Loop.Run(() => App.ApplicationLogHandler?.Invoke(this, new BrideZa.Models.ApplicationLogEntry { Name = "probe", Message = "paused" }));
         app.Phone.Loop.WaitIdle(TimeSpan.FromSeconds(10));
         Assert.DoesNotContain(vm.LogEntries, e => e.Message == "paused");
-        var chat = App.ConstantsVar.ChatDebugging;
+        // "Disable Chat" / "Disable Waypoints" do as they say
         Tap(page, "ChatDebug_Clicked");
-        Assert.NotEqual(chat, App.ConstantsVar.ChatDebugging);
+        Tap(page, "WaypointDebug_Clicked");
+        Assert.Equal((false, false), (App.ConstantsVar.ChatDebugging, App.ConstantsVar.WayPointDebugging));
         Tap(page, "ChatDebug_Clicked");
+        Tap(page, "WaypointDebug_Clicked");
         Go("..");
 
-        // no page opens the tutorial (see the report): its own buttons step through its pages
-        var tutorial = app.Phone.Loop.Run(() => new TutorialModal());
+        Open("Help");
+        var tutorial = Current<TutorialModal>();
         string Caption() => app.Phone.Loop.Run(() => ((Label)tutorial.FindByName("ImageLabel")).Text);
         var steps = Enumerable.Range(0, 5).Select(_ => { var c = Caption(); Tap(tutorial, "Next_Clicked_2"); return c; }).ToList();
         Assert.Equal(["Navigation", "Offline Maps", "Logs", "Tools", "Tools"], steps.Select(c => c[..c.IndexOf(':')]));
         Tap(tutorial, "Previous_Clicked_1");
         Assert.StartsWith("Logs", Caption());
+        Tap(tutorial, "Exit_Button_Clicked");
+        Current<AccountTooling>();
     }
 
     [Fact]
@@ -494,6 +528,15 @@ public class ToolsJobsTests(AppFixture app)
         Tap(tools, "ViewAnnouncement_Clicked", new Button { CommandParameter = notice });
         // the phone is Android: the downloaded PDF goes to the viewer through the launcher
         Assert.Contains(app.Phone.Opened, o => o.Contains("Announcement_season_opening.pdf"));
+
+        // a search typed, then a fishery picked: the fishery is still picked on the next visit
+        var (fishery, search) = app.Phone.Loop.Run(() => (tools.GetVisualTreeDescendants().OfType<Picker>().First(p => p.Items.Contains("PWS")), tools.GetVisualTreeDescendants().OfType<Entry>().First(e => e.Placeholder == "Nushagak/Copper River")));
+        app.Phone.Loop.Run(() => { fishery.SelectedItem = "Search"; search.Text = "season"; fishery.SelectedItem = "PWS"; });
+        Go("//LogList");
+        Go("//AccountTooling");
+        app.Phone.Loop.WaitIdle(TimeSpan.FromSeconds(30));
+        Assert.Equal("PWS", app.Phone.Loop.Run(() => fishery.SelectedItem));
+        app.Phone.Loop.Run(() => fishery.SelectedItem = "All");
     }
 
     [Fact]
