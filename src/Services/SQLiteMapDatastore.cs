@@ -1106,8 +1106,8 @@ public class SQLiteMapDatastore : ISQLiteDatastore
                 return;
             }
         }
-        // It's missing, so add
-        AddGroup(group);
+        // It's missing, so add; awaited, so a caller reading the groups next finds it
+        await _connection.InsertWithChildrenAsync(group);
     }
     public async Task UpdateGroup(Group group)
     {
