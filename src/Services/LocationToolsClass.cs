@@ -80,6 +80,10 @@ namespace BrideZa.Services
         {
             _webService.StartWebSocketConnection();
         }
+        public Task DisconnectWebSocket()
+        {
+            return _webService.DisconnectWebSocket();
+        }
         public Task<bool> SendMessageAsync(string message, bool recursiveCount=false)
         {
             return _webService.SendMessageAsync(message, recursiveCount);

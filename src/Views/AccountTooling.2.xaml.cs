@@ -76,7 +76,7 @@ namespace BrideZa.Views
                 // source, is caught so logout still finishes.
                 try
                 {
-                    await Application.Current.Handler.MauiContext.Services.GetService<IWebServicesService>().DisconnectWebSocket();
+                    await App.LocationSharing.DisconnectWebSocket();
                 }
                 catch(System.Exception x)
                 {
