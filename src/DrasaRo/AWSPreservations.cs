@@ -52,7 +52,7 @@ public static class AWSLinkerPreserve
         client.RespondToAuthChallengeAsync(new RespondToAuthChallengeRequest()).GetAwaiter();
 
         // Constructing the pool and user keeps the authentication extension types linked in.
-        var userPool = new CognitoUserPool("poolId", "clientId", client);
+        var userPool = new CognitoUserPool("region_poolId", "clientId", client);
         var user = new CognitoUser("username", "clientId", userPool, client);
     }
 }
@@ -67,7 +67,7 @@ public static class CrashPrevention
     /// <summary>
     /// Fixed ring of 100 slots; the 101st registration overwrites the first.
     /// </summary>
-    private static readonly WeakReference[] _safetyHandles = new WeakReference[100];
+    private static readonly object[] _safetyHandles = new object[100];
     private static int _handleIndex = 0;
     private static bool _isLowMemory = false;
     private static System.Threading.Timer _memoryMonitorTimer;
@@ -162,9 +162,9 @@ public static class CrashPrevention
 
         lock (_syncLock)
         {
-            // A WeakReference does not keep the object alive, so it can still be collected after
-            // registration.
-            _safetyHandles[_handleIndex] = new WeakReference(resource);
+            // The slot holds a strong reference, so the object stays alive until its slot is
+            // overwritten.
+            _safetyHandles[_handleIndex] = resource;
             // Wraps back to 0 after the last slot, keeping the index inside the array.
             _handleIndex = (_handleIndex + 1) % _safetyHandles.Length;
         }
@@ -175,7 +175,7 @@ public static class CrashPrevention
     /// </summary>
     public static void PreventCollection(object obj)
     {
-        // Same as RegisterResource, so it holds only a weak reference.
+        // Same as RegisterResource, so it holds a strong reference in the ring.
         RegisterResource(obj);
     }
 }
