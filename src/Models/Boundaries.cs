@@ -51,9 +51,9 @@ public class Boundaries
             return false;
         if (Name != compare.Name)
             return false;
-        // This compares list references, not contents, so two copies with the same points are
-        // unequal.
-        if (Points != compare.Points)
+        // Point has no equality of its own, so the lists are compared by their JSON text: two
+        // copies with the same points are equal.
+        if (System.Text.Json.JsonSerializer.Serialize(Points) != System.Text.Json.JsonSerializer.Serialize(compare.Points))
             return false;
         if (Type != compare.Type)
             return false;
