@@ -68,6 +68,7 @@ public class Group
                     // The location is written onto the incoming member before the list is swapped,
                     // otherwise it would be lost.
                     compareMember.LocationInfo = localMember.LocationInfo;
+                    compareMember.LocationLastReceivedUtcDateTime = localMember.LocationLastReceivedUtcDateTime;
                 }
             }
         }
