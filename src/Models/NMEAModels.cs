@@ -224,10 +224,9 @@ namespace BrideZa.Models
                     var value = sourceProperty.GetValue(source);
                     if (value != null)
                     {
-                        // Uses the value's own ToString with the current culture, so numbers may
-                        // come through with a comma decimal separator. The invariant-culture parse
-                        // that follows then fails, and the text is kept as it was.
-                        string stringValue = value.ToString();
+                        // Uses the invariant culture, so numbers keep a dot decimal separator
+                        // for the invariant-culture parse that follows.
+                        string stringValue = Convert.ToString(value, CultureInfo.InvariantCulture);
                         if (!string.IsNullOrWhiteSpace(stringValue))
                         {
                             // The target must be a writable string property of NMEAMessage or
