@@ -42,8 +42,10 @@ public class DocsChatBot
 
                 await ws.SendAsync(requestBuffer, WebSocketMessageType.Text, true, System.Threading.CancellationToken.None);
                 // Answers longer than 1024 bytes arrive across several receives, and the loop
-                // prints each chunk on its own line.
+                // prints them as one continuous text.
                 var buffer = new byte[1024];
+                var decoder = Encoding.UTF8.GetDecoder();
+                var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 
                 WebSocketReceiveResult result;
 
@@ -51,10 +53,12 @@ public class DocsChatBot
                 {
                     // Receive answer content
                     result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), System.Threading.CancellationToken.None);
-                    // A multi-byte UTF-8 character split across two chunks decodes as replacement
-                    // characters at the boundary.
-                    Console.WriteLine(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                    // The decoder keeps a multi-byte UTF-8 character split across two chunks
+                    // until its remaining bytes arrive.
+                    int charCount = decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage);
+                    Console.Write(chars, 0, charCount);
                 } while (!result.EndOfMessage);
+                Console.WriteLine();
             }
             catch (Exception e)
             {
