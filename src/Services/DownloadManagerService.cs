@@ -192,7 +192,11 @@ public class DownloadManagerService : IDownloadManagerService, IDisposable
 
         // Registered before the semaphore wait, so a queued download can be found and cancelled
         // through CancelDownload while it waits.
-        _activeDownloads[map.GUID] = downloadInfo;
+        if (!_activeDownloads.TryAdd(map.GUID, downloadInfo))
+        {
+            downloadInfo.CancellationTokenSource.Dispose();
+            return;
+        }
         var semaphoreAcquired = false;
 
         try
@@ -205,8 +209,8 @@ public class DownloadManagerService : IDownloadManagerService, IDisposable
             if (_disposed || downloadInfo.CancellationTokenSource.Token.IsCancellationRequested)
                 return;
 
-            // Only from here does IsDownloading report true; a Pending entry does not block a
-            // second StartMapDownload for the same GUID.
+            // Only from here does IsDownloading report true; a Pending entry still blocks a
+            // second StartMapDownload for the same GUID through TryAdd.
             downloadInfo.Status = DownloadStatus.Downloading;
             
             if (!App.DownloadingMapList.Contains(map.GUID))
@@ -349,7 +353,7 @@ public class DownloadManagerService : IDownloadManagerService, IDisposable
             App.DownloadingMapList.Remove(map.GUID);
             
             // Clean up download info
-            _activeDownloads.TryRemove(map.GUID, out _);
+            _activeDownloads.TryRemove(new KeyValuePair<string, DownloadInfo>(map.GUID, downloadInfo));
         }
     }
 
