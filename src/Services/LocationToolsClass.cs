@@ -196,7 +196,7 @@ namespace BrideZa.Services
         {
             foreach (var key in this.ColorListCodes.Keys)
             {
-                var colorCode = $"{color.Alpha},{color.Blue},{color.Green},{color.Red}";
+                var colorCode = $"{(int)Math.Round(color.Alpha * 255)},{(int)Math.Round(color.Blue * 255)},{(int)Math.Round(color.Green * 255)},{(int)Math.Round(color.Red * 255)}";
                 if (this.ColorListCodes[key] == colorCode)
                 {
                     return key;
@@ -277,7 +277,7 @@ namespace BrideZa.Services
                 {
                     // A divisor of 1 would never shrink the value, so it is bumped by the second
                     // value first.
-                    if (firstPointMod == 1 )
+                    if (firstPointMod == 1 && secondPointMod >= -1)
                     {
                         firstPointMod = firstPointMod + secondPointMod;
                     }
@@ -287,7 +287,7 @@ namespace BrideZa.Services
                     }
                     else
                     {
-                        colorCode2 = colorCode2 / thirdPoint;
+                        colorCode2 = colorCode2 / Math.Max(thirdPoint, 1);
                     }
                     looper= looper + 1;
                     // After 100 passes the value is forced to 1, which ends the loop with a valid
