@@ -264,9 +264,7 @@ public class SQLiteMapDatastore : ISQLiteDatastore
 
     }
     /// <summary>
-    /// Returns true if any incoming map was absent. The presence check reuses the text search with
-    /// the GUID as search text, so a GUID found inside another map's Description, Name or Tags also
-    /// counts as present.
+    /// Returns true if any incoming map was absent. The presence check matches on the GUID column.
     /// </summary>
     public async Task<bool> AddMapIfMissing(IEnumerable<MBTileMaps> new_maps)
     {
@@ -276,7 +274,7 @@ public class SQLiteMapDatastore : ISQLiteDatastore
             try
             {
 
-                var currentMaps = await GetMapsAsync(newMap.GUID);
+                var currentMaps = await _connection.Table<MBTileMaps>().Where(s => (s.GUID.Equals(newMap.GUID))).ToListAsync();
                 if (currentMaps.Count() == 0)
                 {
                     mapmissing = true;
@@ -1092,9 +1090,8 @@ public class SQLiteMapDatastore : ISQLiteDatastore
                 {
                     foreach (var member1 in group.Members)
                     {
-                        // Compares the member GUID against the group GUID rather than against
-                        // member1.
-                        if (member.GUID == g.GUID)
+                        // Matches the local member to the server member by GUID.
+                        if (member.GUID == member1.GUID)
                         {
                             member.LocationInfo = member1.LocationInfo;
                         }
