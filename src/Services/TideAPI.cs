@@ -57,7 +57,7 @@ public class TideAPI : ITideServices
                     // flag stops it from starting another.
                     GetStationTides(station, Starttime, Starttime.AddDays(360), false);
                 }
-                tides = await DownloadTides(station, Starttime, EndTime);
+                tides = await DownloadTides(station, Starttime, EndTime) ?? tides;
                 return tides;
             }
             else
