@@ -60,6 +60,7 @@ namespace BrideZa.Services
         private DateTime _lastConnectionAttempt = DateTime.MinValue;
         private readonly TimeSpan _minReconnectInterval = TimeSpan.FromSeconds(5);
         private bool _isClosingIntentionally = false;
+        private bool _disconnectRequested = false;
         DateTime _lastLocationCheck = DateTime.MinValue;
         /// <summary>
         /// Returns false, without looking at the socket, when a connect is already running or the
@@ -127,6 +128,7 @@ namespace BrideZa.Services
                     // A successful open resets the failure counter, so the thresholds in
                     // HandleConnectionFailure count only consecutive failures.
                     _reconnectAttempts = 0;
+                    _disconnectRequested = false;
                     // A fresh token source must exist before StartListening runs, because the loop
                     // condition and ReceiveAsync both read it.
                     _listeningCancellationTokenSource = new CancellationTokenSource();
@@ -257,6 +259,12 @@ namespace BrideZa.Services
 
             timer.Tick += (s, e) =>
             {
+                if (_disconnectRequested)
+                {
+                    timer.Stop();
+                    return;
+                }
+
                 if (_websocket?.State == WebSocketState.Open)
                 {
 
@@ -687,6 +695,7 @@ namespace BrideZa.Services
 
                     foreach (var chatMessage in msg.ChatMessages)
                     {
+                        chatMessage.Sent = true;
                         SqlDataStore.InsertChatMessage(chatMessage);
                     }
 
@@ -812,7 +821,7 @@ namespace BrideZa.Services
                     {
                         // Try once more after a delay (prevents reconnection storms)
                         await Task.Delay(1000);
-                        return await SendMessageAsync(message, true, highPriority);
+                        return await SendMessageAsync(message, true, true);
                     }
                     else if (!connected)
                     {
@@ -1414,6 +1423,7 @@ namespace BrideZa.Services
             {
                 // Set flag to prevent reconnection triggers
                 _isClosingIntentionally = true;
+                _disconnectRequested = true;
 
                 if (!LocationSharingCTS.IsCancellationRequested)
                 {
