@@ -32,9 +32,6 @@ namespace BrideZa.ViewModels
         {
             try
             {
-                // The handler hears every download from this helper, so it filters by the header
-                // passed in DownloadFile.
-                FileDownloader.OnFileDownloaded += OnFileDownloaded;
                 Title = "Custom Overlay";
                 LoadMapCommand = new Command(DownloadCustomMap);
                 Name = "";
@@ -70,6 +67,10 @@ namespace BrideZa.ViewModels
 
         private async void OnFileDownloaded(object sender, DownloadEventArgs e)
         {
+            if (e.Header.Contains("CustomMap"))
+            {
+                FileDownloader.OnFileDownloaded -= OnFileDownloaded;
+            }
             if (e.FileSaved)
             {
                 try
@@ -137,6 +138,10 @@ namespace BrideZa.ViewModels
             // The record is saved before the download starts, so it exists even when the download
             // later fails.
             await SqlDataStore.AddMap(tileMaps);
+            // The handler hears every download from this helper, so it filters by the header
+            // passed in DownloadFile.
+            FileDownloader.OnFileDownloaded -= OnFileDownloaded;
+            FileDownloader.OnFileDownloaded += OnFileDownloaded;
             // The last argument comes back as the event's Header and is what OnFileDownloaded
             // matches on.
             FileDownloader.DownloadFile(URL, "BrideZa", "CustomMap");
