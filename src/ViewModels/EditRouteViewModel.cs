@@ -245,10 +245,10 @@ namespace BrideZa.ViewModels
                     return;
                 }
 
-                // Order is the waypoint's position at the time it was added. For example, adding
+                // Order is one more than the highest Order in the list. For example, adding
                 // to a list of 3 items gives Order 3. RemoveRouteWaypoints matches on this value,
                 // not on the GUID.
-                waypoint.Order = waypointList.Count; // Set the order based on the current count
+                waypoint.Order = waypointList.Count == 0 ? 0 : waypointList.Max(w => w.Order) + 1; // Set the order past the highest in use
                 waypointList.Add(waypoint);
 
                 OnPropertyChanged(nameof(WaypointList));
@@ -382,6 +382,9 @@ namespace BrideZa.ViewModels
                 OnPropertyChanged(nameof(AllWaypoints));
                 OnPropertyChanged(nameof(WaypointList));
                 OnPropertyChanged(nameof(HasNoWaypoints));
+
+                // Editing is enabled only after the waypoints loaded successfully.
+                _isInitialized = true;
             }
             catch (Exception ex)
             {
@@ -389,9 +392,6 @@ namespace BrideZa.ViewModels
             }
             finally
             {
-                // This runs in finally, so editing is enabled even when loading fails. In that
-                // case a later update would save whatever partial list was loaded.
-                _isInitialized = true;
                 _isLoadingWaypoints = false;
 
                 // Force update of selected color to ensure it's applied
