@@ -166,10 +166,7 @@ namespace BrideZa.ViewModels
             var pGroups = await SqlDataStore.GetGroups(null, WaypointEdit.GUID);
             SharedGroups = new ObservableCollection<Group>(pGroups);
 
-            if (SharedGroups.Count > 0)
-            {
-                IsSharedWithGroups = true;
-            }
+            IsSharedWithGroups = SharedGroups.Count > 0;
         }
 
         public void SaveWaypoint()
