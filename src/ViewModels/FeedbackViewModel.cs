@@ -92,6 +92,7 @@ namespace BrideZa.ViewModels
                 // HTTP status code was. False means the wait timed out or an exception was thrown.
                 if (await Task.WhenAny(reply, Task.Delay(TimeSpan.FromSeconds(settings.ConnectionTimeout))) == reply)
                 {
+                    await reply;
                     return true;
                 }
                 else
