@@ -287,7 +287,7 @@ namespace BrideZa.ViewModels.ModalViewModels.AccountManagementViewModels
                             // DisplayPromptAsync returns null when the user cancels, and that null
                             // is sent as the new password, so the call fails and the catch blocks
                             // below handle it.
-                            var NewPassword = await Application.Current.MainPage.DisplayPromptAsync("Password Reset", "Password change is required to sign in. \n\nPlease enter a new password that is at least 8 characters long.");
+                            var NewPassword = await MainThread.InvokeOnMainThreadAsync(() => Application.Current.MainPage.DisplayPromptAsync("Password Reset", "Password change is required to sign in. \n\nPlease enter a new password that is at least 8 characters long."));
 
                             authResponse = await user.RespondToNewPasswordRequiredAsync(new RespondToNewPasswordRequiredRequest() 
                             { 
@@ -297,7 +297,7 @@ namespace BrideZa.ViewModels.ModalViewModels.AccountManagementViewModels
                         }
                         else if (authResponse.ChallengeName == ChallengeNameType.SMS_MFA)
                         {
-                            var VerificationCode = await Application.Current.MainPage.DisplayPromptAsync("MFA Code", "MFA code is required to sign in. \n\nPlease enter the MFA Code sent to your device.");
+                            var VerificationCode = await MainThread.InvokeOnMainThreadAsync(() => Application.Current.MainPage.DisplayPromptAsync("MFA Code", "MFA code is required to sign in. \n\nPlease enter the MFA Code sent to your device."));
 
                             authResponse = await user.RespondToSmsMfaAuthAsync(new RespondToSmsMfaRequest()
                             {
