@@ -22,6 +22,8 @@ namespace BrideZa.ViewModels.ModalViewModels
 
         bool DoneLoading;
 
+        System.Timers.Timer _queryTimer;
+
         BrideZa.Models.NoaaTideStations _Station;
         public BrideZa.Models.NoaaTideStations Station
         {
@@ -172,13 +174,16 @@ namespace BrideZa.ViewModels.ModalViewModels
                 LoadStationID();
             }
 
-            // A new timer is created on every call and is never stopped. Elapsed runs on a
+            // A new timer is created on every call and the previous one is stopped. Elapsed runs on a
             // thread-pool thread, so property changes are raised off the UI thread.
+            _queryTimer?.Stop();
+            _queryTimer?.Dispose();
             System.Timers.Timer t = new System.Timers.Timer(10000); // 10,000 ms = 10 s
             t.Elapsed += (sender, e) =>
             {
                 UpdateTimeDisplay();
             };
+            _queryTimer = t;
             t.Start();
 
         }
