@@ -65,9 +65,9 @@ namespace BrideZa.ViewModels.ModalViewModels
 
             if (App.WatchAlarmTimer.WatchAlarmRunning == true)
             {
-                // This is now minus the end time, so it is negative while the alarm still has time
+                // This is the end time minus now, so it is the time the alarm still has
                 // left.
-                TimerCount = DateTime.Now - App.WatchAlarmTimer.WatchAlarmEndTime;
+                TimerCount = App.WatchAlarmTimer.WatchAlarmEndTime - DateTime.Now;
 
 
                 App.WatchAlarmTimer.StartTimer();
