@@ -546,6 +546,10 @@ public partial class MapPage : ContentPage
     {
         if (_vm?.settings == null) return;
         _bounds = await _vm.datastore.GetBoundaries();
+        foreach (var existing in mapView.Drawables.Where(d => d.Tag as string == "BoundaryLines").ToList())
+        {
+            mapView.Drawables.Remove(existing);
+        }
         foreach (var line in _bounds)
         {
             try
@@ -801,7 +805,7 @@ public partial class MapPage : ContentPage
 
         _boundaryAlarmAlarming = true;
 
-        if (lineDistance < _vm.settings.LineAlarmDistance)
+        if (_vm.settings.LineAlarm && lineDistance < _vm.settings.LineAlarmDistance)
         {
             // The alarm setting is switched off and saved before the sound starts. This happens
             // whether the user then dismisses the alert or not.
