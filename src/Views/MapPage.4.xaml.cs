@@ -701,15 +701,18 @@ namespace BrideZa.Views
                         var trackingPointFeature = new List<Mapsui.MPoint>();
                         foreach (var point in trackingPoints)
                         {
-                            trackingPointFeature.Add(new Mapsui.MPoint
-                            {
-                                X = point.Lat,
-                                Y = point.Lng,
-                            });
+                            trackingPointFeature.Add(new Mapsui.MPoint(new Position(point.Lat, point.Lng).ToMapsui()));
                         }
+                        mapView.Map.Layers.Add(new MemoryLayer
+                        {
+                            Name = "TrackPoints",
+                            Features = trackingPointFeature.Select(p => (IFeature)new PointFeature(p)).ToList(),
+                        });
                     }
                     else
                     {
+                        foreach (var trackPointsLayer in mapView.Map.Layers.FindLayer("TrackPoints").ToList())
+                            mapView.Map.Layers.Remove(trackPointsLayer);
                         RemoveTrackPins();
                     }
                 }
