@@ -504,7 +504,9 @@ public partial class MapPage : ContentPage
                         foreach (string waypointGuid in route.Waypoints)
                         {
                             // Use LINQ to find the waypoint with the matching GUID
-                            routeWaypoints.Add(waypoints.First(waypoint => waypoint.GUID == waypointGuid));                      
+                            var matchingWaypoint = waypoints.FirstOrDefault(waypoint => waypoint.GUID == waypointGuid);
+                            if (matchingWaypoint != null)
+                                routeWaypoints.Add(matchingWaypoint);
                         }
                         lock (mapView.Drawables)
                         {
