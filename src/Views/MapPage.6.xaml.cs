@@ -424,8 +424,8 @@ namespace BrideZa.Views
 			{
 				try
 				{
-					// The boundary distance is checked every 500 ms for as long as the page lives.
-					// After a failure an alert is shown and the loop keeps running.
+					// The boundary distance is checked every 500 ms until a check fails.
+					// After a failure an alert is shown and the loop stops.
 					await Task.Delay(500);
 					CheckLineDistance(App.CurrentPosition);
 				}
@@ -433,6 +433,7 @@ namespace BrideZa.Views
 					MainThread.BeginInvokeOnMainThread(() => {
 						DisplayAlert("Error", "Failed to get distance to boundary line. Please restart the App to re-enable line monitor.", "Ok");
 					});
+					break;
 				}
 			}
 		}
