@@ -277,6 +277,7 @@ public partial class MapPage : ContentPage
                         }
                         catch (Exception e)
                         {
+                            displayOverlaysMissingError = true;
                         }
 
 
@@ -691,7 +692,7 @@ public partial class MapPage : ContentPage
 
                                                  _vm.AISList[index].CalloutTimer.Stop();
                                                     displayCallout = _vm.AISList[index].CalloutIsDisplayed = _vm.AISList[index].CalloutTimer.Enabled;
-                                                (uniqueIdentifier, index) = (null, -1);
+                                                (threadUniqueIdentifier, index) = (null, -1);
                                             }
                                         }
                                         catch (Exception) { }
