@@ -433,7 +433,10 @@ private void UpdateAisCallout(bool enabled)
 
             if (App.PushLiabilityAlert)
             {
-                DisplayAlert("Personal Responsibility", "Do not rely on this app as your primary source of navigation.\nThe user and vessel operator is responsible for using official government charts and good judgment for safe navigation.", "Accept");
+                MainThread.BeginInvokeOnMainThread(() =>
+                {
+                    DisplayAlert("Personal Responsibility", "Do not rely on this app as your primary source of navigation.\nThe user and vessel operator is responsible for using official government charts and good judgment for safe navigation.", "Accept");
+                });
             }
                 
 
@@ -612,12 +615,12 @@ private void UpdateAisCallout(bool enabled)
                                                    depthLabel.Text = $"{_vm.Depth} ft";
                                                    try
                                                    {
-                                                       // The shallow-water test uses the raw sounder depth,
-                                                       // not the offset-corrected _vm.Depth shown on
-                                                       // screen. For example, a raw reading of 3.5 ft with
-                                                       // a +2 ft offset displays 5.5 ft but still shows
+                                                       // The shallow-water test uses the offset-corrected
+                                                       // _vm.Depth shown on screen, not the raw sounder
+                                                       // depth. For example, a raw reading of 3.5 ft with
+                                                       // a +2 ft offset displays 5.5 ft and does not show
                                                        // red.
-                                                       if (e.Depth < 4)
+                                                       if (_vm.Depth < 4)
                                                        {
                                                           depthLabel.TextColor = Colors.Red;
                                                           DepthOverlay.TextColor = Colors.Red;
