@@ -26,6 +26,9 @@ namespace BrideZa.Views.Modals.AccountManagement
 
         private async void Button_Clicked(object sender, EventArgs e)
         {
+            if (signUpClicked)
+                return;
+
             try
             {
                 if (signUpClicked == false)
