@@ -4,5 +4,6 @@ public partial class QRReaderModal : ContentPage
 {
 	public QRReaderModal()
 	{
+		InitializeComponent();
 	}
 }
