@@ -310,11 +310,11 @@ public partial class NewItemPage : ContentPage
             blueDot.HasBeenTapped = false;
             // The key is built in the map's CRS. Under EPSG:3857 lon/lat are converted to Mercator
             // first, so it matches only keys stored in the same projection.
-            ViewModel.LocalMapData.TryGetValue(mapView.Map.CRS == "EPSG:3857"
+            var foundFeature = ViewModel.LocalMapData.TryGetValue(mapView.Map.CRS == "EPSG:3857"
                 ? new Mapsui.MPoint(blueDot.position.Longitude, blueDot.position.Latitude).ToMercator()
                 : new Mapsui.MPoint(blueDot.position.Longitude, blueDot.position.Latitude), out var featume);
 
-            var pin = _mapControl.Pins.FirstOrDefault(p => p.Tag == featume["BlueDot"]);
+            var pin = foundFeature ? _mapControl.Pins.FirstOrDefault(p => p.Tag == featume["BlueDot"]) : null;
             _mapControl.SelectedPin = pin;
             if (pin != null)
             {
