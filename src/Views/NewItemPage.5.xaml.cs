@@ -22,9 +22,25 @@ public partial class NewItemPage : ContentPage
         // 1. Initialize the View Mode immediately based on screen width
         ViewModel?.InitializeViewMode();
 
+    }
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        ViewModel?.InitializeViewMode();
+
         // 2. Listen for Rotation or Resizing
-        DeviceDisplay.Current.MainDisplayInfoChanged += (s, e) => {
-            ViewModel?.InitializeViewMode();
-        };
+        DeviceDisplay.Current.MainDisplayInfoChanged += OnMainDisplayInfoChanged;
+    }
+
+    protected override void OnDisappearing()
+    {
+        DeviceDisplay.Current.MainDisplayInfoChanged -= OnMainDisplayInfoChanged;
+        base.OnDisappearing();
+    }
+
+    private void OnMainDisplayInfoChanged(object sender, DisplayInfoChangedEventArgs e)
+    {
+        ViewModel?.InitializeViewMode();
     }
 }
