@@ -72,6 +72,9 @@ namespace BrideZa.Views
         protected override async void OnAppearing()
         {
             base.OnAppearing();
+            _viewModel.StatusEvents.CollectionChanged -= StatusEvents_CollectionChanged;
+            _viewModel.StatusEvents.CollectionChanged += StatusEvents_CollectionChanged;
+            UpdateStatusSectionVisibility();
             LoadPage();
         }
 
@@ -245,8 +248,7 @@ namespace BrideZa.Views
                 if (_viewModel != null)
                 {
                     // This detaches from the view model's collection so events do not reach a page
-                    // that is off screen. OnAppearing does not attach it again, so status updates
-                    // after a return to this page do not change the section.
+                    // that is off screen. OnAppearing attaches it again when the page returns.
                     _viewModel.StatusEvents.CollectionChanged -= StatusEvents_CollectionChanged;
                 }
 
