@@ -17,7 +17,7 @@ namespace BrideZa.Views.Popups
     {
         private ObservableCollection<FishingDocContainer> _documentStoreList;
         /// <summary>
-        /// Completed at most once, with the document from the first View tap.
+        /// Completed at most once, with the document from the first View tap, or null on dismissal.
         /// </summary>
         private TaskCompletionSource<FishingDocument> _tcs;
         /// <summary>
@@ -31,13 +31,15 @@ namespace BrideZa.Views.Popups
             // Created before any UI exists, so a caller can await GetResultAsync as soon as the
             // popup is constructed.
             _tcs = new TaskCompletionSource<FishingDocument>();
+            // Dismissed without a View tap (Close button or a tap outside), the task completes with null.
+            Closed += (s, e) => _tcs.TrySetResult(null);
             // Kept by reference and used directly as ItemsSource, so adding or removing categories
             // in this collection shows in the open popup.
             _documentStoreList = documentStoreList;
 
             // The popup takes 90% of the display's width and 80% of its height, e.g. a 1080 x 2400
-            // display gives 972 x 1920.
-            Size = new Size(DeviceDisplay.MainDisplayInfo.Width * 0.9, DeviceDisplay.MainDisplayInfo.Height * 0.8);
+            // display at density 3 gives 324 x 640.
+            Size = new Size(DeviceDisplay.MainDisplayInfo.Width / DeviceDisplay.MainDisplayInfo.Density * 0.9, DeviceDisplay.MainDisplayInfo.Height / DeviceDisplay.MainDisplayInfo.Density * 0.8);
 
             // Main layout with header and content area
             var mainGrid = new Grid
@@ -74,7 +76,7 @@ namespace BrideZa.Views.Popups
                 Padding = new Thickness(10, 5),
                 CornerRadius = 5
             };
-            // Close only dismisses the popup and never sets a result on the task.
+            // Close dismisses the popup; its Closed event completes a still pending task with null.
             closeButton.Clicked += (s, e) => ClosePopup();
 
             headerGrid.Add(titleLabel, 0, 0);
@@ -293,8 +295,8 @@ namespace BrideZa.Views.Popups
         }
 
         /// <summary>
-        /// The task completes only when a View button is tapped. If the popup is dismissed with
-        /// Close, this task is not completed by any code in this class.
+        /// The task completes when a View button is tapped. If the popup is dismissed first, this
+        /// task completes with null.
         /// </summary>
         public Task<FishingDocument> GetResultAsync()
         {
