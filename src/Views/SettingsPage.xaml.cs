@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using BrideZa.Services;
 using BrideZa.ViewModels;
@@ -200,14 +201,17 @@ public partial class SettingsPage : ContentPage
             // the empty catch drops those keystrokes and leaves the stored frequency unchanged.
             double sharingTime = Double.Parse(e.NewTextValue);
 
-            // The minimum sharing interval is 3 seconds. A lower value resets the entry to the
-            // last accepted frequency, so 2.5 reverts and 3 is saved.
+            // The minimum sharing interval is 3 seconds. A lower value is not saved; once it has a
+            // decimal part it resets the entry to the last accepted frequency, so 2.5 reverts and 3 is saved.
             if (sharingTime < 3)
             {
-                Entry input = (Entry)sender;
-                input.Text = vm.Items.SharingFrequency.ToString();
+                if (e.NewTextValue.Contains(NumberFormatInfo.CurrentInfo.NumberDecimalSeparator))
+                {
+                    Entry input = (Entry)sender;
+                    input.Text = vm.Items.SharingFrequency.ToString();
 
-                App.Current.MainPage.DisplayAlert("Sharing time", "For performance reasons please do not set below three seconds.", "Ok");
+                    App.Current.MainPage.DisplayAlert("Sharing time", "For performance reasons please do not set below three seconds.", "Ok");
+                }
             }
             else
             {
