@@ -40,7 +40,7 @@ public partial class ViewWaypointsPage : ContentPage
         // The tapped row's Waypoint travels to the edit page as JSON in the "waypoint" query
         // parameter.
         string serialisedData = System.Text.Json.JsonSerializer.Serialize((e as TappedEventArgs).Parameter as Waypoint);
-        await Shell.Current.GoToAsync($"./EditWaypointPage?waypoint={serialisedData}");
+        await Shell.Current.GoToAsync($"./EditWaypointPage?waypoint={Uri.EscapeDataString(serialisedData)}");
     }
 
     private void Switch_Toggled(object sender, ToggledEventArgs e)
