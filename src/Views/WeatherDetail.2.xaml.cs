@@ -104,7 +104,7 @@ public partial class WeatherDetail
 
         SetValue(VisualElement.BackgroundColorProperty, pageBackground);
         Title = "Weather";
-        Content = new StackLayout
+        Content = new Grid
         {
             Children = { scrollView }
         };
