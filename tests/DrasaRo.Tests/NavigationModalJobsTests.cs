@@ -110,7 +110,7 @@ public class NavigationModalJobsTests(AppFixture app)
         var evm = (BrideZa.ViewModels.EditWaypointViewModel)edit.BindingContext;
         app.Phone.Loop.Run(() =>
         {
-            evm.WaypointEdit.Name += "-edited";
+            evm.WaypointEdit.Name += " & reef+1"; // '&' and '+' reach the edit page whole
             evm.WaypointEdit.Description = "reef";
             evm.WaypointEdit.LoadOnMap = false;
         });
@@ -118,10 +118,11 @@ public class NavigationModalJobsTests(AppFixture app)
         Call(edit, "Icon_Tapped", null, new TappedEventArgs(new LogIcons { Name = icon }));
         Back(); // leaving saves
         var saved = Db.GetWaypoints(false).Result.Single(w => w.GUID == wps[1].GUID);
-        Assert.Equal((wps[1].Name + "-edited", "reef", false, icon), (saved.Name, saved.Description, saved.LoadOnMap, saved.IconSource));
+        Assert.Equal((wps[1].Name + " & reef+1", "reef", false, icon), (saved.Name, saved.Description, saved.LoadOnMap, saved.IconSource));
 
         Call(list, "TapGestureRecognizer_Tapped", null, new TappedEventArgs(saved));
         edit = app.Phone.Loop.Run(() => (EditWaypointPage)Current);
+        Assert.Equal(saved.Name, app.Phone.Loop.Run(() => ((BrideZa.ViewModels.EditWaypointViewModel)edit.BindingContext).WaypointEdit.Name));
         app.Phone.Answers.Enqueue("Delete");
         Call(edit, "DeleteWaypoint_Clicked", null, EventArgs.Empty);
         Assert.DoesNotContain(Db.GetWaypoints(false).Result, w => w.GUID == wps[1].GUID);
@@ -218,6 +219,10 @@ public class NavigationModalJobsTests(AppFixture app)
         app.Phone.Loop.Run(() => sharing.Text = "2.0"); // below three seconds: a notice
         app.Phone.Loop.WaitIdle(Wait);
         Assert.Equal(interval, app.Phone.Loop.Run(() => sharing.Text)); // refused
+        foreach (var digit in "15") // typed a digit at a time: the "1" on the way is not refused
+            app.Phone.Loop.Run(() => sharing.Text = (sharing.Text == interval ? "" : sharing.Text) + digit);
+        app.Phone.Loop.WaitIdle(Wait);
+        Assert.Equal("15", app.Phone.Loop.Run(() => sharing.Text));
 
         using var db = new SQLite.SQLiteConnection(Path.Combine(app.Home, "MySQLite.db3"));
         Assert.True(Soon(() => db.Table<TidePrediction>().Count() > 0)); // the offline tides loaded at start
@@ -240,7 +245,7 @@ public class NavigationModalJobsTests(AppFixture app)
         Back();
 
         Back(); // leaving the settings page saves the row the start reads
-        Assert.Equal((7, interval), (Db.GetSetting(1).Result.TidesListToShowOnMap, Db.GetSetting(1).Result.SharingFrequency.ToString()));
+        Assert.Equal((7, "15"), (Db.GetSetting(1).Result.TidesListToShowOnMap, Db.GetSetting(1).Result.SharingFrequency.ToString()));
     }
 
     [Fact]
