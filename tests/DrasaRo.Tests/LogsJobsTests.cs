@@ -6,7 +6,7 @@ using BrideZa.Views;
 
 namespace DrasaRo.Tests;
 
-/// <summary>The jobs of the Logs tab (issue 14), each through the page the app shows for it.</summary>
+/// <summary>The jobs of the Logs tab, each through the page the app shows for it.</summary>
 [Collection("app")]
 public class LogsJobsTests(AppFixture app)
 {
