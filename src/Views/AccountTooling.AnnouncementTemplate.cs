@@ -7,7 +7,7 @@ namespace BrideZa.Views;
 
 public partial class AccountTooling : ContentPage
 {
-	private sealed partial class hm
+	private sealed partial class AnnouncementCardTemplate
 	{
 		internal AccountTooling root;
 

@@ -21,7 +21,7 @@ namespace BrideZa.Views;
 
 public partial class AccountTooling : ContentPage
 {
-	private sealed partial class hn
+	private sealed partial class GroupCardTemplate
 	{
 		internal AccountTooling root;
 

@@ -36,8 +36,8 @@ public partial class AccountTooling : ContentPage
         this.BindingContext = this.vm = new BrideZa.ViewModels.AccountToolingViewModal(_datastore, _awsInterface, _accountWebServicesService, gpsDelegate);
 
         // The lists of the layout get their cards from the builders of the other pieces.
-        GroupCollectionView.ItemTemplate = new DataTemplate(new hn { root = this }.LoadDataTemplate);
-        BindableLayout.SetItemTemplate(AnnouncementListView, new DataTemplate(new hm { root = this }.LoadDataTemplate));
+        GroupCollectionView.ItemTemplate = new DataTemplate(new GroupCardTemplate { root = this }.LoadDataTemplate);
+        BindableLayout.SetItemTemplate(AnnouncementListView, new DataTemplate(new AnnouncementCardTemplate { root = this }.LoadDataTemplate));
         BindableLayout.SetItemTemplate(ProcessorListView, new DataTemplate(CreateProcessorView));
         BindableLayout.SetItemTemplate(PendingGroupListView, new DataTemplate(CreatePendingGroupView));
 

@@ -6,7 +6,7 @@ namespace BrideZa.Views
 {
     public partial class NewItemPage : ContentPage
     {
-        private sealed partial class pe
+        private sealed partial class MapGroupHeaderCell
         {
             internal object LoadDataTemplate()
             {

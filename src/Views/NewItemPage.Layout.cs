@@ -545,9 +545,9 @@ public partial class NewItemPage : ContentPage
 	}
 
 	/// <summary>
-	/// The list's group header is the view of pe's cell.
+	/// The list's group header is the view of MapGroupHeaderCell's cell.
 	/// </summary>
-	private object CreateMapGroupHeaderView() => ((ViewCell)new pe().LoadDataTemplate()).View;
+	private object CreateMapGroupHeaderView() => ((ViewCell)new MapGroupHeaderCell().LoadDataTemplate()).View;
 
 	/// <summary>
 	/// One available map: name and Download button, description, district, date and size,
