@@ -116,7 +116,7 @@ public interface ISQLiteDatastore
     public Task UpdateGroupsFromWeb(List<Models.Group> groups);
     public Task UpdateGroupFromWeb(Models.Group groups);
     public Task UpdateGroup(Models.Group group);
-    public void AddGroup(Models.Group group);
+    public Task AddGroup(Models.Group group);
     public void UpdateUserLocation(Models.LocationResponseMessage locationResponse);
     public void DeleteGroup(Models.Group group);
 

@@ -1104,7 +1104,7 @@ public class SQLiteMapDatastore : ISQLiteDatastore
             }
         }
         // It's missing, so add; awaited, so a caller reading the groups next finds it
-        await _connection.InsertWithChildrenAsync(group);
+        await AddGroup(group);
     }
     public async Task UpdateGroup(Group group)
     {
@@ -1137,9 +1137,9 @@ public class SQLiteMapDatastore : ISQLiteDatastore
             }
         }
     }
-    public void AddGroup(Group group)
+    public Task AddGroup(Group group)
     {
-        _connection.InsertWithChildrenAsync(group);
+        return _connection.InsertWithChildrenAsync(group);
     }
     public void DeleteGroup(Group group)
     {
