@@ -692,7 +692,6 @@ public partial class MapPage : ContentPage
 
                                                  _vm.AISList[index].CalloutTimer.Stop();
                                                     displayCallout = _vm.AISList[index].CalloutIsDisplayed = _vm.AISList[index].CalloutTimer.Enabled;
-                                                (threadUniqueIdentifier, index) = (null, -1);
                                             }
                                         }
                                         catch (Exception) { }
