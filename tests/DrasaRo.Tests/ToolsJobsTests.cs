@@ -295,13 +295,13 @@ public class ToolsJobsTests(AppFixture app)
         var user = SignInApp("Skua");
         var token = OtherUser("mate" + Guid.NewGuid().ToString("N")[..6]);
         using var ws = await Socket(token);
-        // before the app's user joins, 26 messages a minute apart: the server's latest chats are the last 25
+        // before the app's user joins, 51 messages a minute apart: the server's latest chats are the last 25
         var t0 = DateTimeOffset.UtcNow.AddHours(-1).ToUnixTimeMilliseconds();
         var group = JoinedGroup(user, token, async guid =>
         {
-            for (var i = 0; i < 26; i++)
+            for (var i = 0; i < 51; i++)
                 await Send(ws, $"{{\"MessageType\":\"ChatMessage\",\"GroupGUID\":\"{guid}\",\"GUID\":\"{Guid.NewGuid()}\",\"SentTime\":{t0 + i * 60000},\"MessageString\":\"m{i}\"}}");
-            Assert.True(Eventually(() => State.Chats.TryGetValue(guid, out var c) && c.Count == 26));
+            Assert.True(Eventually(() => State.Chats.TryGetValue(guid, out var c) && c.Count == 51));
         });
 
         BrideZa.ViewModels.ModalViewModels.ChatViewModels.ChatWindowViewModel Open()
@@ -312,15 +312,18 @@ public class ToolsJobsTests(AppFixture app)
         bool Shows(BrideZa.ViewModels.ModalViewModels.ChatViewModels.ChatWindowViewModel vm, string text)
             => vm.Messages.OfType<Syncfusion.Maui.Chat.TextMessage>().Any(m => m.Text == text);
         var first = Open();
-        Assert.True(Eventually(() => Shows(first, "m25") && Shows(first, "m1")));
+        Assert.True(Eventually(() => Shows(first, "m50") && Shows(first, "m26")));
         Go("..");
 
         // opened again, the window starts from the stored ones; loading more asks for those before the first
         var vm = Open();
-        Assert.True(Eventually(() => Shows(vm, "m1")));
-        Assert.False(Shows(vm, "m0"));
+        Assert.True(Eventually(() => Shows(vm, "m26")));
+        Assert.False(Shows(vm, "m25"));
         Assert.True(app.Phone.Loop.Run(() => vm.LoadMoreCommand.CanExecute(null)));
         app.Phone.Loop.Run(() => vm.LoadMoreCommand.Execute(null));
+        Assert.True(Eventually(() => Shows(vm, "m1")));
+        Assert.False(Shows(vm, "m0"));
+        app.Phone.Loop.Run(() => vm.LoadMoreCommand.Execute(null)); // a second time: those before the earliest shown
         Assert.True(Eventually(() => Shows(vm, "m0")));
         Go("..");
     }

@@ -86,8 +86,8 @@ namespace BrideZa.ViewModels.ModalViewModels.ChatViewModels
         }
 
         /// <summary>
-        /// The previous-chats request is keyed on the first stored message's time. With no stored
-        /// messages FirstMessage is null, the exception is swallowed and nothing is sent.
+        /// The previous-chats request is keyed on the earliest message's time, stored or arrived.
+        /// With no message FirstMessage is null, the exception is swallowed and nothing is sent.
         /// </summary>
         private async void LoadMoreMessages() {
             try
@@ -155,6 +155,9 @@ namespace BrideZa.ViewModels.ModalViewModels.ChatViewModels
                     }
                     if (AddMessage)
                     {
+                        // An earlier message becomes the key for the next previous-chats request.
+                        if (FirstMessage == null || e.message.SentTime < FirstMessage.SentTime)
+                            FirstMessage = e.message;
                         DateTime SentTime = UnixEpoch.AddMilliseconds(e.message.SentTime);
                         Messages.Add(new TextMessage()
                         {
