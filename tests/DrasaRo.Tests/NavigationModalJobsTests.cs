@@ -314,6 +314,19 @@ public class NavigationModalJobsTests(AppFixture app)
             app.Phone.Loop.Run(() => vm.CountdownValue = 15);
             Back();
         }
+
+        // closed, its view model is told of the timer no more; the one opened next is
+        var told = new List<WatchAlarmControlViewModel>();
+        vm.PropertyChanged += (s, e) => { lock (told) told.Add(vm); };
+        Call(Map(), "WatchAlarm_Clicked", null, EventArgs.Empty);
+        var next = app.Phone.Loop.Run(() => (WatchAlarmControlModal)Current);
+        ((WatchAlarmControlViewModel)next.BindingContext).PropertyChanged += (s, e) => { lock (told) told.Add((WatchAlarmControlViewModel)s); };
+        var nextButtons = app.Phone.Loop.Run(() => ((StackLayout)next.Content).Children.OfType<Button>().ToList());
+        app.Phone.Loop.Run(() => ((IButtonController)nextButtons[0]).SendClicked());
+        Assert.True(Soon(() => { lock (told) return told.Count > 3; }));
+        app.Phone.Loop.Run(() => ((IButtonController)nextButtons[1]).SendClicked());
+        Back();
+        lock (told) Assert.DoesNotContain(vm, told);
     }
 
     [Fact]

@@ -58,8 +58,7 @@ namespace BrideZa.ViewModels.ModalViewModels
         public WatchAlarmControlViewModel()
         {
 
-            // These handlers are never removed. The shared timer keeps each instance alive and
-            // keeps notifying it.
+            // These handlers are removed by Unsubscribe when the modal is closed.
             App.WatchAlarmTimer.TimerUpdated += WatchAlarmTimer_TimerUpdated;
             App.WatchAlarmTimer.HistoryUpdated += WatchAlarmTimer_HistoryUpdated;
 
@@ -83,6 +82,12 @@ namespace BrideZa.ViewModels.ModalViewModels
 
 
 
+        }
+
+        public void Unsubscribe()
+        {
+            App.WatchAlarmTimer.TimerUpdated -= WatchAlarmTimer_TimerUpdated;
+            App.WatchAlarmTimer.HistoryUpdated -= WatchAlarmTimer_HistoryUpdated;
         }
 
         private void WatchAlarmTimer_HistoryUpdated(object? sender, EventArgs e)

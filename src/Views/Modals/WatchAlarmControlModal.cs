@@ -59,4 +59,12 @@ public class WatchAlarmControlModal : ContentPage
             }
         };
     }
+
+    // A closed modal stops listening to the app-wide timer; one covered by another page keeps it.
+    protected override void OnNavigatedFrom(NavigatedFromEventArgs args)
+    {
+        base.OnNavigatedFrom(args);
+        if (!Navigation.NavigationStack.Contains(this))
+            ((WatchAlarmControlViewModel)BindingContext).Unsubscribe();
+    }
 }
