@@ -447,7 +447,8 @@ namespace BrideZa.ViewModels
             }
             catch (Exception ex)
             {
-
+                // The caller tells of the failure; the autosave's own catch drops it.
+                throw;
             }
         }
 

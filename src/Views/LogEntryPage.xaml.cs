@@ -137,7 +137,15 @@ public partial class LogEntryPage : ContentPage, IQueryAttributable
 
     async void SaveandExit()
     {
-        await vm.SaveLogEntry();
+        try
+        {
+            await vm.SaveLogEntry();
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlert("Error", "Log not saved: " + ex.Message, "Ok");
+            return;
+        }
         // The first argument is the sheet title and the second the cancel button, so the sheet
         // offers "Log saved successfully", "Exit" and "Stay Here".
         var result = await DisplayActionSheet("Saved", "Log saved successfully", "Exit", "Stay Here");
