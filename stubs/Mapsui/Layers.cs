@@ -61,6 +61,11 @@ namespace Mapsui.Layers
             lock (_layers) { _layers.Add(layer); }
         }
 
+        public void Insert(int index, params ILayer[] layers)
+        {
+            lock (_layers) { _layers.InsertRange(index, layers); }
+        }
+
         public bool Remove(ILayer layer)
         {
             lock (_layers) { return _layers.Remove(layer); }

@@ -245,9 +245,9 @@ public partial class PopupMapModal : ContentPage
             {
                 wmtsTileSource.PersistentCache = DefaultCache;
             }
-            // This runs on a worker thread via Task.Run and adds the layer there, so it can arrive
-            // after the offline overlays and stack above them.
-            mapView.Map.Layers.Add(new Mapsui.Tiling.Layers.TileLayer(wmtsTileSource)
+            // This runs on a worker thread via Task.Run and can arrive after the offline overlays,
+            // so the base map goes under them.
+            mapView.Map.Layers.Insert(0, new Mapsui.Tiling.Layers.TileLayer(wmtsTileSource)
             {
                 Name = wmtsTileSource.Name,
                 Tag = "mapbox",
