@@ -164,12 +164,10 @@ namespace BrideZa.ViewModels.ModalViewModels.AccountManagementViewModels
 
         public async void InviteMember(string user)
         {
-            // The call happens outside the try block, so a network failure escapes this async void
-            // method.
-            var result = await App.AccountWebService.AddUserToGroup(group.GUID,user);
-
             try
             {
+                var result = await App.AccountWebService.AddUserToGroup(group.GUID,user);
+
                 if (result.IsSuccessStatusCode)
                 {
 
