@@ -502,11 +502,11 @@ namespace BrideZa.ViewModels
                             if (item.Name == e.MapFile.Name)
                             {
                                 // The elapsed time is measured between the tapped event and the
-                                // first row with the same name. Under half a second, the stop is
-                                // cancelled in the UI sense, but the token has already been
-                                // cancelled above.
+                                // first other row with the same name. Under half a second, the stop
+                                // is cancelled in the UI sense, but the token has already been
+                                // cancelled above. The tapped row itself is marked.
                                 TimeSpan TimeElapsed = new TimeSpan(e.Time.Ticks - item.Time.Ticks);
-                                if (TimeElapsed.TotalSeconds < 0.5)
+                                if (item != e && TimeElapsed.TotalSeconds < 0.5)
                                     return;
 
                                 iterator = StatusEvents.IndexOf(item);
