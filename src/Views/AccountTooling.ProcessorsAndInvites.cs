@@ -516,8 +516,9 @@ public partial class AccountTooling : ContentPage
       switch (button.Text)
       {
         // The branch is chosen by the button's text, not by which template built it. "accept"
-        // accepts the invite, "pending" declines it, and any other text throws.
+        // and "pending" accept the invite, "decline" declines it, and any other text throws.
         case "accept":
+        case "pending":
         {
           // Accept it
           sendMessage = await Utilities.AcceptInvite(invite);
@@ -536,7 +537,7 @@ public partial class AccountTooling : ContentPage
           }
         }
         break;
-        case "pending":
+        case "decline":
         {
           // Decline it
           sendMessage = await Utilities.DeclineInvite(invite);
