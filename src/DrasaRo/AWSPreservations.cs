@@ -262,13 +262,20 @@ public static class AOTRegistrations
         // Register SQLite types
         var conn = new SQLiteConnection(":memory:");
 
-        // Register BruTile types needed for MBTiles
-        var mbTilesSource = new MbTilesTileSource(new SQLiteConnectionString(":memory:"));
+        // Register BruTile types needed for MBTiles. The empty in-memory database has no
+        // metadata table, so the tile source throws; the references are what AOT needs.
+        try
+        {
+            var mbTilesSource = new MbTilesTileSource(new SQLiteConnectionString(":memory:"));
 
-        // Force reference to methods that will be called via reflection
-        var tileInfo = new TileInfo { Index = new TileIndex(0, 0, 0) };
-        // The returned task is not awaited; the call exists only as a reference for AOT.
-        mbTilesSource.GetTileAsync(tileInfo);
+            // Force reference to methods that will be called via reflection
+            var tileInfo = new TileInfo { Index = new TileIndex(0, 0, 0) };
+            // The returned task is not awaited; the call exists only as a reference for AOT.
+            mbTilesSource.GetTileAsync(tileInfo);
+        }
+        catch (SQLiteException)
+        {
+        }
 
         var list = new List<int> { 0, 1, 2 };
     }
