@@ -841,7 +841,7 @@ public partial class AccountTooling : ContentPage
     private void UpdateSignInButtonVisibility()
     {
         // Show Sign-In button when user is not fully authenticated or when SignInError is true
-        if (App.AppSettings.SignInError && vm.SignedIn)
+        if (App.AppSettings?.SignInError == true && vm.SignedIn)
         {
             SignInButton.IsVisible = true;
         }
