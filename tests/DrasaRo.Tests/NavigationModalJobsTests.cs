@@ -316,15 +316,16 @@ public class NavigationModalJobsTests(AppFixture app)
         }
 
         // closed, its view model is told of the timer no more; the one opened next is
-        var told = new List<WatchAlarmControlViewModel>();
-        vm.PropertyChanged += (s, e) => { lock (told) told.Add(vm); };
+        var told = new List<object>();
+        System.ComponentModel.PropertyChangedEventHandler hear = (s, e) => { lock (told) told.Add(s); };
+        vm.PropertyChanged += hear;
         Call(Map(), "WatchAlarm_Clicked", null, EventArgs.Empty);
         var next = app.Phone.Loop.Run(() => (WatchAlarmControlModal)Current);
-        ((WatchAlarmControlViewModel)next.BindingContext).PropertyChanged += (s, e) => { lock (told) told.Add((WatchAlarmControlViewModel)s); };
-        var nextButtons = app.Phone.Loop.Run(() => ((StackLayout)next.Content).Children.OfType<Button>().ToList());
-        app.Phone.Loop.Run(() => ((IButtonController)nextButtons[0]).SendClicked());
+        ((WatchAlarmControlViewModel)next.BindingContext).PropertyChanged += hear;
+        buttons = app.Phone.Loop.Run(() => ((StackLayout)next.Content).Children.OfType<Button>().ToList()); // Tap now presses the next modal's
+        Tap(0);
         Assert.True(Soon(() => { lock (told) return told.Count > 3; }));
-        app.Phone.Loop.Run(() => ((IButtonController)nextButtons[1]).SendClicked());
+        Tap(1);
         Back();
         lock (told) Assert.DoesNotContain(vm, told);
     }
